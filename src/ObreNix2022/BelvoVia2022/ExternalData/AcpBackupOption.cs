@@ -1,0 +1,13 @@
+using System.ComponentModel;
+using FenroNor.PlantToolsCommon.ExternalData;
+
+namespace FenroNor.BelvoVia.ExternalData
+{
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    public enum BackupCompressionTypes
+    {
+        DefaultSettings,
+        Compress,
+        DoNotCompress,
+    }
+}
