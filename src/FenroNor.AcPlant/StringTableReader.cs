@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Xml;
 using FenroNor.AcPlantCommon;
+using Category = FenroNor.BelvoVia.Category;
 using log4net;
 
 namespace FenroNor.AcPlant

@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using FenroNor.AcPlantCommon;
+using Category = FenroNor.BelvoVia.Category;
 using FenroNor.PlantToolResources.Resources;
 using log4net;
 

@@ -1,0 +1,11 @@
+namespace FenroNor.AcPlantCommon
+{
+    /// <summary>
+    /// The AutoCAD colour theme.
+    /// </summary>
+    public enum ColorScheme
+    {
+        Dark,
+        Light
+    }
+}
