@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 namespace Autodesk.AutoCAD.ApplicationServices.Core
 {
-    public static class Application
+    public static partial class Application
     {
         private static readonly Dictionary<string, object> SystemVariables = new Dictionary<string, object>(StringComparer.OrdinalIgnoreCase);
 
@@ -41,7 +41,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         public bool Changed { get; }
     }
 
-    public class DocumentCollection
+    public partial class DocumentCollection
     {
         private readonly List<Document> _documents = new List<Document>();
 
@@ -59,7 +59,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
         }
     }
 
-    public class Document
+    public partial class Document
     {
         internal Document(string name)
         {
@@ -83,7 +83,7 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
 namespace Autodesk.AutoCAD.EditorInput
 {
-    public class Editor
+    public partial class Editor
     {
         internal Editor(ApplicationServices.Document document)
         {
