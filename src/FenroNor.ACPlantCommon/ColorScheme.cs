@@ -1,11 +1,15 @@
 namespace FenroNor.AcPlantCommon
 {
     /// <summary>
-    /// The AutoCAD colour theme.
+    /// The AutoCAD colour theme; the ribbon images name it by the background they suit.
     /// </summary>
     public enum ColorScheme
     {
         Dark,
-        Light
+        Light,
+        DefaultForDarkBackground = Dark,
+        DefaultForLightBackground = Light,
+        DefaultForOtherBackgorund,
+        PelberaForDarkBackground
     }
 }

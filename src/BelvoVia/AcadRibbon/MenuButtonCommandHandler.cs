@@ -2,6 +2,7 @@ using System;
 using System.Windows.Input;
 
 using Autodesk.Windows;
+using FenroNor.AcPlant;
 
 namespace FenroNor.BelvoVia.AcadRibbon
 {

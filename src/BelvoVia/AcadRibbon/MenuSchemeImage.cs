@@ -3,7 +3,7 @@ using System.Drawing.Imaging;
 using System.IO;
 using System.Windows.Media.Imaging;
 
-using FenroNor.BelvoViaCommon;
+using FenroNor.AcPlantCommon;
 using FenroNor.PlantToolLogger;
 using log4net;
 

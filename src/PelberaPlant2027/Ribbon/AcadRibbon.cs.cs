@@ -8,6 +8,7 @@ using FenroNor.PlantToolsCommon;
 
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using FenroNor.AcPlantCommon;
+using FenroNor.BelvoVia.AcadRibbon;
 
 namespace FenroNor.AcPlant.AcadRibbon
 {
@@ -61,7 +62,7 @@ namespace FenroNor.AcPlant.AcadRibbon
             if (e.Name == "WSCURRENT")
             {
                 CurrentWorkspaceName = (string)Autodesk.AutoCAD.ApplicationServices.Core.Application.GetSystemVariable(e.Name);
-                AcadColorSchemeUtils.RaiseAcadColorSchemeChanged(haveWorkspaceChanged:false, isWorkspaceAboutToChange: true);
+                AcadColorSchemeUtils.RaiseAcadColorSchemeChanged(isWorkSpaceChanged: false, isWorkSpaceAboutToChange: true);
                 WorkspaceAboutToChange?.Invoke(null, EventArgs.Empty);
             }
         }
@@ -73,7 +74,7 @@ namespace FenroNor.AcPlant.AcadRibbon
                 if (CurrentWorkspaceName == null || !CurrentWorkspaceName.Equals(workspaceName))
                 {
                     CurrentWorkspaceName = workspaceName;
-                    AcadColorSchemeUtils.RaiseAcadColorSchemeChanged(haveWorkspaceChanged: true, isWorkspaceAboutToChange: false);
+                    AcadColorSchemeUtils.RaiseAcadColorSchemeChanged(isWorkSpaceChanged: true, isWorkSpaceAboutToChange: false);
                     WorkspaceChanged?.Invoke(null, EventArgs.Empty);
                 }
             }
