@@ -12,6 +12,7 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PnP3dObjects;
 using Microsoft.Win32;
+using ExternalDataSource = FenroNor.AcPlant.ExternalData.ExternalDataSourceImp;
 
 namespace FenroNor.AcPlant.ExternalData
 {

@@ -6,6 +6,7 @@ using System.Data.Common;
 using FenroNor.AcPlantCommon.ExternalData;
 using FenroNor.PlantToolsCommon;
 using FenroNor.PlantToolsCommon.Enums;
+using FenroNor.PlantToolsCommon.ExternalData;
 
 namespace FenroNor.AcPlant.ExternalData
 {

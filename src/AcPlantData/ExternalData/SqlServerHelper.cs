@@ -5,6 +5,7 @@ using System.Collections.Generic;
 using System.IO;
 using log4net;
 using FenroNor.PlantToolLogger;
+using FenroNor.BelvoVia.ExternalData;
 
 namespace FenroNor.AcPlant.ExternalData
 {

@@ -6,6 +6,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using Exception = System.Exception;
 
 namespace FenroNor.AcPlant.Database
 {
@@ -111,6 +112,7 @@ namespace FenroNor.AcPlant.Database
 
 
                 sourceLink.SetParameter("Initial Catalog", connectionString);
+                System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destination));
                 sourceLink.ToXmlFile(destination);
 
             }

@@ -1,0 +1,10 @@
+namespace FenroNor.AcPlantCommon
+{
+    /// <summary>
+    /// The plant tool that wrote a change-log entry.
+    /// </summary>
+    public enum PlantToolsName
+    {
+        PET
+    }
+}
