@@ -1,7 +1,7 @@
 // Stand-in for the host, AutoCAD Plant 3D: a plain 3D point value, as the library calls it.
 namespace Autodesk.AutoCAD.Geometry
 {
-    public struct Point3d
+    public partial struct Point3d
     {
         public Point3d(double x, double y, double z)
         {
