@@ -143,6 +143,36 @@ namespace Autodesk.ProcessPower.DataLinks
             Accept(row.RowId);
         }
 
+        /// <summary>
+        /// Stand-in only (Plant removes rows this way, e.g. in its AUDITPROJECT command): removes a row with its
+        /// links and relationships, telling <see cref="DataLinkOperationOccurred"/> of each before it goes.
+        /// </summary>
+        public void RemoveRow(int rowId)
+        {
+            var db = GetPnPDatabase();
+            var removed = new PnPRowIdArray();
+            var links = LinkRows($"RowId = {rowId}");
+            if (links.Length > 0)
+                DataLinkOperationOccurred?.Invoke(this, new DataLinkEventArgs(DataLinkAction.Unlinking, rowId));
+            foreach (var relationship in db.SelectRowRelationships(rowId))
+            {
+                var roles = relationship.RelationshipType.RoleTypes;
+                DataLinkOperationOccurred?.Invoke(this, new DataLinkEventArgs(DataLinkAction.RelationshipDeleting, rowId,
+                    new DataLinkRelationship(relationship.RelationshipType.Name, roles[0].Name, relationship[roles[0].Name], roles[1].Name, relationship[roles[1].Name])));
+                relationship.Delete();
+                removed.AddLast(relationship.RelationshipId);
+            }
+            DataLinkOperationOccurred?.Invoke(this, new DataLinkEventArgs(DataLinkAction.RowDeleting, rowId));
+            foreach (var link in links)
+            {
+                link.Delete();
+                removed.AddLast(link.RowId);
+            }
+            db.GetRow(rowId)?.Delete();
+            removed.AddLast(rowId);
+            db.AcceptChanges(removed);
+        }
+
         #region Drawings
 
         /// <summary>The PnPDrawings row id of the drawing with the GUID; -1 if none.</summary>

@@ -197,8 +197,9 @@ namespace Autodesk.ProcessPower.DataObjects
         /// <summary>
         /// Stand-in only (a sample or test builder's way to make a new project part database; the library opens
         /// databases that Plant made): creates an empty Plant database file with its root class PnPBase and the
-        /// system classes the host itself keeps, PnPDrawings (drawings of the part) and PnPDataLinks (links of
-        /// drawing objects to rows).
+        /// system classes the host itself keeps, PnPDrawings (drawings and folders of the part: PnPDrawingGuid,
+        /// Dwg Name, Path, PnPRelativePath, PnPType, PnPParentGuid) and PnPDataLinks (links of drawing objects to
+        /// rows: RowId, DwgId, RowClassName, DwgHandleLow, DwgHandleHigh, DwgSubIndex).
         /// </summary>
         public static PnPDatabase Create(string fileName)
         {
@@ -214,6 +215,7 @@ namespace Autodesk.ProcessPower.DataObjects
             drawings.Columns.Add(new PnPColumn("Path", typeof(string), 1024));
             drawings.Columns.Add(new PnPColumn("PnPRelativePath", typeof(string), 1024));
             drawings.Columns.Add(new PnPColumn("PnPType", typeof(string), 64));
+            drawings.Columns.Add(new PnPColumn("PnPParentGuid", typeof(string), 255));
             drawings.SetTableAttribute("ISSYSTEM", bool.TrueString, "String");
             db.Tables.Add(drawings);
             var links = new PnPTable("PnPDataLinks", pnpBase, false);

@@ -222,9 +222,9 @@ namespace Autodesk.ProcessPower.ProjectManager
             if (string.Equals(type, "FOLDER", StringComparison.OrdinalIgnoreCase))
             {
                 var folder = new PnPProjectFolder(row.RowId, Text("Dwg Name") ?? Text("Path"));
-                var guid = Text("PnPDrawingGuid");
-                foreach (var child in row.Table.Select("PnPParentGuid = " + PnPDatabase.ToSQLLiteral(guid)))
-                    folder.Children.Add(ToItem(child));
+                if (row.Table.AllColumns.Contains("PnPParentGuid"))
+                    foreach (var child in row.Table.Select("PnPParentGuid = " + PnPDatabase.ToSQLLiteral(Text("PnPDrawingGuid"))))
+                        folder.Children.Add(ToItem(child));
                 return folder;
             }
             var resolved = PlantProject.ResolveFile(Path.GetDirectoryName(FileName), Text("Path") ?? Text("Dwg Name"), Text("PnPRelativePath"));
