@@ -2,6 +2,7 @@ using System;
 using System.Xml;
 
 using FenroNor.BelvoViaCommon;
+using IAcquisitionRule = FenroNor.AcPlantCommon.IAcquisitionRule;
 
 namespace FenroNor.BelvoVia.Project
 {

@@ -5,7 +5,7 @@ using Autodesk.ProcessPower.PnPProjectManager;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.DataEngine;
 using System.IO;
-using PlantToolsCommon;
+using FenroNor.PlantToolsCommon;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlant.ACP;
 using FenroNor.AcPlantCommon.ACP;

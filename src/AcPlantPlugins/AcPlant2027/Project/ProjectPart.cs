@@ -11,6 +11,7 @@ using FenroNor.AcPlantCommon.ACP;
 using FenroNor.PlantToolsCommon;
 
 using FenroNor.AcPlant.Database;
+using FenroNor.BelvoVia.Project;
 using log4net;
 using Autodesk.ProcessPower.ProjectManager;
 using System.Xml.Serialization;

@@ -1,5 +1,6 @@
 using Autodesk.ProcessPower.DataObjects;
 using FenroNor.BelvoViaCommon;
+using PlantObjectId = FenroNor.AcPlantCommon.PlantObjectId;
 
 namespace FenroNor.BelvoVia.ACP
 {

@@ -12,6 +12,7 @@ using FenroNor.PlantToolsCommon.Extensions;
 using FenroNor.PlantToolLogger;
 using FenroNor.PlantToolResources.Resources;
 using FenroNor.PlantToolsCommon.DataObjects;
+using FenroNor.PlantToolsCommon.ExternalData;
 
 namespace FenroNor.AcPlant.Database
 {
@@ -511,7 +512,7 @@ namespace FenroNor.AcPlant.Database
             pnpXDbReferenceCollection = null;
             bool changes = false;
 
-            string pp = Enums.ClassTypeExtension.P3dName(linkConfig.ClassType);
+            string pp = AcPlantCommon.Enums.ClassTypeExtension.P3dName(linkConfig.ClassType);
             Autodesk.ProcessPower.DataObjects.PnPXDbProjectReferenceCollection projReferences = pnpXDbReferenceManager.ProjectReferences;
 
             // ProjectReferences - Reference PlantProject, Supplemental, Isometrics

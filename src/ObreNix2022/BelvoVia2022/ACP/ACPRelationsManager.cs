@@ -3,6 +3,7 @@ using Autodesk.ProcessPower.DataObjects;
 
 using FenroNor.BelvoViaCommon;
 using FenroNor.BelvoViaCommon.ACP;
+using FenroNor.AcPlantCommon;
 
 using System;
 using System.Collections.Generic;
@@ -11,7 +12,7 @@ using System.Collections.Specialized;
 using FenroNor.PlantToolLogger;
 using log4net;
 
-namespace FenroNor.BelvoVia.ACP
+namespace FenroNor.AcPlant.ACP
 {
     internal class ACPRelationsManager : RelationsManager
     {

@@ -5,6 +5,7 @@ using Autodesk.ProcessPower.DataLinks;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PlantInstance;
 using Autodesk.ProcessPower.ProjectManager;
+using FenroNor.BelvoVia.ACP;
 
 using log4net;
 

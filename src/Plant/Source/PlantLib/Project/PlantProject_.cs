@@ -11,6 +11,7 @@ using Autodesk.ProcessPower.ProjectManager;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.ACP;
 using FenroNor.AcPlantCommon.Enums;
+using FenroNor.AcPlantCommon.Exceptions;
 using FenroNor.AcPlant.Database;
 using FenroNor.PlantToolLogger;
 using FenroNor.PlantToolResources.Resources;

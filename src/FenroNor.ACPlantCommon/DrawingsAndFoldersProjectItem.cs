@@ -1,0 +1,20 @@
+using System.Collections.ObjectModel;
+
+namespace FenroNor.AcPlantCommon
+{
+    /// <summary>
+    /// The top drawings and folders of a project part.
+    /// </summary>
+    public class DrawingsAndFoldersProjectItem : ProjectItem
+    {
+        public DrawingsAndFoldersProjectItem(IProjectPart_ projectPart, Collection<ProjectItem> childItems)
+        {
+            ProjectPart = projectPart;
+            ChildItems = childItems;
+        }
+
+        public IProjectPart_ ProjectPart { get; }
+
+        public Collection<ProjectItem> ChildItems { get; }
+    }
+}

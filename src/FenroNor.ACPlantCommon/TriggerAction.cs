@@ -1,0 +1,12 @@
+namespace FenroNor.AcPlantCommon
+{
+    /// <summary>
+    /// The database change that fires a trigger.
+    /// </summary>
+    public enum TriggerAction
+    {
+        New,
+        Delete,
+        Update
+    }
+}

@@ -1,0 +1,20 @@
+using System;
+using FenroNor.AcPlantDwg.Plant;
+
+namespace FenroNor.PlantToolsAllModule
+{
+    /// <summary>
+    /// Settings and events shared by all modules of the maker's tools.
+    /// </summary>
+    public static class AllModuleSettings
+    {
+        /// <summary>The tools run in their own program (not inside AutoCAD).</summary>
+        public static bool IsInsideExe { get; set; }
+
+        /// <summary>The modules' AutoCAD event handlers are attached.</summary>
+        public static bool AreAllModuleEventsSet { get; set; }
+
+        /// <summary>A module changed a project part's database schema; open databases re-read their classes.</summary>
+        public static event EventHandler<SchemaChangedEventArgs> DatabaseSchemaChanged;
+    }
+}

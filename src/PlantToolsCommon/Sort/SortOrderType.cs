@@ -1,0 +1,12 @@
+namespace FenroNor.PlantToolsCommon.Sort
+{
+    /// <summary>
+    /// A column's sort order.
+    /// </summary>
+    public enum SortOrderType
+    {
+        None,
+        Ascending,
+        Descending
+    }
+}
