@@ -1,10 +1,10 @@
 namespace FenroNor.AcPlantCommon
 {
     /// <summary>
-    /// Reads the property values of plant objects by their id.
+    /// Reads the properties of plant objects.
     /// </summary>
     public interface IObjectDataAccessor
     {
-        object GetObjectProperty(PlantObjectId objectId, string propertyName);
+        object GetObjectProperty(PlantObjectId objId, string propName);
     }
 }

@@ -1,7 +1,7 @@
 namespace FenroNor.AcPlantCommon
 {
     /// <summary>
-    /// Reads the property values of one plant object by property name.
+    /// Reads an object's properties by name.
     /// </summary>
     public interface IPropertyAccessor
     {
