@@ -33,6 +33,14 @@ namespace Autodesk.AutoCAD.EditorInput
             ScreenUpdates.Add(nameof(Regen));
         }
 
+        /// <summary>What was written to the command line, in order.</summary>
+        public List<string> Messages { get; } = new List<string>();
+
+        public void WriteMessage(string message)
+        {
+            Messages.Add(message);
+        }
+
         public void ApplyCurDwgLayerTableChanges()
         {
             ScreenUpdates.Add(nameof(ApplyCurDwgLayerTableChanges));
