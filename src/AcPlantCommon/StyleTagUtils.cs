@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Specialized;
 using System.Collections.Generic;
+using StyleType = FenroNor.BelvoVia.StyleType;
 
 namespace FenroNor.AcPlant
 {

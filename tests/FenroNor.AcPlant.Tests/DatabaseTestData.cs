@@ -25,7 +25,7 @@ namespace FenroNor.AcPlant.Tests
         // The SqlClient stand-in keeps each catalog as a SQLite file in the folder this setting names.
         public static readonly string ServerFolder = Path.Combine(Path.GetTempPath(), "FenroNor.Tests.SqlServer");
 
-        static DatabaseTestData() => Environment.SetEnvironmentVariable("FENRONOR_SQLSERVER_DATA", ServerFolder);
+        static DatabaseTestData() => System.Environment.SetEnvironmentVariable("FENRONOR_SQLSERVER_DATA", ServerFolder);
 
         public static string NewCatalog(string suffix = "") => "T" + Guid.NewGuid().ToString("N") + suffix;
 
@@ -38,7 +38,7 @@ namespace FenroNor.AcPlant.Tests
         {
             var link = new PnPDatabaseLink();
             link.Add("DatabaseEngine", "Autodesk.ProcessPower.DataObjects.DbEngine.PnPMsSQLDbEngine");
-            link.Add("Data Source", Environment.MachineName);
+            link.Add("Data Source", System.Environment.MachineName);
             link.Add("Initial Catalog", catalog);
             link.ToXmlFile(file);
         }

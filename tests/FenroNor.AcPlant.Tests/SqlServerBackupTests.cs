@@ -17,7 +17,7 @@ namespace FenroNor.AcPlant.Tests
                 {
                     db.CreateTable("Items", new Dictionary<string, string> { { "Tag", "VARCHAR(255)" } });
                     db.Insert("Items", new Dictionary<string, object> { { "Tag", "old" } });
-                    test(db, new SqlConnectionStringBuilder($"Data Source={Environment.MachineName};Initial Catalog={catalog}"));
+                    test(db, new SqlConnectionStringBuilder($"Data Source={System.Environment.MachineName};Initial Catalog={catalog}"));
                 }
                 finally
                 {

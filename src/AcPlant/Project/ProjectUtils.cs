@@ -16,6 +16,7 @@ using FenroNor.AcPlant.ACP;
 using Autodesk.ProcessPower.PnP3dObjects;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.Enums;
+using AcPlantCommon.Interfaces;
 using FenroNor.AcPlantCommon.Interfaces;
 using FenroNor.PlantToolLogger;
 using Microsoft.Win32;
@@ -652,7 +653,7 @@ namespace FenroNor.AcPlant.Project
                 }
                 UnhighlightPreviousObjects(document: document);
 
-                Database database = document.Database;
+                Autodesk.AutoCAD.DatabaseServices.Database database = document.Database;
                 var entityList = new List<Entity>();
                 var linesHighlighted = new List<ObjectId>();
                 var idCollection = new ObjectIdCollection(new ObjectId[] { objectId });

@@ -417,8 +417,8 @@ namespace FenroNor.AcPlant.ACP
 
             var changedRowIdList = new List<int>();
 
-            var gnpoDataLinkRowId = System.Convert.ToInt32(this.PlantObjectIdToRelationRowId(gnpoObjId));
-            var poDataLinkRowId = System.Convert.ToInt32(this.PlantObjectIdToRelationRowId(poObjId));
+            var gnpoDataLinkRowId = System.Convert.ToInt32(PlantObjectIdToRelationRowId(gnpoObjId));
+            var poDataLinkRowId = System.Convert.ToInt32(PlantObjectIdToRelationRowId(poObjId));
 
             string gnpoDwgGuid = null;
 

@@ -1,5 +1,6 @@
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.EditorInput;
+using StyleType = FenroNor.BelvoVia.StyleType;
 
 namespace FenroNor.AcPlant
 {
@@ -26,7 +27,7 @@ namespace FenroNor.AcPlant
         /// defined in this drawing to the log
         /// </summary>
         /// <param name="db">The database to search</param>
-        public static void TraceSymbols(Database db)
+        public static void TraceSymbols(Autodesk.AutoCAD.DatabaseServices.Database db)
         {
             using (var tr = db.TransactionManager.StartTransaction())
             {
@@ -68,7 +69,7 @@ namespace FenroNor.AcPlant
         /// </summary>
         /// <param name="db">The database to search</param>
         /// <returns>List of style names defined in the drawing</returns>
-        public static List<PIDStyleDefinition> GetStyleDefinitions(Database db)
+        public static List<PIDStyleDefinition> GetStyleDefinitions(Autodesk.AutoCAD.DatabaseServices.Database db)
         {
             List<PIDStyleDefinition> styles = null;
 

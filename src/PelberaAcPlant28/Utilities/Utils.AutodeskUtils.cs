@@ -14,6 +14,7 @@ namespace FenroNor.AcPlant
     using System.Xml;
     using Application = Autodesk.AutoCAD.ApplicationServices.Core.Application;
     using PnPInternalUtils = Autodesk.ProcessPower.PnPInternalUtils;
+    using ProjectCollaborationType = FenroNor.BelvoVia.ProjectCollaborationType;
 
     public partial class Utils
     {
@@ -262,7 +263,7 @@ namespace FenroNor.AcPlant
                 if (document != null && layerObjectId.IsValid)
                 {
                     Document actDocument = document;
-                    Database actDbase = actDocument.Database;
+                    Autodesk.AutoCAD.DatabaseServices.Database actDbase = actDocument.Database;
                     using (var tr = actDbase.TransactionManager.StartTransaction())
                     {
                         if (!ignoreCurrent || layerObjectId != actDbase.Clayer)

@@ -12,6 +12,7 @@ using FenroNor.BelvoVia.AcadRibbon;
 
 namespace FenroNor.AcPlant.AcadRibbon
 {
+    using Environment = System.Environment;
     abstract public class AcadRibbon
     {
         private static log4net.ILog Log => PlantToolLogger.LogHelper.Log();

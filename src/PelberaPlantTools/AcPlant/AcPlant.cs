@@ -3,6 +3,7 @@ using FenroNor.PlantToolLogger;
 using log4net;
 using FenroNor.PlantToolResources.Resources;
 using FenroNor.AcPlant.Project;
+using FilesInMiscEventArgs = FenroNor.BelvoVia.Project.FilesInMiscEventArgs;
 
 
 namespace FenroNor.AcPlant;

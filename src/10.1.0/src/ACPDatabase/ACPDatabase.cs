@@ -563,7 +563,7 @@ namespace FenroNor.AcPlant.ACP
                 string ownerClassName;
                 string ownedRole;
                 string ownedClassName;
-                this.GetRelationshipRoles(relationshipType, out ownerRole, out ownedRole, out ownerClassName, out ownedClassName);
+                GetRelationshipRoles(relationshipType, out ownerRole, out ownedRole, out ownerClassName, out ownedClassName);
 
                 string type = relationshipType;
                 added = ACPDataLinksManager.GetRelatedRowIds(type, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false;
@@ -679,7 +679,7 @@ namespace FenroNor.AcPlant.ACP
                 int objId2Int = Convert.ToInt32(objId2.RowId);
 
                 // Determine the owner and owned role.
-                bool hasReverseProperty = this.GetRelationshipRoles(relationshipType, out string ownerRole, out string ownedRole, out _, out _);
+                bool hasReverseProperty = GetRelationshipRoles(relationshipType, out string ownerRole, out string ownedRole, out _, out _);
 
                 
                 {

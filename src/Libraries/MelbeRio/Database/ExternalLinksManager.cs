@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 
-using FenroNor.AcPlant.Utils;
+using static FenroNor.AcPlant.Utils;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.Enums;
 using FenroNor.AcPlant.ACP;

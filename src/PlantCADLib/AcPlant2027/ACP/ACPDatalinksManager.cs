@@ -11,6 +11,7 @@ using log4net;
 
 namespace FenroNor.AcPlant.ACP
 {
+  using Project = Autodesk.ProcessPower.ProjectManager.Project;
   public class ACPRelationshipTypesChangedArgs : EventArgs
   {
     public enum CollaborationMode { Download, Checkout, Checkin, Update, None }
@@ -36,7 +37,7 @@ namespace FenroNor.AcPlant.ACP
     }
   }
 
-  public class ACPDatalinksManager
+  public class ACPDatalinksManager : IACPDatalinksManager
   {
     private readonly IACPDatalinksManager _iACPDatalinksManager;
 

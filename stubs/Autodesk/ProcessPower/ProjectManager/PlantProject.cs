@@ -128,6 +128,27 @@ namespace Autodesk.ProcessPower.ProjectManager
         public static string GetCategoryFieldName(string category, string property) => category + "_" + property;
     }
 
+    public static class PropertyUtils
+    {
+        /// <summary>
+        /// A categorized property (column "Category_Property" of a table) is visible unless that column of the current
+        /// project's database is marked hidden (ISHIDDEN).
+        /// </summary>
+        public static bool IsCategorizedPropertyVisibleToUser(string tableName, string category, string property)
+        {
+            var column = CategorizedPropertyValue.GetCategoryFieldName(category, property);
+            foreach (var part in PlantApplication.CurrentProject?.ProjectParts ?? Enumerable.Empty<Project>())
+            {
+                if (part.DataCacheFile == null || !File.Exists(part.DataCacheFile))
+                    continue;
+                var tables = part.DataLinksManager.GetPnPDatabase().Tables;
+                if (tables.Contains(tableName) && tables[tableName].AllColumns.Contains(column))
+                    return !string.Equals(tables[tableName].GetColumnAttribute(column, "ISHIDDEN"), "true", StringComparison.OrdinalIgnoreCase);
+            }
+            return true;
+        }
+    }
+
     /// <summary>
     /// A part of a project (PnId, Piping, ...): its part file (ProjectStandardType, ProjectUnitsType,
     /// ProjectFiles/DataCacheFile), its database and data links, and its drawings (rows of PnPDrawings).

@@ -472,7 +472,7 @@ namespace FenroNor.AcPlant.ACP
             // if deleting the whole owned objects tree, retrieve the row of the items to be deleted
             if (deleteOwnedObjectsTree)
             {
-                ownedObjIds = GetOwnedObjects(objId: objId, acceptChanges: false);
+                ownedObjIds = GetOwnedObjects(objId: objId, onlyNotPlacedObjects: false);
             }
 
             // delete the object
@@ -584,7 +584,7 @@ namespace FenroNor.AcPlant.ACP
             // if deleting the whole owned objects tree, retrieve the row of the items to be deleted
             if (deleteOwnedObjectsTree)
             {
-                ownedObjIds = GetOwnedObjects(objId: objId, acceptChanges: false);
+                ownedObjIds = GetOwnedObjects(objId: objId, onlyNotPlacedObjects: false);
             }
 
             // delete the object
