@@ -50,7 +50,7 @@ namespace FenroNor.AcPlant.Tests
                 AddClass(db, "PipeLineGroup", "PnPBase", "Pipe Line Group", false, "Tag", "LineNumber");
                 db.AcceptSchemaChanges();
 
-                int drawing = AddRow(db, "PnPDrawings", ("PnPDrawingGuid", DrawingGuid), ("Dwg Name", "PID001.dwg"), ("Path", "PID DWG\\PID001.dwg"), ("PnPType", "DWG"));
+                int drawing = AddRow(db, "PnPDrawings", ("PnPDrawingGuid", DrawingGuid), ("Dwg Name", "PID001.dwg"), ("Path", Path.Combine("PID DWG", "PID001.dwg")), ("PnPType", "DWG"));
                 Place(db, AddRow(db, "Pump", ("Tag", "P-101"), ("Description", "Feed pump"), ("Flow", 12.5)), drawing, 0x101);
                 Place(db, AddRow(db, "Pump", ("Tag", "P-102"), ("Description", "Spare pump"), ("Flow", 8.0)), drawing, 0x102);
                 AddRow(db, "Pump", ("Tag", "P-103"), ("Description", "Not placed"));
