@@ -17,7 +17,7 @@ namespace FenroNor.AcPlant.Tests
     /// Later tests extend the database through <see cref="AddClass"/> and <see cref="AddRow"/> on the open
     /// database that <see cref="Create"/> hands to its <c>extend</c> callback.
     /// </summary>
-    internal static class SampleProject
+    internal static partial class SampleProject
     {
         public const string Name = "Sample";
         public const string PartFile = "ProcessPower.xml";
