@@ -66,7 +66,7 @@ namespace FenroNor.AcPlant.DataViews
 				return null;
 
 			if (_rootNode == null)
-				_rootNode = new ReportNodeView(this);
+				_rootNode = new ReportNodeView(this, null, null, null);
 
 			return _rootNode;
 		}

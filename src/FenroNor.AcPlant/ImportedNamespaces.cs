@@ -16,3 +16,5 @@ namespace LingTran.PP3D { internal static class NamespaceDoc { } }
 namespace Rename { internal static class NamespaceDoc { } }
 namespace AcPlantCommon.Interfaces { internal static class NamespaceDoc { } }
 namespace AcPlant { internal static class NamespaceDoc { } }
+namespace MelbeRio.DataObjects { internal static class NamespaceDoc { } }
+namespace FenroNor.AcPlant.AcPlantUtils { internal static class NamespaceDoc { } }

@@ -20,7 +20,7 @@ using MelbeRio.DataObjects;
 
 namespace FenroNor.AcPlant.DataViews
 {
-    public class MultiClassDataView : SimpleDataView
+    public partial class MultiClassDataView : SimpleDataView
     {          
         private readonly List<KeyValuePair<IClassDefinition,ColumnFilters>> _selectedClasses = new List<KeyValuePair<IClassDefinition, ColumnFilters>>();
         private readonly Dictionary<string, string> _queryDefinitionFiles = new Dictionary<string, string>();

@@ -285,8 +285,8 @@ namespace FenroNor.AcPlant.DataViews
                             if (!IsObjectIdFiltered(pnpId))
                                 continue;
 
-                            IdCollection dwgIds = Database.RelationsManager.GetObjectDrawingIds(pnpId);
-                            if (dwgIds != null && viewDwgIds.Any(dwgId => dwgIds.Contains(dwgId)))
+                            IdCollection objDwgIds = Database.RelationsManager.GetObjectDrawingIds(pnpId);
+                            if (objDwgIds != null && viewDwgIds.Any(dwgId => objDwgIds.Contains(dwgId)))
                                 plantObjIds.Add(new PlantObjectId(pnpId, PlantObjectType.Po));
                         }
                     }

@@ -16,7 +16,7 @@ namespace FenroNor.AcPlant.DataViews
     public class DrawingsDataView : SimpleDataView
     {
         #region Private Member Variables
-        readonly AcPlant.Database.ClassDefinition _dwgsTable;
+        readonly Database.ClassDefinition _dwgsTable;
         readonly ColumnFilters _columnFilters = new ColumnFilters();
         readonly StringCollection _selectedDrawings = new StringCollection();
         #endregion Private Member Variables
