@@ -14,10 +14,12 @@ namespace FenroNor.AcPlantCommon
         {
         }
 
-        public PelberaDataColumn(string columnName, Type dataType, bool readOnly)
+        /// <param name="columnReadOnly">The column is not of the object's own class (as in the full constructor); the
+        /// caller makes it read-only once it has filled it.</param>
+        public PelberaDataColumn(string columnName, Type dataType, bool columnReadOnly)
             : base(columnName, dataType)
         {
-            ReadOnly = readOnly;
+            IsRelatedColumn = columnReadOnly;
         }
 
         /// <param name="columnName">The column's name.</param>

@@ -26,42 +26,49 @@ namespace FenroNor.AcPlant.DataViews
         drawingNumberColumn = FindDrawingNumberColumnName(pnpDataView, dataTable);
       }
 
+      // rows are added at the end: a merged row's drawing numbers are still written while it is detached
+      var rows = new List<PelberaDataRow>();
       var rowsByObject = new Dictionary<int, PelberaDataRow>();
+      foreach (PnPRowView rowView in pnpDataView)
+      {
+        if (!IsObjectIdFiltered(rowView.RowId))
+        {
+          continue;
+        }
+
+        var objectId = new PlantObjectId(rowView.RowId, GetRowObjectType(rowView.RowId));
+        var kind = objectId.IsNonGraphicalNotPlaced ? PlantObjectType.NGNPO
+          : objectId.IsGraphicalNotPlaced ? PlantObjectType.GNPO : objectId.ObjectType;
+        if (!validPlantObjectTypes.Contains(kind))
+        {
+          continue;
+        }
+
+        if (mergeRowsWithSameObjectId && rowsByObject.TryGetValue(rowView.RowId, out var mergedRow))
+        {
+          if (!string.IsNullOrEmpty(drawingNumberColumn))
+          {
+            mergedRow[drawingNumberColumn] = AppendDrawingNumber(mergedRow[drawingNumberColumn], rowView[drawingNumberColumn], drawingNumberDelimiter);
+          }
+          continue;
+        }
+
+        var row = (PelberaDataRow)dataTable.NewRow();
+        row.PlantObjectId = objectId;
+        foreach (DataColumn column in dataTable.Columns)
+        {
+          row[column] = rowView.IsNull(column.ColumnName) ? DBNull.Value : rowView[column.ColumnName];
+        }
+        rows.Add(row);
+        rowsByObject[rowView.RowId] = row;
+      }
+
       try
       {
         dataTable.BeginPopulatingTable();
-        foreach (PnPRowView rowView in pnpDataView)
+        foreach (var row in rows)
         {
-          if (!IsObjectIdFiltered(rowView.RowId))
-          {
-            continue;
-          }
-
-          var objectId = new PlantObjectId(rowView.RowId, GetRowObjectType(rowView.RowId));
-          var kind = objectId.IsNonGraphicalNotPlaced ? PlantObjectType.NGNPO
-            : objectId.IsGraphicalNotPlaced ? PlantObjectType.GNPO : objectId.ObjectType;
-          if (!validPlantObjectTypes.Contains(kind))
-          {
-            continue;
-          }
-
-          if (mergeRowsWithSameObjectId && rowsByObject.TryGetValue(rowView.RowId, out var mergedRow))
-          {
-            if (!string.IsNullOrEmpty(drawingNumberColumn))
-            {
-              mergedRow[drawingNumberColumn] = AppendDrawingNumber(mergedRow[drawingNumberColumn], rowView[drawingNumberColumn], drawingNumberDelimiter);
-            }
-            continue;
-          }
-
-          var row = (PelberaDataRow)dataTable.NewRow();
-          row.PlantObjectId = objectId;
-          foreach (DataColumn column in dataTable.Columns)
-          {
-            row[column] = rowView.IsNull(column.ColumnName) ? DBNull.Value : rowView[column.ColumnName];
-          }
           dataTable.Rows.Add(row);
-          rowsByObject[rowView.RowId] = row;
         }
       }
       finally

@@ -284,6 +284,8 @@ namespace FenroNor.AcPlant.DataViews
                         {
                             if (!IsObjectIdFiltered(pnpId))
                                 continue;
+                            if (Database.ACPDatabaseInternal?.GetObjectType(pnpId) is PlantObjectType.NgnPo or PlantObjectType.GnPo)
+                                continue; // the ACP database lives in the part's database: its NPOs are taken below
 
                             IdCollection objDwgIds = Database.RelationsManager.GetObjectDrawingIds(pnpId);
                             if (objDwgIds != null && viewDwgIds.Any(dwgId => objDwgIds.Contains(dwgId)))
