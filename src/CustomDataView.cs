@@ -292,7 +292,7 @@ namespace FenroNor.AcPlant.DataViews
 
         public override void RefreshChildNodes(NodeView parentNodeView, NodeViewCollection childNodes)
         {
-            if (IncludePOs)
+            if (!IncludePOs)
                 return;
             if (parentNodeView == null)
                 throw new ArgumentNullException("parentNodeView");
