@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 using System.Data;
+using System.IO;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlant.DataViews;
 using FenroNor.AcPlant.Project;
@@ -214,6 +215,19 @@ namespace FenroNor.AcPlant.Tests
                 view.AddClassDefinition("PipeLineGroup");
                 Assert.Equal(new[] { "P-101|PID-001/PID-002|PO", "P-102|PID-001|PO", "P-103||PO", "|PID-001|NGNPO", "||GNPO", "|PID-001;PID-002|PO" },
                     Rows(view.GetDataTable(), "EngineeringItems_Tag", "PnPDrawings_PnID"));
+            }
+        }
+
+        [Fact]
+        public void MultiClassTableTakesAQueryFileWithItsRelatedClasses()
+        {
+            using (var folder = new TempFolder())
+            using (Open(folder, out var db))
+            {
+                var view = new MultiClassDataView(db, null, true, DataViewObjectType.AnyPlantObjectType, false, null);
+                view.AddClassDefinition("PipeLines", Path.Combine(folder.Path, "LinesWithGroups.xml"), new List<IClassDefinition> { db.GetClassDefinition("PipeLineGroup") });
+                Assert.Equal(new[] { "L-1|PID-001|100", "L-2|PID-002|100" },
+                    view.GetDataTable().Rows.Cast<DataRow>().Select(r => $"{r["EngineeringItems_Tag"]}|{r["PnPDrawings_PnID"]}|{r["PipeLineGroup_Tag"]}"));
             }
         }
 

@@ -11,6 +11,7 @@ namespace FenroNor.AcPlant.Tests
     /// PnPDrawings          drawing numbers (PnID): PID001.dwg "PID-001", a second drawing PID002.dwg "PID-002"
     /// Pump P-101           placed on both drawings
     /// PipeLines            lines L-1 on PID001 and L-2 on PID002, both in line group 100 (PipeLineGroupRelationship)
+    /// LinesWithGroups.xml  a query joining the pipe lines with their drawings and line groups
     /// ProcessPower.xml     a report "Pumps" (Pumps.xml: tag and flow of the pumps, by tag descending), a report "Lost"
     ///                      whose file is missing, a custom view "By description" (EngineeringItems.Description, Pump.Flow)
     /// </code>
@@ -56,6 +57,17 @@ namespace FenroNor.AcPlant.Tests
                 new XElement("SelectList", new XElement("Column", "Pump.Tag"), new XElement("Column", "Pump.Flow")),
                 new XElement("OrderBy", new XElement("Sort", new XAttribute("Column", "Pump.Tag"), new XAttribute("Direction", "Descending")))))
                 .Save(Path.Combine(folder, "Pumps.xml"));
+            XElement Side(string side, XElement specification) => new XElement(side, specification);
+            XElement Join(XElement left, XElement right, string leftColumn, string rightColumn) => new XElement("EqualJoin",
+                new XAttribute("Operation", "LeftOuterJoin"), Side("Left", left), Side("Right", right),
+                new XElement("LeftColumn", leftColumn), new XElement("RightColumn", rightColumn));
+            XElement Table(string name) => new XElement("Table", new XAttribute("Name", name));
+            new XDocument(new XElement("PnPQueryDefinition",
+                new XElement("Relationship", new XAttribute("LeftRole", "PipeLine"), new XAttribute("RightRole", "PipeLineGroup"),
+                    new XElement("Type", "PipeLineGroupRelationship"),
+                    Side("Left", Join(Table("PipeLines"), Join(Table("PnPDataLinks"), Table("PnPDrawings"), "DwgId", "PnPID"), "PnPID", "RowId")),
+                    Side("Right", Table("PipeLineGroup")))))
+                .Save(Path.Combine(folder, "LinesWithGroups.xml"));
             string partFile = Path.Combine(folder, PartFile);
             var part = XDocument.Load(partFile);
             part.Root.Add(

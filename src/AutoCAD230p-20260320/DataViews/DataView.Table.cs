@@ -29,8 +29,9 @@ namespace FenroNor.AcPlant.DataViews
       // rows are added at the end: a merged row's drawing numbers are still written while it is detached
       var rows = new List<PelberaDataRow>();
       var rowsByObject = new Dictionary<int, PelberaDataRow>();
-      foreach (PnPRowView rowView in pnpDataView)
+      for (int i = 0; i < pnpDataView.Count; i++)
       {
+        var rowView = (PnPRowView)pnpDataView[i];
         if (!IsObjectIdFiltered(rowView.RowId))
         {
           continue;
