@@ -38,6 +38,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 blocks.Add(new BlockTableRecord { Name = BlockTableRecord.ModelSpace });
                 blocks.Add(new BlockTableRecord { Name = BlockTableRecord.PaperSpace });
             }
+
+            DbMod = 0; // a drawing just made or opened is not modified
         }
 
         public TransactionManager TransactionManager { get; }
