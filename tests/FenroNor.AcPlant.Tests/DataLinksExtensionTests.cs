@@ -1,7 +1,7 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
-using Autodesk.ProcessPower.DataLinks;
+using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PlantInstance;
 using FenroNor.AcPlant.Extensions;
 using FenroNor.AcPlantCommon;
@@ -16,7 +16,11 @@ namespace FenroNor.AcPlant.Tests
         {
             using (var folder = new TempFolder())
             {
-                var dlm = PlantApplication.OpenProject(SampleProject.Create(folder.Path)).ProjectParts["PnId"].DataLinksManager;
+                var dlm = PlantApplication.OpenProject(SampleProject.Create(folder.Path, pnp =>
+                {
+                    pnp.Tables["Pump"].Columns.Add(new PnPColumn("Size", typeof(string), 32));
+                    pnp.Tables["Pump"].Columns.Add(new PnPColumn("Size2", typeof(string), 32));
+                })).ProjectParts["PnId"].DataLinksManager;
                 try
                 {
                     var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
@@ -50,6 +54,9 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Equal("Pump", className);
                     Assert.Equal("Pump", dlm.TypeOfObject(pump));
                     Assert.True(dlm.HasProperty(rowId, "Flow"));
+                    dlm.SetObjectProperty((long)rowId, "Size", "4\"");
+                    Assert.Equal(101.6, dlm.GetSizeProperty(rowId).Value, 6);
+                    Assert.Null(dlm.GetSize2Property(rowId));
                 }
                 finally
                 {

@@ -16,7 +16,7 @@ namespace FenroNor.AcPlant.Tests
     /// layers 0, Equipment; line types ByBlock, ByLayer, Continuous, DASHED
     /// block PUMP        a line from (-1,-1) to (1,1); dynamic properties AttachmentPoint1 X/Y = -1/0, AttachmentPoint2 X/Y = 1/0
     /// Autodesk_PNP      PNP_STYLES: "Pump Style" (Pump, block PUMP, layer Equipment, DASHED, colour 3, scale 2),
-    ///                               "Tank Style" (Equipment); PNP_ANNOTATIONSTYLES: "Pump Tag" (Pump);
+    ///                               "Tank Style" (Equipment, block TANK: a line, no dynamic properties); PNP_ANNOTATIONSTYLES: "Pump Tag" (Pump);
     ///                   PNP_TAGFORMAT: "PumpTagFormat" (Pump, "P-[Number]")
     /// </code>
     /// <see cref="Create"/> with <c>withStyles</c> false gives a drawing whose Autodesk_PNP dictionaries are empty.
@@ -29,9 +29,11 @@ namespace FenroNor.AcPlant.Tests
         public const string TagFormatName = "PumpTagFormat";
         public const string Block = "PUMP";
 
-        public static Database Create(bool withStyles = true)
+        public static Database Create(bool withStyles = true) => Fill(new Database(true, false), withStyles);
+
+        /// <summary>Adds the sample's Autodesk_PNP dictionaries (with or without their styles) to a drawing.</summary>
+        public static Database Fill(Database db, bool withStyles = true)
         {
-            var db = new Database(true, false);
             using (var tr = db.TransactionManager.StartTransaction())
             {
                 var nod = (DBDictionary)tr.GetObject(db.NamedObjectsDictionaryId, OpenMode.ForWrite);
@@ -53,7 +55,7 @@ namespace FenroNor.AcPlant.Tests
                         Color = Color.FromColorIndex(ColorMethod.ByAci, 3), LineWeight = LineWeight.LineWeight035, LinetypeScale = 0.5,
                         ScaleFactor = 2, ScaleOnInsert = true,
                     });
-                    styles.SetAt(TankStyle, new AssetStyle { Name = TankStyle, ClassName = "Equipment", SymbolName = Block, BlockTableRecord = block });
+                    styles.SetAt(TankStyle, new AssetStyle { Name = TankStyle, ClassName = "Equipment", SymbolName = "TANK", BlockTableRecord = AddBlock(db, tr, "TANK") });
                     annotations.SetAt(PumpTag, new AnnotationStyle { Name = PumpTag, ClassName = "Pump", ScaleFactor = 1.5, Linked = true });
                     tags.SetAt(TagFormatName, new TagFormat { Name = TagFormatName, ClassName = "Pump", FormatString = "P-[Number]" });
                 }

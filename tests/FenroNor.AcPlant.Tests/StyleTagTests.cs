@@ -86,7 +86,7 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Equal(0.5, StyleTagUtils.GetSymbolLineTypeScale(db, SampleDrawing.PumpStyle));
 
                     var definitions = StyleDefinitionUtils.GetStyleDefinitions(db);
-                    Assert.Equal(new[] { ("Pump", SampleDrawing.PumpStyle, SampleDrawing.Block), ("Equipment", SampleDrawing.TankStyle, SampleDrawing.Block) },
+                    Assert.Equal(new[] { ("Pump", SampleDrawing.PumpStyle, SampleDrawing.Block), ("Equipment", SampleDrawing.TankStyle, "TANK") },
                         definitions.Select(d => (d.ClassName, d.StyleName, d.SymbolName)));
                 }
             }
