@@ -1,6 +1,5 @@
 using System.Linq;
 using Autodesk.AutoCAD.DatabaseServices;
-using Autodesk.AutoCAD.Geometry;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PlantInstance;
 using FenroNor.AcPlant.Extensions;
@@ -23,10 +22,7 @@ namespace FenroNor.AcPlant.Tests
                 })).ProjectParts["PnId"].DataLinksManager;
                 try
                 {
-                    var db = new Autodesk.AutoCAD.DatabaseServices.Database(true, false);
-                    ObjectId pump;
-                    using (var tr = db.TransactionManager.StartTransaction())
-                        pump = SampleDrawing.ModelSpace(db, tr).AppendEntity(new Line(Point3d.Origin, new Point3d(1, 0, 0)));
+                    var pump = SampleDrawing.AddLine(new Autodesk.AutoCAD.DatabaseServices.Database(true, false));
                     var rowId = dlm.GetPnPDatabase().Tables["Pump"].Select("Tag = 'P-103'")[0].RowId;
                     var drawingId = dlm.GetDrawingId(SampleProject.DrawingGuid);
                     dlm.LinkObject(pump, rowId, drawingId);

@@ -42,7 +42,7 @@ namespace FenroNor.AcPlant.Tests
                     Assert.False(ProjectUtils.DoesDocumentBelongToCurrentProjectPipingPart(doc));
 
                     var dlm = pnid.DataLinksManager;
-                    dlm.LinkObject(AddLine(doc.Database), dlm.GetPnPDatabase().Tables["Pump"].Select("Tag = 'P-103'")[0].RowId, dlm.GetDrawingId(SampleProject.DrawingGuid));
+                    dlm.LinkObject(SampleDrawing.AddLine(doc.Database), dlm.GetPnPDatabase().Tables["Pump"].Select("Tag = 'P-103'")[0].RowId, dlm.GetDrawingId(SampleProject.DrawingGuid));
                     var drawing = (PnPProjectDrawing)ProjectUtils.FindProjectDrawingByActiveDocument(out var name);
                     Assert.Equal((file, SampleProject.DrawingGuid), (name, ProjectUtils.GetDrawingGuid(drawing)));
                     Assert.Equal(drawing.RowId, ProjectUtils.FindProjectDrawingByDatabase(doc.Database).RowId);
@@ -63,7 +63,7 @@ namespace FenroNor.AcPlant.Tests
         public void ObjectIsZoomedHighlightedAndSelectedAndTheViewRestored()
         {
             var doc = Application.DocumentManager.Add("Zoom.dwg");
-            var line = AddLine(doc.Database, new Point3d(8, 2, 0), new Point3d(12, 6, 0));
+            var line = SampleDrawing.AddLine(doc.Database, 8, 2, 12, 6);
             var first = doc.Editor.GetCurrentView();
 
             ProjectUtils.ZoomToObject(doc, line, true, true);
@@ -242,7 +242,7 @@ namespace FenroNor.AcPlant.Tests
                     Assert.False(ProjectUtils.IsPnP3dConnector(pipe1Id));
                     Assert.True(ProjectUtils.ArePartsConnected(pipe1Id, pipe2Id, db));
                     Assert.False(ProjectUtils.ArePartsConnected(pipe2Id, pipe1Id, db));
-                    Assert.Equal(0, ProjectUtils.GetPipingObjectRowId(AddLine(db)));
+                    Assert.Equal(0, ProjectUtils.GetPipingObjectRowId(SampleDrawing.AddLine(db)));
 
                     var port = new SpecPort();
                     Assert.Equal(0.0, ProjectUtils.GetMatchingPipeOD(port));
@@ -254,14 +254,6 @@ namespace FenroNor.AcPlant.Tests
                     PlantApplication.CloseProject();
                 }
             }
-        }
-
-        private static ObjectId AddLine(Autodesk.AutoCAD.DatabaseServices.Database db) => AddLine(db, Point3d.Origin, new Point3d(1, 0, 0));
-
-        private static ObjectId AddLine(Autodesk.AutoCAD.DatabaseServices.Database db, Point3d start, Point3d end)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-                return SampleDrawing.ModelSpace(db, tr).AppendEntity(new Line(start, end));
         }
 
         private static Entity Entity(ObjectId id)

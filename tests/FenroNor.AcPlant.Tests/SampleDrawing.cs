@@ -90,6 +90,13 @@ namespace FenroNor.AcPlant.Tests
             }
         }
 
+        /// <summary>Draws a line in model space, by default from (0,0) to (1,0); returns its id.</summary>
+        public static ObjectId AddLine(Database db, double x1 = 0, double y1 = 0, double x2 = 1, double y2 = 0)
+        {
+            using (var tr = db.TransactionManager.StartTransaction())
+                return ModelSpace(db, tr).AppendEntity(new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)));
+        }
+
         public static BlockTableRecord ModelSpace(Database db, Transaction tr) =>
             (BlockTableRecord)tr.GetObject(((BlockTable)tr.GetObject(db.BlockTableId, OpenMode.ForRead))[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
 

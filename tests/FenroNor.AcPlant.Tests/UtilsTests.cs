@@ -122,7 +122,7 @@ namespace FenroNor.AcPlant.Tests
                     var dlm = project.ProjectParts["PnId"].DataLinksManager;
                     var drawingId = dlm.GetDrawingId(SampleProject.DrawingGuid);
                     var p103 = dlm.GetPnPDatabase().Tables["Pump"].Select("Tag = 'P-103'")[0].RowId;
-                    dlm.LinkObject(AddLine(doc.Database), p103, drawingId);
+                    dlm.LinkObject(SampleDrawing.AddLine(doc.Database), p103, drawingId);
 
                     Assert.True(Utils.IsPPDrawing(doc, out var guid));
                     Assert.Equal(SampleProject.DrawingGuid, guid);
@@ -194,12 +194,6 @@ namespace FenroNor.AcPlant.Tests
         {
             using (var tr = db.TransactionManager.StartTransaction())
                 return (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
-        }
-
-        private static ObjectId AddLine(Autodesk.AutoCAD.DatabaseServices.Database db)
-        {
-            using (var tr = db.TransactionManager.StartTransaction())
-                return SampleDrawing.ModelSpace(db, tr).AppendEntity(new Line(Point3d.Origin, new Point3d(1, 0, 0)));
         }
 
         // A pipe spec sheet: its EngineeringItems rows with the geometry of each size.
