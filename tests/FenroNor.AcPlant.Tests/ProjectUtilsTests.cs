@@ -81,6 +81,13 @@ namespace FenroNor.AcPlant.Tests
 
             ProjectUtils.UnhighlightPreviousObjects(doc);
             Assert.False(Entity(line).IsHighlighted);
+
+            doc.Editor.SetImpliedSelection(new ObjectId[0]);
+            ProjectUtils.ZoomObjects(doc, line, true, true);
+            Assert.True(Entity(line).IsHighlighted);
+            Assert.Equal(new[] { line }, doc.Editor.ImpliedSelection);
+            view = doc.Editor.GetCurrentView();
+            Assert.Equal((10.0, 4.0, 5.0, 5.0), (view.CenterPoint.X, view.CenterPoint.Y, view.Height, view.Width));
         }
 
         [Fact]

@@ -684,7 +684,7 @@ namespace FenroNor.AcPlant.Project
                             {
                                 if (select)
                                 {
-                                    document.Editor.SetImpliedSelection(linesHighlighted.ToArray());
+                                    document.Editor.SetImpliedSelection(new[] { id });
                                 }
                                 if (highlight)
                                 {
