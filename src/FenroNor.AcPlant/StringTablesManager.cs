@@ -88,8 +88,8 @@ namespace FenroNor.AcPlant
             try
             {
                 GetPnPLocFileNames(out var mainEn, out var mainDe, mainStringTablesPath);
-                var custEn = Path.Combine(projectStringTablesPath, @"StringTables\en-US.xml");
-                var custDe = Path.Combine(projectStringTablesPath, @"StringTables\de-DE.xml");
+                var custEn = Path.Combine(projectStringTablesPath, "StringTables", "en-US.xml");
+                var custDe = Path.Combine(projectStringTablesPath, "StringTables", "de-DE.xml");
                 return new StringTablesManager(stdType, mainEn, mainDe, custEn, custDe);
             }
             catch (Exception ex)
