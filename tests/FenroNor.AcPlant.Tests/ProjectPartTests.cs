@@ -32,12 +32,7 @@ namespace FenroNor.AcPlant.Tests
                         new XAttribute("relativeFileName", "Reports/Pumps.xml"))),
                     new XElement("ProjectDataViews", new XElement("ProjectDataView", new XAttribute("name", "By tag"), new XAttribute("scope", "Drawing"), new XAttribute("id", "7"),
                         new XElement("Levels", new XElement("ProjectDataViewLevel", new XAttribute("object", "Pump"), new XAttribute("property", "Tag"))))),
-                    new XElement("ProjectRules", new XElement("ArrayOfPnPRule", new XAttribute(XNamespace.Xmlns + "xsi", SampleProject.Xsi),
-                        new XElement("PnPRule", new XAttribute(SampleProject.Xsi + "type", "PnPPropertyAcquisitionRule"),
-                            new XElement("Name", "PumpDescription"), new XElement("Classname", "Pump"), new XElement("ColumnName", "Description"),
-                            new XElement("InitializeOnly", "false"), new XElement("NotOverridable", "true"),
-                            new XElement("Operator", new XAttribute(SampleProject.Xsi + "type", "PnPDrawingProperty"),
-                                new XElement("CategoryName", "General"), new XElement("PropertyName", "Title"))))),
+                    SampleProject.Rules(("Pump", "Description")),
                     new XElement("ProjectTriggers", new XElement("PnPTrigger", new XElement("Name", "OnTitle"), new XElement("RuleName", "PumpDescription"),
                         new XElement("TableName", "PnPDrawings"), new XElement("Action", "Update"), new XElement("Target", "Related"))));
 

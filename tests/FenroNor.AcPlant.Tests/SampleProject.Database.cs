@@ -1,5 +1,6 @@
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Xml.Linq;
 using Autodesk.ProcessPower.DataObjects;
 
@@ -19,6 +20,15 @@ namespace FenroNor.AcPlant.Tests
             part.Root.Add(elements);
             part.Save(file);
         }
+
+        /// <summary>The part file's rules: a drawing-property acquisition rule for each (class, column).</summary>
+        public static XElement Rules(params (string Class, string Column)[] rules) =>
+            new XElement("ProjectRules", new XElement("ArrayOfPnPRule", new XAttribute(XNamespace.Xmlns + "xsi", Xsi),
+                rules.Select(r => new XElement("PnPRule", new XAttribute(Xsi + "type", "PnPPropertyAcquisitionRule"),
+                    new XElement("Name", r.Class + r.Column), new XElement("Classname", r.Class), new XElement("ColumnName", r.Column),
+                    new XElement("InitializeOnly", "false"), new XElement("NotOverridable", "true"),
+                    new XElement("Operator", new XAttribute(Xsi + "type", "PnPDrawingProperty"),
+                        new XElement("CategoryName", "General"), new XElement("PropertyName", "Title"))))));
 
         /// <summary>Writes a file under the project folder; returns its path.</summary>
         public static string WriteFile(string folder, string name, XElement content)

@@ -1367,7 +1367,7 @@ namespace FenroNor.AcPlant.Database
             }
             else
             {
-                PlantObjectType objType = string.IsNullOrWhiteSpace(objGuid) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
+                PlantObjectType objType = string.IsNullOrWhiteSpace(objTypeString) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
 
                 // first try target db with imported object and its synchronized cached data
                 // uses only available data in the db e.g. class id, row id type 
@@ -1410,7 +1410,7 @@ namespace FenroNor.AcPlant.Database
                 return PlantObjectId.Null;
             }
 
-            PlantObjectType objType = string.IsNullOrWhiteSpace(objGuid) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
+            PlantObjectType objType = string.IsNullOrWhiteSpace(objTypeString) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
             if (ACPDatabase is not null)  // [IO Conflict]
             {
                 result = ACPDatabase.GenerateId(pnpId);
@@ -3512,6 +3512,7 @@ namespace FenroNor.AcPlant.Database
             set => _acpProcessPowerDcl = value;
         }
 
-        public INPOUtils NPOxUtils { get; set; }
+        private INPOUtils _npoxUtils;
+        public INPOUtils NPOxUtils { get => _npoxUtils; set { _npoxUtils = value; if (_acpDb is not null) _acpDb.NPOxUtils = value; } }
     }
 }
