@@ -1,6 +1,7 @@
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
+using Autodesk.ProcessPower.DataObjects;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlant.Project;
 using FenroNor.AcPlantCommon;
@@ -58,6 +59,61 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Equal(("Pump", "Description", true, "General", "Title"), (rule.ClassName, rule.ColumnName, rule.NotOverridable, op.CategoryName, op.PropertyName));
                     var trigger = (Trigger)rules.Triggers.Single();
                     Assert.Equal(("PumpDescription", TriggerAction.Update, TriggerTarget.Related), (trigger.RuleName, trigger.Action, trigger.Target));
+                }
+            }
+        }
+    
+        /// <summary>Drawing properties Title (General) and Area (Plant), project properties Project_Name and Client, their categories.</summary>
+        private static void AddProperties(PnPDatabase db)
+        {
+            var drawings = db.Tables["PnPDrawings"];
+            drawings.Columns.Add(new PnPColumn("Title", typeof(string), 255));
+            drawings.Columns.Add(new PnPColumn("Area", typeof(string), 255));
+            SampleProject.AddClass(db, "PnPDrawingCategories", "PnPBase", "Drawing categories", false, "CategoryName", "DisplayName");
+            SampleProject.AddClass(db, "PnPProjectCategories", "PnPBase", "Project categories", false, "CategoryName", "DisplayName");
+            var project = SampleProject.AddClass(db, "PnPProject", "PnPBase", "Project", false, "Project_Name", "Client");
+            db.AcceptSchemaChanges();
+            drawings.SetColumnAttribute("Area", "DRAWINGCATEGORY", "Plant");
+            foreach (var column in new[] { "Project_Name", "Client" })
+            {
+                project.SetColumnAttribute(column, "PROJECTCATEGORY", "General");
+                project.SetColumnAttribute(column, "PROJECTPROPERTY", column);
+                project.SetColumnAttribute(column, PnPDatabase.DisplayNameAttribute, column.Replace("_", " "));
+            }
+            SampleProject.AddRow(db, "PnPDrawingCategories", ("CategoryName", "General"), ("DisplayName", "General"));
+            SampleProject.AddRow(db, "PnPDrawingCategories", ("CategoryName", "Plant"), ("DisplayName", "Plant data"));
+            SampleProject.AddRow(db, "PnPProjectCategories", ("CategoryName", "General"), ("DisplayName", "General"));
+            SampleProject.AddRow(db, "PnPProject", ("Project_Name", SampleProject.Name));
+        }
+
+        [Fact]
+        public void DrawingAndProjectPropertiesAreSetAndReadBack()
+        {
+            using (var folder = new TempFolder())
+            {
+                string xml = SampleProject.Create(folder.Path, AddProperties);
+                using (var project = new PlantProject_(xml, null, null))
+                {
+                    var drawing = ((ProjectPart_)project.PnIdProjectPart).GetDrawingProperties(SampleProject.DrawingGuid);
+                    Assert.Equal(new[] { "General:General", "Plant:Plant data" }, drawing.GetCategories().Select(c => c.Name + ":" + c.DisplayName));
+                    var area = drawing.GetProperties().Single(p => p.Name == "Area");
+                    Assert.Equal("Plant", area.Category);
+                    Assert.True(drawing.GetProperties().Single(p => p.Name == "Dwg Name").IsReadOnly);
+                    drawing.SetPropertyValue(area, "Unit 100");
+
+                    var properties = project.GetProjectProperties();
+                    Assert.Equal("General", properties.GetCategories().Single().Name);
+                    var client = properties.GetProperties().Single(p => p.Name == "Client");
+                    Assert.Equal(("Client", false), (client.DisplayName, client.IsReadOnly));
+                    Assert.True(properties.GetProperties().Single(p => p.Name == "Project_Name").IsReadOnly);
+                    properties.SetPropertyValue(client, "ACME");
+                }
+                using (var project = new PlantProject_(xml, null, null))
+                {
+                    Assert.Equal("Unit 100", ((ProjectPart_)project.PnIdProjectPart).GetDrawingProperty(SampleProject.DrawingGuid, "Plant", "Area"));
+                    Assert.Equal("PID001.dwg", ((ProjectPart_)project.PnIdProjectPart).GetDrawingProperties(SampleProject.DrawingGuid).GetPropertyValue("Dwg Name"));
+                    Assert.Equal(("ACME", SampleProject.Name), (project.GetProjectProperties().GetPropertyValue("General", "Client"),
+                        project.GetProjectProperties().GetPropertyValue("General", "Project_Name")));
                 }
             }
         }
