@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Xml.Linq;
@@ -115,6 +116,45 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Equal(("ACME", SampleProject.Name), (project.GetProjectProperties().GetPropertyValue("General", "Client"),
                         project.GetProjectProperties().GetPropertyValue("General", "Project_Name")));
                 }
+            }
+        }
+    
+        [Fact]
+        public void MiscFilesAreRegisteredRemovedAndSettingsMigratedToTheZip()
+        {
+            using (var folder = new TempFolder())
+            {
+                string xml = SampleProject.Create(folder.Path);
+                SampleProject.AddMiscPart(folder.Path);
+                string spec = SampleProject.WriteFile(folder.Path, Path.Combine("Docs", "Spec.xml"), new XElement("Spec"));
+                string formats = SampleProject.WriteFile(folder.Path, Path.Combine("ACPlantTools", "PIDTagFormats.xml"), new XElement("PIDTagFormats"));
+                string backup = SampleProject.WriteFile(folder.Path, Path.Combine("ACPlantTools", "Old", "PIDTagFormats.xml.bak"), new XElement("PIDTagFormats"));
+                var events = new List<FilesInMiscEventArgs>();
+                AcPlant.FilesInMiscEventHandler handler = (sender, e) => events.Add(e);
+                AcPlant.FilesInMiscEvent += handler;
+                using (var project = new PlantProject_(xml, null, null))
+                {
+                    var misc = new MiscUtilsExe(project);
+                    misc.AddFile(spec);
+                    AcPlant.RaiseAddFilesInMiscEvent(spec);
+                    Assert.True(misc.ExistsInMisc(spec));
+                    var rows = ((PlantDatabase)project.MiscProjectPart.Database).PnPDatabase.Tables["PnPDrawings"].Select();
+                    var docs = rows.Single(r => (string)r["PnPType"] == "FOLDER");
+                    Assert.Equal(("Docs", "Spec.xml", docs["PnPDrawingGuid"]), (docs["Dwg Name"], rows.Single(r => (string)r["PnPType"] == "MISC")["Dwg Name"],
+                        rows.Single(r => (string)r["PnPType"] == "MISC")["PnPParentGuid"]));
+
+                    misc.RemoveFile(spec);
+                    AcPlant.RaiseRemoveFilesFromMiscEvent(new List<string> { spec });
+                    Assert.False(misc.ExistsInMisc(spec));
+
+                    misc.MigrateToZip();
+                    var zip = new PTZipFileManager(folder.Path);
+                    Assert.True(misc.ExistsInMisc(zip.GetZipFilePath()));
+                    Assert.True(zip.FileExists(formats));
+                    Assert.False(File.Exists(formats) || File.Exists(backup) || Directory.Exists(Path.Combine(folder.Path, "ACPlantTools")));
+                }
+                AcPlant.FilesInMiscEvent -= handler;
+                Assert.Equal(new[] { (spec, false), (spec, true) }, events.Select(e => (e.FilePaths.Single(), e.IsRemove)));
             }
         }
     }
