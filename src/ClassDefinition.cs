@@ -677,7 +677,7 @@ namespace FenroNor.AcPlant.Database
         {
             if (pnpTable.Columns.Contains(propName))
             {
-                if (checkExtensionColumn && PnpTable.AllColumns[propName].IsExtensionColumn)
+                if (checkExtensionColumn && pnpTable.AllColumns[propName].IsExtensionColumn)
                 {
                     // the extension column already exists at the first base class level.
                     return false;

@@ -4,6 +4,7 @@ using System.Xml.Linq;
 using Autodesk.ProcessPower.DataObjects;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlant.Project;
+using FenroNor.AcPlantCommon;
 
 namespace FenroNor.AcPlant.Tests
 {
@@ -102,6 +103,42 @@ namespace FenroNor.AcPlant.Tests
                     Assert.NotNull(compressor.GetProperty("Stages"));
                     Assert.True(db.IsPropertyReadOnly("Compressor", "PT_ObjectType"));
                     Assert.False(db.IsPropertyUserVisible("Compressor", "PT_ObjectType"));
+                }
+            }
+        }
+    
+        [Fact]
+        public void ClassAndPropertyAttributesAreSetRemovedAndClassesRemoved()
+        {
+            using (var folder = new TempFolder())
+            {
+                SampleProject.Create(folder.Path);
+                using (var db = new PlantDatabase(Path.Combine(folder.Path, SampleProject.DatabaseFile), null, SampleProject.Name, "PnId", folder.Path, null, null))
+                {
+                    var pump = (ClassDefinition)db.GetClassDefinition("Pump");
+                    var flow = (ClassPropertyDefinition)pump.GetProperty("Flow");
+                    pump.DisplayName = "Process pump";
+                    pump.TagFormatName = "PumpTag";
+                    pump.HasFlowDirection = true;
+                    flow.ReadOnly = flow.Hidden = true;
+                    flow.Description = "m3/h";
+                    flow.DisplayName = "Flow rate";
+                    Assert.Equal(("Process pump", "PumpTag", true, "Flow rate"), (db.GetLocalizedClassDisplayName("Pump"), pump.TagFormatName, pump.HasFlowDirection, flow.LocalizedDisplayName));
+                    Assert.True(db.IsPropertyReadOnly("Pump", "Flow") && !db.IsPropertyUserVisible("Pump", "Flow") && flow.Description == "m3/h");
+                    flow.RemoveReadOnlyAttribute();
+                    flow.RemoveHiddenAttribute();
+                    flow.RemoveDescriptionAttribute();
+                    pump.DeleteTagFormatNameClassAttribute();
+                    Assert.True(!db.IsPropertyReadOnly("Pump", "Flow") && db.IsPropertyUserVisible("Pump", "Flow") && flow.Description == null && pump.TagFormatName == null);
+
+                    var equipment = (ClassDefinition)db.GetClassDefinition("Equipment");
+                    Assert.True(equipment.IsPropertyNameInUse("Flow", true));
+                    Assert.False(equipment.IsPropertyNameInUse("Speed", true));
+                    Assert.Throws<AcPlantException>(() => ((ClassDefinition)db.GetClassDefinition("NonEngineeringItems")).AddNewClass(pump));
+                    Assert.False(pump.RemoveProperty(pump.GetProperty("Tag")));
+                    Assert.True(pump.RemoveProperty(flow) && !db.IsClassPropertyDefined("Pump", "Flow") && pump.GetProperty("Flow") == null);
+                    Assert.True(db.RemoveClassDefinition("Equipment"));
+                    Assert.False(db.IsClassDefined("Pump") || db.IsClassDefined("Equipment"));
                 }
             }
         }
