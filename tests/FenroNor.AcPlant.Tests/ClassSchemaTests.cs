@@ -53,6 +53,8 @@ namespace FenroNor.AcPlant.Tests
                     Assert.True(pump.IsKindOf("Equipment") && !pump.IsAbstract && db.GetClassDefinition("Equipment").IsAbstract);
 
                     Assert.Equal("Centrifugal pump", db.GetLocalizedClassDisplayName("Pump"));
+                    using (var shared = new PlantDatabase(db.PnPDatabase, StandardType.ISA_S5A_1984, null, "PnId"))
+                        Assert.Equal("Centrifugal pump", shared.GetLocalizedClassDisplayName("Pump"));
                     Assert.Equal("Equipment", db.GetLocalizedClassDisplayName("Equipment"));
                     Assert.Equal("Flow rate", ((ClassPropertyDefinition)pump.GetProperty("Flow")).LocalizedDisplayName);
                     Assert.Equal("Tag", db.GetLocalizedClassPropertyDisplayName("Pump", "Tag"));

@@ -3158,8 +3158,8 @@ namespace FenroNor.AcPlant.Database
             {
                 StringTablesManager.GetPnPLocFileNames(out string mainEnglishFile, out string mainGermanFile, mainStringTablesPath);
                 string projectDir = Path.GetDirectoryName(_pnpDatabase.Name);
-                string projectEnglishFile = Path.Combine(projectDir, "StringTables\\en-US.xml");
-                string projectGermanFile = Path.Combine(projectDir, "StringTables\\de-DE.xml");
+                string projectEnglishFile = Path.Combine(projectDir, "StringTables", "en-US.xml");
+                string projectGermanFile = Path.Combine(projectDir, "StringTables", "de-DE.xml");
                 ProjectLocalizationManager = new StringTablesManager(stdType, mainEnglishFile, mainGermanFile, projectEnglishFile, projectGermanFile);
             }
             catch (Exception ex)
