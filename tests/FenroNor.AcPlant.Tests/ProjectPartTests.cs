@@ -64,6 +64,29 @@ namespace FenroNor.AcPlant.Tests
             }
         }
     
+        [Fact]
+        public void UnreadableRulesAndTriggersAreSkippedAndABrokenPartFileRefused()
+        {
+            using (var folder = new TempFolder())
+            {
+                string xml = SampleProject.Create(folder.Path);
+                SampleProject.AddToPart(folder.Path, SampleProject.Rules(("Pump", "Description")),
+                    new XElement("ProjectTriggers", new XElement("PnPTrigger", new XElement("Name", "Bad"), new XElement("RuleName", "PumpDescription"),
+                        new XElement("TableName", "Pump"), new XElement("Action", "Rename"), new XElement("Target", "Self"))));
+                var part = XDocument.Load(Path.Combine(folder.Path, SampleProject.PartFile));
+                part.Descendants("NotOverridable").Single().Remove();
+                part.Save(Path.Combine(folder.Path, SampleProject.PartFile));
+                using (var project = new PlantProject_(xml, null, null, false, true))
+                {
+                    var rules = ((ProjectPart_)project.PnIdProjectPart).DatabaseInternal.ProjectRules;
+                    Assert.Empty(rules.AcquisitionRules);
+                    Assert.Empty(rules.Triggers);
+                }
+                File.WriteAllText(Path.Combine(folder.Path, SampleProject.PartFile), "<ProjectPart>");
+                Assert.Equal(ErrorType.UnexpectedError, Assert.Throws<AcPlantException>(() => new PlantProject_(xml, null, null)).ErrorType);
+            }
+        }
+
         /// <summary>Drawing properties Title (General) and Area (Plant), project properties Project_Name and Client, their categories.</summary>
         private static void AddProperties(PnPDatabase db)
         {
