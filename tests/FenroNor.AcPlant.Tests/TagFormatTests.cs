@@ -28,9 +28,9 @@ namespace FenroNor.AcPlant.Tests
         }
 
         /// <summary>The project's P&amp;ID tag formats and symbol styles, as Plant Tools keep them in ACPlantTools.</summary>
-        private static void WriteTagFiles(string folder, string formatName)
+        private static void WriteTagFiles(string folder, string formatName, string formatsFolder = "ACPlantTools")
         {
-            SampleProject.WriteFile(folder, Path.Combine("ACPlantTools", "PIDTagFormats.xml"), new XElement("PIDTagFormats",
+            SampleProject.WriteFile(folder, Path.Combine(formatsFolder, "PIDTagFormats.xml"), new XElement("PIDTagFormats",
                 new XElement("TagFormat", new XAttribute("Name", formatName), new XAttribute("ClassName", "Pump"), new XAttribute("FormatString", "P-[SEQ]"))));
             SampleProject.WriteFile(folder, Path.Combine("ACPlantTools", "PIDStyleDefinitions.xml"), new XElement("PIDStyleDefinitions",
                 new XElement("PIDStyleDefinition", new XAttribute("ClassName", "Pump"), new XAttribute("StyleName", "PumpStyle"), new XAttribute("SymbolName", "CentrifugalPump"))));
@@ -94,20 +94,21 @@ namespace FenroNor.AcPlant.Tests
         }
 
         [Theory]
-        [InlineData(false, "PumpTag", TagEditingStatus.Status.TagFormatFileMissing)]
-        [InlineData(true, "OtherTag", TagEditingStatus.Status.TagFormatsAreMissing)]
-        public void PidTagEditingStatusTellsWhatIsMissing(bool writeFiles, string formatName, TagEditingStatus.Status expected)
+        [InlineData(false, "PumpTag", "ACPlantTools", TagEditingStatus.Status.TagFormatFileMissing)]
+        [InlineData(true, "OtherTag", "ACPlantTools", TagEditingStatus.Status.TagFormatsAreMissing)]
+        [InlineData(true, "PumpTag", "", TagEditingStatus.Status.Ready)]
+        public void PidTagEditingStatusTellsWhatIsMissing(bool writeFiles, string formatName, string formatsFolder, TagEditingStatus.Status expected)
         {
             using (var folder = new TempFolder())
             {
                 string xml = SampleProject.Create(folder.Path, AddTagData);
                 if (writeFiles)
-                    WriteTagFiles(folder.Path, formatName);
+                    WriteTagFiles(folder.Path, formatName, formatsFolder);
                 using (var project = new PlantProject_(xml, null, null))
                 {
                     var db = (PlantDatabase)project.PnIdProjectPart.Database;
                     Assert.Equal(expected, db.TagEditingStatus.EditingStatus);
-                    Assert.Null(db.GetObjectTagFormat(db.GetObjectsOfClassType("Pump")[0]));
+                    Assert.Equal(expected == TagEditingStatus.Status.Ready, db.GetObjectTagFormat(db.GetObjectsOfClassType("Pump")[0]) != null);
                 }
             }
         }

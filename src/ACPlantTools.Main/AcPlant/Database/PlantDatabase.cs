@@ -2937,6 +2937,7 @@ namespace FenroNor.AcPlant.Database
                 if ((string.IsNullOrEmpty(filePath) == false) && (fileExists == false))
                 {
                     filePath = AssemblePIDTagFormatsFilePath_Old(_projectPath);
+                    fileExists = zipMgr.FileExists(filePath);
                 }
 
                 if (string.IsNullOrEmpty(filePath) == false && fileExists)
