@@ -103,16 +103,22 @@ namespace FenroNor.AcPlant.Tests
         {
             AllModuleSettings.IsInsideExe = true;   // a caller outside AutoCAD: the ACP database reads relationships itself
             var tasks = new TaskCache();
-            using (var folder = new TempFolder())
-            using (var project = Open(folder, loadACP: true))
+            try
             {
-                project.NPOxUtils = (INPOUtils)tasks.GetTransparentProxy();
-                var db = (PlantDatabase)project.PnIdProjectPart.Database;
-                var owners = db.ACPDatabaseInternal.GetRelationships(Id(db, "Nozzle", "N1"), RelationshipRole.RelatedRole, false);
-                Assert.Equal(Id(db, "Pump", "P-101").RowId, owners.Single().RelatedPlantObjectId.RowId);
-                Assert.Contains("GetRelationships", tasks.Calls);
+                using (var folder = new TempFolder())
+                using (var project = Open(folder, loadACP: true))
+                {
+                    project.NPOxUtils = (INPOUtils)tasks.GetTransparentProxy();
+                    var db = (PlantDatabase)project.PnIdProjectPart.Database;
+                    var owners = db.ACPDatabaseInternal.GetRelationships(Id(db, "Nozzle", "N1"), RelationshipRole.RelatedRole, false);
+                    Assert.Equal(Id(db, "Pump", "P-101").RowId, owners.Single().RelatedPlantObjectId.RowId);
+                    Assert.Contains("GetRelationships", tasks.Calls);
+                }
             }
-            AllModuleSettings.IsInsideExe = false;
+            finally
+            {
+                AllModuleSettings.IsInsideExe = false;
+            }
         }
 
         /// <summary>The caller's cache of not-placed-object edits, empty: records what it is asked.</summary>
@@ -183,6 +189,7 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Equal(-1, db.GetObjectId(unknown));
                     Assert.False(db.GetPlantObjectId(unknown, out _).IsValid);
                     Assert.Null(db.GetClassDefinition("Compressor"));
+                    Assert.False(db.HasClassDefinition("Compressor"));
                     Assert.Throws<ArgumentException>(() => db.GetClassDefinition(""));
                     Assert.Empty(db.GetObjectsOfClassType("Compressor"));
                     Assert.Empty(db.GetAllNonEmptyValuesInClassColumn("Pump", "Missing", false));

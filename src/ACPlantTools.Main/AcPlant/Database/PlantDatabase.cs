@@ -785,7 +785,7 @@ namespace FenroNor.AcPlant.Database
         /// <inheritdoc/>
         public bool HasClassDefinition(string className)
         {
-            if (_classesDictionary.ContainsKey(className))
+            if (_classesDictionary.TryGetValue(className, out IClassDefinition known) && known is not null)
             {
                 return true;
             }
