@@ -785,7 +785,7 @@ namespace FenroNor.AcPlant.Database
         /// <inheritdoc/>
         public bool HasClassDefinition(string className)
         {
-            if (_classesDictionary.ContainsKey(className))
+            if (_classesDictionary.TryGetValue(className, out IClassDefinition known) && known is not null)
             {
                 return true;
             }
@@ -1367,7 +1367,7 @@ namespace FenroNor.AcPlant.Database
             }
             else
             {
-                PlantObjectType objType = string.IsNullOrWhiteSpace(objGuid) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
+                PlantObjectType objType = string.IsNullOrWhiteSpace(objTypeString) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
 
                 // first try target db with imported object and its synchronized cached data
                 // uses only available data in the db e.g. class id, row id type 
@@ -1410,7 +1410,7 @@ namespace FenroNor.AcPlant.Database
                 return PlantObjectId.Null;
             }
 
-            PlantObjectType objType = string.IsNullOrWhiteSpace(objGuid) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
+            PlantObjectType objType = string.IsNullOrWhiteSpace(objTypeString) ? PlantObjectType.Dynamic : PlantObjectTypeExtension.ToTypeFromString(objTypeString);
             if (ACPDatabase is not null)  // [IO Conflict]
             {
                 result = ACPDatabase.GenerateId(pnpId);
@@ -2937,6 +2937,7 @@ namespace FenroNor.AcPlant.Database
                 if ((string.IsNullOrEmpty(filePath) == false) && (fileExists == false))
                 {
                     filePath = AssemblePIDTagFormatsFilePath_Old(_projectPath);
+                    fileExists = zipMgr.FileExists(filePath);
                 }
 
                 if (string.IsNullOrEmpty(filePath) == false && fileExists)
@@ -3158,8 +3159,8 @@ namespace FenroNor.AcPlant.Database
             {
                 StringTablesManager.GetPnPLocFileNames(out string mainEnglishFile, out string mainGermanFile, mainStringTablesPath);
                 string projectDir = Path.GetDirectoryName(_pnpDatabase.Name);
-                string projectEnglishFile = Path.Combine(projectDir, "StringTables\\en-US.xml");
-                string projectGermanFile = Path.Combine(projectDir, "StringTables\\de-DE.xml");
+                string projectEnglishFile = Path.Combine(projectDir, "StringTables", "en-US.xml");
+                string projectGermanFile = Path.Combine(projectDir, "StringTables", "de-DE.xml");
                 ProjectLocalizationManager = new StringTablesManager(stdType, mainEnglishFile, mainGermanFile, projectEnglishFile, projectGermanFile);
             }
             catch (Exception ex)
@@ -3512,6 +3513,7 @@ namespace FenroNor.AcPlant.Database
             set => _acpProcessPowerDcl = value;
         }
 
-        public INPOUtils NPOxUtils { get; set; }
+        private INPOUtils _npoxUtils;
+        public INPOUtils NPOxUtils { get => _npoxUtils; set { _npoxUtils = value; if (_acpDb is not null) _acpDb.NPOxUtils = value; } }
     }
 }
