@@ -41,7 +41,7 @@ namespace FenroNor.AcPlant.ACP
                     npdRelationshipsList.Add(ownerObjId.RowGuid);
                 }
 
-                if (!onlyNotPlacedObjects || ownerObjId.ObjectType != PlantObjectType.NotPlacedObject)
+                if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
                 {
                     if (string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
                     {
@@ -62,7 +62,7 @@ namespace FenroNor.AcPlant.ACP
                             continue;
                         ownerObjId = GenerateId(ownerObjId.RowGuid);
                     }
-                    if (!onlyNotPlacedObjects || ownerObjId.ObjectType != PlantObjectType.NotPlacedObject)
+                    if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
                     {
                         ownerObjIdList.Add(kvp.Key);
                     }
@@ -109,7 +109,7 @@ namespace FenroNor.AcPlant.ACP
                 {
                     npdRelationshipsList.Add(ownerObjId.RowGuid);
                 }
-                if (!onlyNotPlacedObjects || ownerObjId.ObjectType != PlantObjectType.NotPlacedObject)
+                if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
                 {
                     if (string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
                     {
@@ -131,7 +131,7 @@ namespace FenroNor.AcPlant.ACP
                         ownerObjId = GenerateId(ownerObjId.RowGuid);
                     }
 
-                    if (!onlyNotPlacedObjects || ownerObjId.ObjectType != PlantObjectType.NotPlacedObject)
+                    if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
                     {
                         ownerObjList.Add(kvp.Key);
                     }
@@ -228,7 +228,7 @@ namespace FenroNor.AcPlant.ACP
                     _objectsTagRegistry = new();
                     foreach (var key in DatabaseUtils.GetObjectsRegistryTags(_pnpDatabase))
                     {
-                        var pnProw = key.Value;
+                        var pnProw = _pnpDatabase.GetRow((int)key.Value["RowId"]);
                         var plantObjId = new AcPlantCommon.PlantObjectId(pnProw.RowId, pnProw.RowGuid.ToString(), GetObjectType(pnProw), pnProw.ClassName);
                         _objectsTagRegistry.Add(key.Key, plantObjId);
                     }
@@ -516,6 +516,7 @@ namespace FenroNor.AcPlant.ACP
                             {
                                 var a1 = UpdateataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
                                 ChangedRowIdListAdd(changedRowIdList, a1);
+                                isFirstTime = false;
                             }
                         }
 

@@ -11,11 +11,11 @@ namespace FenroNor.AcPlantCommon.ACP
         /// <summary>The objects of a one-to-one relationship.</summary>
         One = 1,
 
-        /// <summary>The objects that own the object.</summary>
+        /// <summary>The objects that own the object (those of the relationships in which it is owned).</summary>
         Relating = 2,
+        Owned = Relating,
 
         /// <summary>The objects the object owns.</summary>
-        ChildObject = 3,
-        Owned = ChildObject
+        ChildObject = 3
     }
 }

@@ -3512,6 +3512,7 @@ namespace FenroNor.AcPlant.Database
             set => _acpProcessPowerDcl = value;
         }
 
-        public INPOUtils NPOxUtils { get; set; }
+        public INPOUtils NPOxUtils { get => _npoxUtils; set { _npoxUtils = value; _acpDb?.NPOxUtils = value; } }
+        private INPOUtils _npoxUtils;
     }
 }

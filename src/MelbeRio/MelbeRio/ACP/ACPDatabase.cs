@@ -99,7 +99,7 @@ namespace FenroNor.AcPlant.ACP
 									Dictionary<PlantObjectId, string> otherObjectIds = NPOxUtils?.GetRelationships(objId1.RowGuid,
 										   objRole == RelationshipRole.One ? RelationshipGetRole.One :
 										   objRole == RelationshipRole.Owned ? RelationshipGetRole.Owned :
-										   RelationshipGetRole.Any);
+										   RelationshipGetRole.ChildObject);
 
 									try
 									{

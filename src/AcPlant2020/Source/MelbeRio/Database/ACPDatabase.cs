@@ -403,6 +403,7 @@ namespace FenroNor.AcPlant.ACP
 						var checkRowFromPnpDatabase2 = checkRowFromPnpRow2 != null;
 						if (checkRowFromPnpDatabase1 && checkRowFromPnpDatabase2)
 						{
+							if ((rowId1 > 0 && !_migratedPnpIds.ContainsKey(rowId1)) || (rowId2 > 0 && !_migratedPnpIds.ContainsKey(rowId2))) continue; // the other end is not copied yet: written when it is
 							pnpIndex1 = _migratedPnpIds.ContainsKey(rowId1) ? _migratedPnpIds[rowId1] : pnpIndex1;
 							plantObjectId1 = new PlantObjectId(pnpIndex1, checkRowFromPnpRow1.RowGuid.ToString(), plantObjectType1, checkRowFromPnpRow1.ClassName);
 							pnpIndex2 = _migratedPnpIds.ContainsKey(rowId2) ? _migratedPnpIds[rowId2] : pnpIndex2;

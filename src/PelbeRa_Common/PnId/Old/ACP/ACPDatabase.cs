@@ -691,7 +691,7 @@ namespace FenroNor.AcPlant.ACP
             RefreshCachedData();
 
             // raises operation performed event that can be handled globally
-            RaiseOperationEvent(ACPOperationType.Deleted, plantObjId);
+            RaiseOperationEvent(ACPOperationType.Modify, plantObjId);
         }
 
         /// <summary>

@@ -863,7 +863,7 @@ namespace FenroNor.AcPlant.ACP
                     {
                         foreach (Relationship rel in _relationshipsCache[objId])
                         {
-                            if (rel.MainPlantObjectId == objId)
+                            if (GetRelationshipRoles(rel.RelationshipName, out string ownerRole, out _, out _, out _) && rel.MainObjectRole == ownerRole)
                                 result.Add(rel);
                         }
                     }
@@ -871,7 +871,7 @@ namespace FenroNor.AcPlant.ACP
                     {
                         foreach (Relationship rel in _relationshipsCache[objId])
                         {
-                            if (rel.RelatedPlantObjectId == objId)
+                            if (GetRelationshipRoles(rel.RelationshipName, out _, out string ownedRole, out _, out _) && rel.MainObjectRole == ownedRole)
                                 result.Add(rel);
                         }
                     }
