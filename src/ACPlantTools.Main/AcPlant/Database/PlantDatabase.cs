@@ -3512,7 +3512,7 @@ namespace FenroNor.AcPlant.Database
             set => _acpProcessPowerDcl = value;
         }
 
-        public INPOUtils NPOxUtils { get => _npoxUtils; set { _npoxUtils = value; _acpDb?.NPOxUtils = value; } }
+        public INPOUtils NPOxUtils { get => _npoxUtils; set { _npoxUtils = value; if (_acpDb is not null) _acpDb.NPOxUtils = value; } }
         private INPOUtils _npoxUtils;
     }
 }
