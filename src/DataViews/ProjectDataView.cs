@@ -359,7 +359,6 @@ namespace FenroNor.AcPlant.DataViews
 						PlantObjectType objectType = Database.ACPDatabase.GetObjectType(row);
 						if (new PlantObjectId(row.RowId, objectType) is { IsNonGraphicalNotPlaced: true } or { IsGraphicalNotPlaced: true })
 							continue; // the ACP database lives in the part's database: its NPOs are listed below
-						objectType = PlantObjectType.SmartObject;
 						string strRow = row.RowGuid.ToString();
 
 						// Don't add removed npos

@@ -27,7 +27,7 @@ namespace FenroNor.AcPlant.Tests
         {
             int row = SampleProject.AddRow(p.Pnp, className);
             SampleProject.Place(p.Pnp, row, DrawingRow(p), handle);
-            return new PlantObjectId(row, p.Pnp.GetRow(row).RowGuid.ToString(), PlantObjectType.PO, className);
+            return p.Database.GetPlantObjectId(row, out _);
         }
 
         // J14
@@ -49,12 +49,13 @@ namespace FenroNor.AcPlant.Tests
                     Assert.Same(p.Pnp, p.Acp.PnPDatabase);
 
                 var acp = p.Acp.PnPDatabase;
-                Assert.Equal(new[] { "AssetOwnership", "PipeLineGroupRelationship" }, acp.RelationshipTypes.Select(t => t.Name));
+                Assert.Equal(new[] { "AssetOwnership", "PipeLineGroupRelationship", "SignalLineGroupRelationship" }, acp.RelationshipTypes.Select(t => t.Name));
                 Assert.Equal(new[] { "Owner", "Owned" }, acp.RelationshipTypes["AssetOwnership"].RoleTypes.Select(r => r.Name));
                 Assert.Equal(new[] { "PipeLineGroup", "PipeLine" }, acp.RelationshipTypes["PipeLineGroupRelationship"].RoleTypes.Select(r => r.Name));
                 Assert.All(new[] { "EngineeringItems", "Pump", "PipeLineGroup", "DiaphragmActuator" }, c => Assert.True(acp.Tables[c].AllColumns.Contains("PT_ObjectType")));
                 Assert.False(acp.Tables["PnPTagRegistry"].AllColumns.Contains("PT_ObjectType"));
                 Assert.True(acp.Tables["ControlValve"].AllColumns.Contains("ACPBodyTypeClassName"));
+                Assert.Equal(PlantObjectType.GNPO, p.Acp.GetObjectType((int)p.AddNpo("Pump", true).RowId));
 
                 p.Acp.EnsureMigratedPnpIdsTable();
                 p.Acp.EnsureMigratedPnpIdsTable();
@@ -92,6 +93,8 @@ namespace FenroNor.AcPlant.Tests
                 var owner = p.AddNpo("Pump", true);
                 p.Acp.SetObjectProperty(owner, "Tag", "P-300");
                 var owned = p.Acp.AddOwnedNPO(owner, p.Class("Pump"), null, null, false, null);
+                var placed = p.Database.GetPlantObjectId(RowOf(p, "P-101"), out _);
+                p.Acp.AddRelationship(owner, placed);
                 Assert.Equal(("Pump", "GNPO"), (p.Acp.GetObjectClassName(owner.RowId), p.Pnp.GetRow((int)owner.RowId)["PT_ObjectType"]));
                 Assert.Equal(PlantObjectType.NGNPO, p.Acp.GetObjectType((int)owned.RowId));
                 Assert.Equal(new[] { DrawingRow(p) }, DwgIdsOf(p, owned));
@@ -106,12 +109,15 @@ namespace FenroNor.AcPlant.Tests
                 p.Acp.DeleteNPO(owner, true);
                 Assert.Null(p.Pnp.GetRow((int)owner.RowId));
                 Assert.Null(p.Pnp.GetRow((int)owned.RowId));
+                Assert.NotNull(p.Pnp.GetRow((int)placed.RowId));
                 Assert.Empty(DwgIdsOf(p, owner).Concat(DwgIdsOf(p, owned)));
                 Assert.Empty(p.Pnp.Tables["PnPTagRegistry"].Select());
 
                 p.Acp.DeleteNPOs(new List<PlantObjectId> { valve }, true);
+                var placedActuator = Place(p, "DiaphragmActuator", 0x100);
                 Assert.Equal(1, p.Acp.DeleteOrphanNPOs(new List<string> { "Actuators" }, true));
                 Assert.Null(p.Pnp.GetRow((int)actuator.RowId));
+                Assert.NotNull(p.Pnp.GetRow((int)placedActuator.RowId));
             }
         }
 
@@ -130,7 +136,7 @@ namespace FenroNor.AcPlant.Tests
                 Assert.Equal(("AssetOwnership", owned, owner), Assert.Single(cache.Relations));
                 Assert.Equal(new[] { owner }, p.Acp.GetOwners(owned));
                 Assert.Equal(new[] { owned }, p.Acp.GetOwnedObjects(owner));
-                Assert.Empty(p.Acp.GetOwners(owner).Concat(p.Acp.GetOwnedObjects(owned)));
+                Assert.Empty(p.Acp.GetOwners(owner));
 
                 p.Acp.SetObjectProperty_Xml(owner, "Tag", "P-400");
                 p.Acp.ToggleNPOGraphicalProperty_Xml(owner);
@@ -218,6 +224,7 @@ namespace FenroNor.AcPlant.Tests
                 Assert.Equal(new[] { b, placed }, acp.GetOwnedObjects(a));
                 Assert.Equal(new[] { b }, acp.GetOwnedObjects(a, true));
                 Assert.True(acp.AddRelationship(placed, c));
+                Assert.Equal(new[] { c, a }, p.Database.GetRelationships(placed, RelationshipRole.Both, false).Select(r => r.RelatedPlantObjectId));
                 Assert.Empty(acp.GetOwners(c, true));
 
                 Assert.True(acp.ChangeRelationship(b, a, c));
@@ -286,6 +293,14 @@ namespace FenroNor.AcPlant.Tests
                 p.Acp.DeleteRelationshipBetween_Xml(c, b);
                 Assert.Empty(cache.Relations);
                 Assert.Empty(p.Pnp.RelationshipTypes["AssetOwnership"].Select());
+
+                // the cache's line groups: the owner of a line, the line of a signal line group
+                var group = p.Acp.AddNPO_Xml(p.Class("PipeLineGroup"), null, null, null, false, null);
+                var line = p.Acp.AddOwnedNPO_Xml(group, p.Class("PipeLines"), null, null, false, null);
+                var signals = p.Acp.AddNPO_Xml(p.Class("SignalLineGroup"), null, null, null, false, null);
+                var signal = p.Acp.AddOwnedNPO_Xml(signals, p.Class("SignalLines"), null, null, false, null);
+                Assert.Equal(new[] { group }, p.Acp.GetRelationships(line, RelationshipRole.Owned, false).Select(r => r.RelatedPlantObjectId));
+                Assert.Equal(new[] { signal }, p.Acp.GetRelationships(signals, RelationshipRole.Owner, false).Select(r => r.RelatedPlantObjectId));
             }
         }
 

@@ -165,11 +165,14 @@ namespace FenroNor.AcPlant.Tests
         public void ColumnScansFindTheNonEmptyValues()
         {
             using (var folder = new TempFolder())
-            using (var project = Open(folder))
+            using (var project = Open(folder, loadACP: true))
             {
                 var db = (PlantDatabase)project.PnIdProjectPart.Database;
-                var tags = db.GetAllNonEmptyValuesInClassColumn("Equipment", "Tag", false);
-                Assert.Equal(new[] { "Pump:P-101", "Pump:P-102", "Pump:P-103" }, tags.Select(t => t.ObjectId.ClassName + ":" + t.Value).OrderBy(t => t));
+                var npo = db.ACPDatabaseInternal.AddNPO(db.GetClassDefinition("Pump"), null, null, null, false, null);
+                db.ACPDatabaseInternal.SetObjectProperty(npo, "Tag", "P-104");
+                var tags = db.GetAllNonEmptyValuesInClassColumn("Equipment", "Tag", true);
+                Assert.Equal(new[] { "Pump:P-101:PO", "Pump:P-102:PO", "Pump:P-103:PO", "Pump:P-104:NGNPO" },
+                    tags.Select(t => $"{t.ObjectId.ClassName}:{t.Value}:{t.ObjectId.ObjectType.ToStringFromType()}").OrderBy(t => t));
                 var flows = db.GetNonEmptyColumnValuesByRowId("Pump", "Flow");
                 Assert.Equal(new[] { "12.5", "8" }, flows.Values);
                 Assert.Equal(Id(db, "Pump", "P-101").RowId, flows.Keys.First());

@@ -14,17 +14,17 @@ namespace FenroNor.AcPlant.Tests
     /// The sample project with what the not-placed objects (ACP) need:
     /// <code>
     /// classes              EngineeringItems (+ AcquisitionProperties) > ControlValve (BodyType, ActuatorType), GlobeValve,
-    ///                      Actuators > DiaphragmActuator, Lines > PipeLines; PnPTagRegistry (RowId, Tag) and
+    ///                      Actuators > DiaphragmActuator, Lines > PipeLines, SignalLines, SignalLineGroup; PnPTagRegistry (RowId, Tag) and
     ///                      PnPTagEnlistedColumns (EngineeringItems.Tag enlisted)
     /// ACPlantTools/ACPPidRelationshipTypes.xml   the project's relationship types template: Equipment owns Equipment,
-    ///                      ControlValve owns Actuators, PipeLineGroup owns PipeLines
+    ///                      ControlValve owns Actuators, PipeLineGroup owns PipeLines, SignalLineGroup owns SignalLines
     /// ACPlantTools/ACPProcessPower.dcf           (<see cref="WriteLegacyAcp"/>) a legacy ACP file to migrate
     /// </code>
     /// </summary>
     internal static partial class SampleProject
     {
         public static readonly (string Owner, string Owned)[] AcpRelationshipTypes =
-            { ("Equipment", "Equipment"), ("ControlValve", "Actuators"), ("PipeLineGroup", "PipeLines") };
+            { ("Equipment", "Equipment"), ("ControlValve", "Actuators"), ("PipeLineGroup", "PipeLines"), ("SignalLineGroup", "SignalLines") };
 
         /// <summary>Writes the sample project with the ACP classes and, unless told not to, its relationship types template.</summary>
         public static string CreateForAcp(string folder, bool withTemplate = true, Action<PnPDatabase> extend = null)
@@ -38,6 +38,8 @@ namespace FenroNor.AcPlant.Tests
                 AddClass(db, "DiaphragmActuator", "Actuators", "Diaphragm Actuator", false);
                 AddClass(db, "Lines", "EngineeringItems", "Lines", true);
                 AddClass(db, "PipeLines", "Lines", "Pipe Lines", false);
+                AddClass(db, "SignalLines", "Lines", "Signal Lines", false);
+                AddClass(db, "SignalLineGroup", "PnPBase", "Signal Line Group", false, "Tag");
                 AddTagRegistry(db);
                 AddClass(db, "PnPTagEnlistedColumns", "PnPBase", "Tag Enlisted Columns", false, "TableName", "ColumnName");
                 AddRow(db, "PnPTagEnlistedColumns", ("TableName", "EngineeringItems"), ("ColumnName", "Tag"));

@@ -1184,6 +1184,7 @@ namespace FenroNor.AcPlant.Database
                         rels = new List<Relationship>(relationships);
                         foreach (Relationship r in acpRelationships)
                         {
+                            rels.RemoveAll(x => x.RelationshipName == r.RelationshipName && x.RelatedPlantObjectId.RowId == r.RelatedPlantObjectId.RowId); // read twice when the ACP shares the database
                             rels.Add(r);
                         }
                     }
@@ -2316,6 +2317,7 @@ namespace FenroNor.AcPlant.Database
 
             foreach (string cn in classNames)
             {
+                if (!includeACP || _acpDb?.PnPDatabase != _pnpDatabase) // the ACP database in the part's own: one scan, typed by the ACP
                 CollectAllNonEmptyValuesFromOneDbLive(
                     _pnpDatabase, cn, propertyName,
                     _ => PlantObjectType.Dynamic,
@@ -2514,7 +2516,7 @@ namespace FenroNor.AcPlant.Database
                     return _relationsManager;
                 }
 
-                _relationsManager = ACPDatabaseInternal is null ?
+                _relationsManager = ACPDatabaseInternal is null || ACPDatabaseInternal.PnPDatabase != _pnpDatabase ?
                     new AcRelationsManager(_pnpDatabase, _useCache) :
                     new AcRelationsManager(ACPDatabaseInternal, _useCache);
                 return _relationsManager;

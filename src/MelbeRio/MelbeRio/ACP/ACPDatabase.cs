@@ -59,6 +59,7 @@ namespace FenroNor.AcPlant.ACP
 						{
 							byRoleName = roleTwo;
 							otherRoleName = roleOne;
+							(classOne, classTwo) = (classTwo, classOne);
 						}
 						var relTypeNames = new List<string>();
 						relTypeNames.Add(relTypeName);
@@ -99,7 +100,7 @@ namespace FenroNor.AcPlant.ACP
 									Dictionary<PlantObjectId, string> otherObjectIds = NPOxUtils?.GetRelationships(objId1.RowGuid,
 										   objRole == RelationshipRole.One ? RelationshipGetRole.One :
 										   objRole == RelationshipRole.Owned ? RelationshipGetRole.Owned :
-										   RelationshipGetRole.ChildObject);
+										   RelationshipGetRole.Any);
 
 									try
 									{

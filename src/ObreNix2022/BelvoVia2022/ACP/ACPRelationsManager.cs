@@ -100,12 +100,13 @@ namespace FenroNor.AcPlant.ACP
                 {
                     var value = row["PT_ObjectType"];
 
-                    if (value != null && value != DBNull.Value)
+                    if (value != null && value != DBNull.Value && value.ToString() != "")
                     {
                         var type = PlantObjectTypeExtension.ToTypeFromString(value.ToString());
                         if (type != PlantObjectType.NONE) retValue = type;
                         else retValue = PlantObjectType.INVALID;
                     }
+                    else retValue = PlantObjectType.PO;
                 }
                 else retValue = PlantObjectType.INVALID;
 

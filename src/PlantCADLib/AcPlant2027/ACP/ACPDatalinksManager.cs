@@ -37,7 +37,7 @@ namespace FenroNor.AcPlant.ACP
     }
   }
 
-  public class ACPDatalinksManager : IACPDatalinksManager
+  public class ACPDatalinksManager
   {
     private readonly IACPDatalinksManager _iACPDatalinksManager;
 

@@ -45,7 +45,7 @@ namespace FenroNor.AcPlant.ACP
                         long rowId = row.RowId;
                         PlantObjectId plantOId = new PlantObjectId(rowId, row.RowGuid.ToString(), this.GetObjectType(rowId), row.ClassName);
                         var owners = GetOwners(plantOId, false);
-                        if (owners is null || owners.Count == 0)
+                        if (plantOId.IsNotPlaced && (owners is null || owners.Count == 0))
                         {
                             lstToDelete.Add(plantOId);
                         }
@@ -736,7 +736,7 @@ namespace FenroNor.AcPlant.ACP
                         role1 = "SignalLineGroup";
                         role2 = "SignalLine";
                         class1 = "SignalLineGroup";
-                        class2 = "SignalLineGroupRelationship";
+                        class2 = "SignalLines";
                         break;
                 }
 
