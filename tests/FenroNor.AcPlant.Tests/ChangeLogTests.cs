@@ -1,5 +1,7 @@
 using System.Data;
+using Autodesk.ProcessPower.DataObjects;
 using FenroNor.AcPlant.ChangeLog;
+using FenroNor.AcPlant.Project;
 using static FenroNor.AcPlant.Tests.DatabaseTestData;
 using ProjectChangeLog = FenroNor.AcPlant.ChangeLog.ChangeLog;
 
@@ -62,6 +64,34 @@ namespace FenroNor.AcPlant.Tests
                 using (var reader = changeLog.GetReader("SELECT PnPID FROM ChangeLog WHERE PlantToolsName = 'ACP'"))
                     Assert.True(reader.Read() && Convert.ToInt32(reader[0]) == 3 && !reader.Read());
                 Assert.Throws<InvalidOperationException>(() => changeLog.MigrateToPnPGuids(new List<string> { petGuid }, new List<string>(), "PnId"));
+            }
+        }
+
+        [Fact]
+        public void MigrationOfADrawingGivesItsPendingRowsThePnPGuidsOfTheirObjects()
+        {
+            using (var folder = new TempFolder())
+            {
+                string petGuid = Guid.NewGuid().ToString();
+                var xml = SampleProject.Create(folder.Path, db =>
+                {
+                    db.Tables["EngineeringItems"].Columns.Add(new PnPColumn("PET_GUID", typeof(string), 255));
+                    db.AcceptSchemaChanges();
+                    db.GetRow(SampleProject.Find(db, "Pump", "Tag", "P-101"))["PET_GUID"] = petGuid;
+                });
+                using (var project = new PlantProject_(xml, null, null, false, true))
+                {
+                    var changeLog = new ProjectChangeLog(folder.Path, "user", "secret");
+                    var change = Change(1, "PET", petGuid, "P-1");
+                    change.Drawing = SampleProject.DrawingGuid;
+                    changeLog.Log(change);
+
+                    new ChangeLogMigrationService(project.PnIdProjectPart, changeLog).Migrate(SampleProject.DrawingGuid);
+
+                    var pnp = ((ProjectPart_)project.PnIdProjectPart).DatabaseInternal.PnPDatabase;
+                    var pump = pnp.GetRow(SampleProject.Find(pnp, "Pump", "Tag", "P-101"));
+                    Assert.Equal(pump.RowGuid.ToString(), changeLog.GetAsDataTable().Rows[0]["PnPGuid"]);
+                }
             }
         }
     }

@@ -14,7 +14,7 @@ namespace FenroNor.AcPlant.ChangeLog
     {
         static readonly Dictionary<ProjectPartType, string[]> _parentTables = new Dictionary<ProjectPartType, string[]>()
         {
-            {ProjectPartType.P3d, new []{"EngineeringItems", "NonEngineeringItems", "PipeLineGroup","SignalLineGroup"} },
+            {ProjectPartType.PnId, new []{"EngineeringItems", "NonEngineeringItems", "PipeLineGroup","SignalLineGroup"} },
             {ProjectPartType.Plant3D, new []{"EngineeringItems", "P3dLineGroup", "SteelStructure"} }
         };
         
