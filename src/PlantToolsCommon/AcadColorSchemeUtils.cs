@@ -32,7 +32,7 @@ namespace FenroNor.AcPlant
                 Autodesk.AutoCAD.ApplicationServices.Core.Application.
                     GetSystemVariable(ColorSchemeVariable);
 
-            return string.Equals(variableValue?.ToString(), "1")
+            return string.Equals(variableValue?.ToString(), "0")
                        ? ColorScheme.Dark
                        : ColorScheme.Light;
         }

@@ -61,9 +61,9 @@ namespace FenroNor.AcPlant.Tests
             try
             {
                 Application.SetSystemVariable("COLORTHEME", (short)1);
-                Assert.Equal(ColorScheme.Dark, AcadColorSchemeUtils.GetAutocadColorScheme());
-                Application.SetSystemVariable("COLORTHEME", (short)0);
                 Assert.Equal(ColorScheme.Light, AcadColorSchemeUtils.GetAutocadColorScheme());
+                Application.SetSystemVariable("COLORTHEME", (short)0);
+                Assert.Equal(ColorScheme.Dark, AcadColorSchemeUtils.GetAutocadColorScheme());
                 Application.SetSystemVariable("OSMODE", (short)0);
                 Assert.Equal(2, raised);
             }
