@@ -211,6 +211,37 @@ namespace FenroNor.AcPlant.Tests
         }
 
         [Fact]
+        public void RowRemovedByTheProjectAuditIsRestoredInTheFirstRoleOfARelationship()
+        {
+            using (var folder = new TempFolder())
+            {
+                ProjectUtils.AttachAllModuleEvents();
+                var project = PlantApplication.OpenProject(SampleProject.AddPipingPart(SampleProject.Create(folder.Path, db =>
+                {
+                    SampleProject.AddRelationshipType(db, "EquipmentNozzle", "Equipment", "Nozzle");
+                    SampleProject.Relate(db, "EquipmentNozzle", SampleProject.Find(db, "Pump", "Tag", "P-101"), SampleProject.Find(db, "Pump", "Tag", "P-103"));
+                })));
+                try
+                {
+                    var dlm = project.ProjectParts["PnId"].DataLinksManager;
+                    var pumps = dlm.GetPnPDatabase().Tables["Pump"];
+                    int p101 = pumps.Select("Tag = 'P-101'")[0].RowId, p103 = pumps.Select("Tag = 'P-103'")[0].RowId;
+                    var doc = Application.DocumentManager.Open(Path.Combine(folder.Path, "PID DWG", "PID001.dwg"), false);
+
+                    doc.RunCommand("AUDITPROJECT", () => dlm.RemoveRow(p101));
+
+                    var restored = pumps.Select("Tag = 'P-101'").Single();
+                    Assert.Equal(new[] { restored.RowId }, dlm.GetRelatedRowIds("EquipmentNozzle", "Nozzle", p103, "Equipment"));
+                }
+                finally
+                {
+                    PlantApplication.CloseProject();
+                    ProjectUtils.DetachAllModuleEvents();
+                }
+            }
+        }
+
+        [Fact]
         public void PipingObjectsGiveTheirRowsLineGroupAndConnections()
         {
             using (var folder = new TempFolder())

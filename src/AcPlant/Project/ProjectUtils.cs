@@ -1872,16 +1872,16 @@ namespace FenroNor.AcPlant.Project
             }
 
             Dictionary<string, Dictionary<string, object>> tableColVal = null;
-            if (_acpRelationShipsSave.ContainsKey(cRel.RowId2))
+            if (_acpRelationShipsSave.ContainsKey(e.RowId))
             {
-                tableColVal = _acpRelationShipsSave[cRel.RowId2];
+                tableColVal = _acpRelationShipsSave[e.RowId];
             }
             else
             {
                 tableColVal = new Dictionary<string, Dictionary<string, object>>();
             }
             tableColVal[cRel.Type] = relValues;
-            _acpRelationShipsSave[cRel.RowId2] = tableColVal;
+            _acpRelationShipsSave[e.RowId] = tableColVal;
         }
 
         public static string GetNewPetGuid()
