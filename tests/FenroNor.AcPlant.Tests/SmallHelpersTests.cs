@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.IO;
 using System.Xml;
 using Autodesk.AutoCAD.Geometry;
@@ -14,6 +15,23 @@ namespace FenroNor.AcPlant.Tests
             var text = new Point3d(1.5, -2, 3.25).ToStringValue();
             var point = text.FromStringValue();
             Assert.Equal((1.5, -2.0, 3.25), (point.X, point.Y, point.Z));
+        }
+
+        [Fact]
+        public void Point3dStringIsTheSameInEveryCulture()
+        {
+            var culture = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+            try
+            {
+                var text = new Point3d(12.75, -0.5, 1000).ToStringValue();
+                var point = text.FromStringValue();
+                Assert.Equal(("12.75,-0.5,1000", 12.75, -0.5, 1000.0), (text, point.X, point.Y, point.Z));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
         }
 
         [Fact]

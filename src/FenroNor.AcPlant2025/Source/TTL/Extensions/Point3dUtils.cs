@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 
 using Autodesk.AutoCAD.Geometry;
 
@@ -25,7 +26,7 @@ namespace FenroNor.AcPlant.Extensions
           var elementValue = 0.0;
           try
           {
-            elementValue = Convert.ToDouble(elements[x].Trim());
+            elementValue = Convert.ToDouble(elements[x].Trim(), CultureInfo.InvariantCulture);
           }
           catch (Exception)
           {
@@ -57,7 +58,7 @@ namespace FenroNor.AcPlant.Extensions
     /// <returns>a string that contains {X}, {Y}, {Z}</returns>
     public static string ToStringValue(this Point3d value)
     {
-      return value.X.ToString() + "," + value.Y.ToString() + "," + value.Z.ToString();
+      return value.X.ToString(CultureInfo.InvariantCulture) + "," + value.Y.ToString(CultureInfo.InvariantCulture) + "," + value.Z.ToString(CultureInfo.InvariantCulture);
     }
   }
 }
