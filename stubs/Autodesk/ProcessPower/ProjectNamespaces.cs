@@ -3,6 +3,7 @@ namespace Autodesk.ProcessPower.Common { internal static class PlantDataNamespac
 namespace Autodesk.ProcessPower.DataEngine { internal static class PlantDataNamespace { } }
 namespace Autodesk.ProcessPower.EquipmentPartsRepository { internal static class PlantDataNamespace { } }
 namespace Autodesk.ProcessPower.P3dProjectParts { internal static class PlantDataNamespace { } }
+namespace Autodesk.ProcessPower.PnPCommonDbx { internal static class PlantDataNamespace { } }
 namespace Autodesk.ProcessPower.PnPDataLinks { internal static class PlantDataNamespace { } }
 namespace Autodesk.ProcessPower.PnPDataObjects { internal static class PlantDataNamespace { } }
 namespace Autodesk.ProcessPower.PnPProject { internal static class PlantDataNamespace { } }

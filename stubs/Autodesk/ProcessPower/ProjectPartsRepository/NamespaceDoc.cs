@@ -1,8 +1,0 @@
-// Stand-in for the host, AutoCAD Plant 3D: the Autodesk.ProcessPower.ProjectPartsRepository namespace, imported by the library but not used.
-namespace Autodesk.ProcessPower.ProjectPartsRepository
-{
-    /// <summary>Placeholder: the library imports this namespace and calls nothing in it.</summary>
-    internal static class NamespaceDoc
-    {
-    }
-}
