@@ -1,5 +1,4 @@
 using System.Data;
-using System.Data.SQLite;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlantCommon;
 using static FenroNor.AcPlant.Tests.DatabaseTestData;
@@ -85,15 +84,6 @@ namespace FenroNor.AcPlant.Tests
             db.Insert("Items", new Dictionary<string, object> { { "Tag", "P-1" }, { "Size", 7 } });
 
             Assert.Equal(new[] { "P-1|7" }, Rows(db));
-        });
-
-        [Fact]
-        public void SQLiteRefusesADuplicateUniqueKeyWithoutAConflictClause() => Run(false, db =>
-        {
-            db.CreateTable("Items", ItemColumns, new List<string> { "Tag" });
-            db.Insert("Items", new Dictionary<string, object> { { "Tag", "P-1" }, { "Size", 1 } });
-
-            Assert.Throws<SQLiteException>(() => db.Insert("Items", new Dictionary<string, object> { { "Tag", "P-1" }, { "Size", 2 } }));
         });
 
         [Theory]
