@@ -14,7 +14,7 @@ namespace FenroNor.AcPlant.Tests
     /// The sample project with what the not-placed objects (ACP) need:
     /// <code>
     /// classes              EngineeringItems (+ AcquisitionProperties) > ControlValve (BodyType, ActuatorType), GlobeValve,
-    ///                      Actuators > DiaphragmActuator, Lines > PipeLines, SignalLines, SignalLineGroup; PnPTagRegistry (RowId, Tag) and
+    ///                      Actuators > DiaphragmActuator, Lines > PipeLines, SignalLines; SignalLineGroup; PnPTagRegistry (RowId, Tag) and
     ///                      PnPTagEnlistedColumns (EngineeringItems.Tag enlisted)
     /// ACPlantTools/ACPPidRelationshipTypes.xml   the project's relationship types template: Equipment owns Equipment,
     ///                      ControlValve owns Actuators, PipeLineGroup owns PipeLines, SignalLineGroup owns SignalLines
