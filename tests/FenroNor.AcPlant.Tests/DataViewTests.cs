@@ -123,6 +123,28 @@ namespace FenroNor.AcPlant.Tests
             }
         }
 
+        [Fact]
+        public void DrawingDataViewListsTheTasksOfAClassThatTheAcpDatabaseLacks()
+        {
+            using (var folder = new TempFolder())
+            using (var project = new PlantProject_(SampleProject.CreateForViews(folder.Path), null, null, false, true))
+            {
+                var db = (PlantDatabase)project.PnIdProjectPart.Database;
+                Directory.CreateDirectory(Path.Combine(folder.Path, "ACPlantTools"));
+                db.CreateACPDatabase();
+                SampleProject.AddClass(db.PnPDatabase, "Compressor", "Equipment", "Compressor", false);
+                db.PnPDatabase.AcceptSchemaChanges();
+                Assert.False(db.ACPDatabaseInternal.PnPDatabase.Tables.Contains("Compressor"));
+                var cache = new NpoTaskCache();
+                cache.AddTask("Compressor", SampleProject.DrawingGuid, ProjectPart.PnId);
+                using (var view = new DrawingDataView(db, true, new StringCollection { SampleProject.DrawingGuid }, DataViewObjectType.AnyPlantObjectType, cache))
+                {
+                    var equipment = view.GetRootNode().GetChildNodes()["EngineeringItems"].GetChildNodes()["Equipment"].GetChildNodes();
+                    Assert.Equal(cache.Tasks.Keys, equipment["Compressor"].GetRowIds().Select(id => id.TaskGuid));
+                }
+            }
+        }
+
         private static CustomDataView CustomView(PlantProject_ project, PlantDatabase db)
         {
             var item = ((ProjectPart_)project.PnIdProjectPart).GetCustomViews()[0];

@@ -65,13 +65,15 @@ namespace FenroNor.AcPlant.Tests
         public string GetObjectGuid(PlantObjectId objId) => throw new NotImplementedException();
         public string GetObjectGuid(int rowId) => throw new NotImplementedException();
         public PlantObjectId GetPlantObjectId(string objGuid, out string dwgGuid, string objTypeString) => throw new NotImplementedException();
-        public bool HasRemoveTask(string guid) => throw new NotImplementedException();
+        public bool HasRemoveTask(string guid) => false;
         public string GetDrawingNumber(Guid taskGuid) => throw new NotImplementedException();
         public string GetDrawingName(Guid taskGuid, bool fullPath) => throw new NotImplementedException();
         public ProjectPart GetDrawingProjectPart(string dwgGuid) => throw new NotImplementedException();
         public void SetDrawingName(string dwgGuid, ProjectPart part, string name, string number) => throw new NotImplementedException();
-        public bool HasObjectsOfType(IACPDatabase acpDatabase, string className) => throw new NotImplementedException();
+        public bool HasObjectsOfType(IACPDatabase acpDatabase, string className) => Tasks.Values.Any(t => t.ClassName == className);
         public List<NPOTransferClass> GetRelatedTaskObjectIds(NPOTaskAction action, IACPDatabase acpDatabase, string className,
-            StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds, DataViewObjectType objectTypes) => throw new NotImplementedException();
+            StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds, DataViewObjectType objectTypes) =>
+            Tasks.Where(t => t.Value.ClassName == className && dwgGuids.Contains(t.Value.DwgGuid))
+                .Select(t => new NPOTransferClass { PlantObjectId = new PlantObjectId(-1, PlantObjectType.NgnPo, className, t.Key) }).ToList();
     }
 }

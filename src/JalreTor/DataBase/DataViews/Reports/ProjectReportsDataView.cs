@@ -79,7 +79,9 @@ namespace FenroNor.AcPlant.DataViews
         /// <param name="nodes">The child nodes.</param>
         internal override void RefreshChildNodes(NodeView dbObjectNode, NodeViewCollection nodes)
         {
-            nodes = GetChildNodes(dbObjectNode);
+            ClearAndDisposeNodes(nodes);
+            foreach (NodeView node in GetChildNodes(dbObjectNode))
+                nodes.Add(node);
         }
 
         internal override AqaDataTable PrepareDataTable(NodeView nodeView)

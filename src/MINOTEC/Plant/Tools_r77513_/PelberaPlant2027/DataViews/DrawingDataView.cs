@@ -307,7 +307,7 @@ namespace FenroNor.AcPlant.DataViews
                 return plantObjIds;
 
             PnPTable npoPnPTable = acpDatabase.PnPDatabase.Tables[primaryClassName];
-            if (!npoPnPTable.HasRows && !hasTaskInNPOx)
+            if (npoPnPTable?.HasRows != true && !hasTaskInNPOx)
                 return plantObjIds;
 
             List<int> dwgIds = new List<int>();
@@ -317,7 +317,7 @@ namespace FenroNor.AcPlant.DataViews
                 if (dwgId != -1) dwgIds.Add(dwgId);
             }
 
-            PnPRowIdArray ids = npoPnPTable.SelectIds(null, null);
+            PnPRowIdArray ids = npoPnPTable?.SelectIds(null, null);
             if (ids != null)
             {
                 foreach (int pnpId in ids)
