@@ -45,22 +45,22 @@ namespace FenroNor.AcPlant.Tests
         }
 
         [Fact]
-        public void MigrationSetsPnPGuidsAndDropsThePetRowsItCannotMatch()
+        public void MigrationSetsPnPGuidsAndKeepsThePetRowsOfOtherObjects()
         {
             using (var project = new TempFolder())
             {
                 var changeLog = new ProjectChangeLog(project.Path, "user", "secret");
-                string petGuid = Guid.NewGuid().ToString(), pnpGuid = Guid.NewGuid().ToString();
+                string petGuid = Guid.NewGuid().ToString(), pnpGuid = Guid.NewGuid().ToString(), otherGuid = Guid.NewGuid().ToString();
                 changeLog.Log(new List<ChangeLogObject>
                 {
-                    Change(1, "PET", petGuid, "matched"), Change(2, "PET", Guid.NewGuid().ToString(), "unmatched"), Change(3, "ACP", null, "other tool")
+                    Change(1, "PET", petGuid, "matched"), Change(2, "PET", otherGuid, "unmatched"), Change(3, "ACP", null, "other tool"), Change(4, "PET", null, "no guid")
                 });
 
                 changeLog.MigrateToPnPGuids(new List<string> { petGuid }, new List<string> { pnpGuid }, "PnId");
 
                 var rows = changeLog.GetAsDataTable("SELECT NewValue, PnPGuid, GUID FROM ChangeLog ORDER BY PnPID").Rows.Cast<DataRow>()
                     .Select(r => r["NewValue"] + "|" + r["PnPGuid"] + "|" + r["GUID"]);
-                Assert.Equal(new[] { "matched|" + pnpGuid + "|", "other tool||" }, rows);
+                Assert.Equal(new[] { "matched|" + pnpGuid + "|", "unmatched||" + otherGuid, "other tool||" }, rows);
                 using (var reader = changeLog.GetReader("SELECT PnPID FROM ChangeLog WHERE PlantToolsName = 'ACP'"))
                     Assert.True(reader.Read() && Convert.ToInt32(reader[0]) == 3 && !reader.Read());
                 Assert.Throws<InvalidOperationException>(() => changeLog.MigrateToPnPGuids(new List<string> { petGuid }, new List<string>(), "PnId"));

@@ -189,10 +189,11 @@ namespace FenroNor.AcPlant.ChangeLog
             
             var escapedProjectPart = projectPart?.Replace("'", "''");
 
-            // Additionally, drop PET GUIDs and delete entries were both GUID and PnPGuid are not present.
+            // Additionally, drop the PET GUIDs of migrated entries and delete entries were both GUID and PnPGuid are not present.
             var updateQuery = $"UPDATE {DB_TABLE_NAME} SET {TableColumns.GUID} = NULL" +
                               $" WHERE {TableColumns.ProjectPart} = '{escapedProjectPart}'" +
-                              $" AND {TableColumns.PlantToolsName} = '{PlantToolsName.PET}'";
+                              $" AND {TableColumns.PlantToolsName} = '{PlantToolsName.PET}'" +
+                              $" AND {TableColumns.PnPGuid} is not NULL";
             _dbProcessor.ExecuteNonQuery(updateQuery);
 
             var deleteQuery = $"DELETE FROM {DB_TABLE_NAME}" +
