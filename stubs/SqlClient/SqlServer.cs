@@ -14,6 +14,11 @@ namespace Microsoft.Data.SqlClient
     {
         private const RegexOptions Options = RegexOptions.IgnoreCase | RegexOptions.Singleline;
 
+        /// <summary>
+        /// The catalogs set to single user mode: no new connection opens them until they are set back to multi user.
+        /// </summary>
+        private static readonly HashSet<string> SingleUserCatalogs = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+
         internal static string DataFolder
         {
             get
@@ -34,6 +39,9 @@ namespace Microsoft.Data.SqlClient
                 return OpenFile(":memory:");
             if (!File.Exists(CatalogFile(catalog)))
                 throw new InvalidOperationException($"Cannot open database \"{catalog}\": it does not exist.");
+            lock (SingleUserCatalogs)
+                if (SingleUserCatalogs.Contains(catalog))
+                    throw new InvalidOperationException($"Database '{catalog}' is in single user mode.");
             return OpenFile(CatalogFile(catalog));
         }
 
@@ -50,10 +58,19 @@ namespace Microsoft.Data.SqlClient
                 command.Connection.ChangeDatabase(match.Groups["db"].Value);
                 return -1;
             }
-            // Permissions and the single / multi user mode are not kept: a restore copies through SQLite's backup,
-            // which is safe beside the catalog's open connections.
-            if (Regex.IsMatch(sql, @"^(grant\s|ALTER\s+DATABASE\s+\[[^\]]+\]\s+SET\s+(SINGLE|MULTI)_USER)", Options))
+            // Permissions are not kept, and single user mode only keeps new connections out: a restore copies through
+            // SQLite's backup, which is safe beside the catalog's open connections.
+            if (Regex.IsMatch(sql, @"^grant\s", Options))
                 return -1;
+            if ((match = Regex.Match(sql, @"^ALTER\s+DATABASE\s+\[(?<db>[^\]]+)\]\s+SET\s+(?<mode>SINGLE|MULTI)_USER", Options)).Success)
+            {
+                lock (SingleUserCatalogs)
+                    if (match.Groups["mode"].Value.Equals("SINGLE", StringComparison.OrdinalIgnoreCase))
+                        SingleUserCatalogs.Add(match.Groups["db"].Value);
+                    else
+                        SingleUserCatalogs.Remove(match.Groups["db"].Value);
+                return -1;
+            }
             if ((match = Regex.Match(sql, @"^BACKUP\s+DATABASE\s+\[(?<db>[^\]]+)\]\s+TO\s+DISK\s*=\s*@FilePath\s+WITH\s+NOINIT", Options)).Success)
                 return Backup(match.Groups["db"].Value, command);
             if ((match = Regex.Match(sql, @"^RESTORE\s+DATABASE\s+\[(?<db>[^\]]+)\]\s+FROM\s+DISK\s*=\s*@FilePath\s+WITH\s+FILE\s*=\s*(?<position>\d+)$", Options)).Success)
@@ -249,10 +266,15 @@ namespace Microsoft.Data.SqlClient
             try
             {
                 using (var backup = OpenBackupFile(filePath, false))
-                using (var select = new SQLiteCommand("SELECT Data FROM BackupSets WHERE Position = " + position, backup))
+                using (var select = new SQLiteCommand("SELECT Data, DatabaseName FROM BackupSets WHERE Position = " + position, backup))
+                using (var reader = select.ExecuteReader())
                 {
-                    File.WriteAllBytes(copy, select.ExecuteScalar() as byte[]
-                        ?? throw new InvalidOperationException($"The backup set at position {position} is not in '{filePath}'."));
+                    if (!reader.Read())
+                        throw new InvalidOperationException($"The backup set at position {position} is not in '{filePath}'.");
+                    // As the server does without REPLACE: an existing catalog is restored from its own backup sets only.
+                    if (File.Exists(CatalogFile(catalog)) && !string.Equals(reader.GetString(1), catalog, StringComparison.OrdinalIgnoreCase))
+                        throw new InvalidOperationException($"The backup set holds a backup of a database other than the existing '{catalog}' database.");
+                    File.WriteAllBytes(copy, (byte[])reader[0]);
                 }
                 Directory.CreateDirectory(DataFolder);
                 using (var source = OpenFile(copy))

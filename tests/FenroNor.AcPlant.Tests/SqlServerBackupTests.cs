@@ -40,6 +40,29 @@ namespace FenroNor.AcPlant.Tests
         });
 
         [Fact]
+        public void FailedRestoreSetsTheCatalogBackToMultiUser() => WithCatalog((db, builder) =>
+        {
+            var other = NewCatalog();
+            var master = new SqlConnectionStringBuilder(builder.ConnectionString) { InitialCatalog = "" };
+            try
+            {
+                using (var connection = SqlServerHelper.OpenConnection(master))
+                {
+                    new SqlCommand($"CREATE DATABASE [{other}]", connection).ExecuteNonQuery();
+                    var file = SqlServerHelper.GetDefaultBackupFilePath(Path.Combine(ServerFolder, "Backup"), builder.InitialCatalog);
+                    SqlServerHelper.BackupDatabase(connection, other, file, "other", FenroNor.BelvoVia.ExternalData.BackupCompressionTypes.DefaultSettings);
+                }
+
+                Assert.Throws<InvalidOperationException>(() => SqlServerHelper.RestoreDatabase(builder, "other", false));
+                SqlServerHelper.OpenConnection(builder).Close();
+            }
+            finally
+            {
+                DropCatalog(other);
+            }
+        });
+
+        [Fact]
         public void BackupSetIsFoundByItsNameOrTheLastOne() => WithCatalog((db, builder) =>
         {
             SqlServerHelper.BackupDatabase(builder, "first");

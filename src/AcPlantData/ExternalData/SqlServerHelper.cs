@@ -225,9 +225,16 @@ namespace FenroNor.AcPlant.ExternalData
             commandText = "ALTER DATABASE " + QuoteName(databaseName) + " SET MULTI_USER";
             commands.Add(new SqlCommand(commandText, connection));
 
-            //execute all the commands
-            foreach (SqlCommand command in commands)
-                command.ExecuteNonQuery();
+            //execute all the commands, going back to multi user even when the restore fails
+            try
+            {
+                foreach (SqlCommand command in commands.GetRange(0, commands.Count - 1))
+                    command.ExecuteNonQuery();
+            }
+            finally
+            {
+                commands[commands.Count - 1].ExecuteNonQuery();
+            }
         }
 
         /// <summary>
