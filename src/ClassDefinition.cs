@@ -535,7 +535,7 @@ namespace FenroNor.AcPlant.Database
                 ClassPropertyDefinition newProp = new ClassPropertyDefinition(this, col, false);
                 _properties.Add(newProp);
                 _allProperties.Add(newProp);
-                foreach (ClassDefinition cls in GetDerivedClasses())
+                foreach (ClassDefinition cls in _derivedClasses)
                 {
                     cls.PropagateNewlyCreatedProperty(newProp);
                 }
@@ -1073,7 +1073,7 @@ namespace FenroNor.AcPlant.Database
             ClassPropertyDefinition tempProp = new ClassPropertyDefinition((ClassDefinition)this, propDef.Column, true);
             _properties.Add(tempProp);
             _allProperties.Add(tempProp);
-            foreach (ClassDefinition clsDef in GetDerivedClasses())
+            foreach (ClassDefinition clsDef in _derivedClasses)
             {
                 clsDef.PropagateNewlyCreatedProperty(tempProp);
             }

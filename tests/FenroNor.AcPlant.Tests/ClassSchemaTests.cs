@@ -108,6 +108,23 @@ namespace FenroNor.AcPlant.Tests
                 }
             }
         }
+
+        [Fact]
+        public void PropertyAddedBeforeDerivedClassesAreReadShowsOnceInThem()
+        {
+            using (var folder = new TempFolder())
+            using (var template = new TempFolder())
+            {
+                SampleProject.Create(template.Path, db => SampleProject.AddClass(db, "Compressor", "Equipment", "Compressor", false, "Stages"));
+                SampleProject.Create(folder.Path);
+                using (var source = new PlantDatabase(Path.Combine(template.Path, SampleProject.DatabaseFile), null, SampleProject.Name, "PnId", template.Path, null, null))
+                using (var db = new PlantDatabase(Path.Combine(folder.Path, SampleProject.DatabaseFile), null, SampleProject.Name, "PnId", folder.Path, null, null))
+                {
+                    ((ClassDefinition)db.GetClassDefinition("EngineeringItems")).AddNewProperty(source.GetClassDefinition("Compressor").GetProperty("Stages"));
+                    Assert.Single(db.GetClassDefinition("Pump").AllProperties, p => p.Name == "Stages");
+                }
+            }
+        }
     
         [Fact]
         public void ClassAndPropertyAttributesAreSetRemovedAndClassesRemoved()
