@@ -83,5 +83,67 @@ namespace FenroNor.AcPlant.Tests
                 }
             }
         }
+
+        /// <summary>A sample project whose pump P-101 has vendor code V1, named <paramref name="vendor"/> in Vendors.sqlite beside it.</summary>
+        private static PlantDatabase OpenWithVendor(string folder, string vendor)
+        {
+            using (var connection = new SQLiteConnection("Data Source=" + Path.Combine(folder, "Vendors.sqlite")))
+            {
+                connection.Open();
+                new SQLiteCommand($"CREATE TABLE Vendors (Code TEXT, VendorName TEXT); INSERT INTO Vendors VALUES ('V1', '{vendor}');", connection).ExecuteNonQuery();
+            }
+            SampleProject.Create(folder, db =>
+            {
+                db.Tables["Pump"].Columns.Add(new PnPColumn("VendorCode", typeof(string), 16));
+                db.AcceptSchemaChanges();
+                db.GetRow(SampleProject.Find(db, "Pump", "Tag", "P-101"))["VendorCode"] = "V1";
+            });
+            return new PlantDatabase(Path.Combine(folder, SampleProject.DatabaseFile), null, SampleProject.Name, "PnId", folder, null, null);
+        }
+
+        private static ExtensionLinkInfo VendorLink(string name, string table) => new ExtensionLinkInfo
+        {
+            Name = name, ClassName = "Pump", ClassType = ClassType.PnId, LinkHandlerName = "Vendors", DataSourceName = "Vendor database", ExternalTableName = table,
+            ExtensionFields = { ["VendorName"] = "VendorName" }, LinkedFields = { ["VendorCode"] = "Code" }
+        };
+
+        private static object VendorOfP101(PlantDatabase db) =>
+            db.GetObjectProperty(new PlantObjectId(SampleProject.Find(db.PnPDatabase, "Pump", "Tag", "P-101"), PlantObjectType.Dynamic), "VendorName");
+
+        [Fact]
+        public void LinksShareTheirDataSourceAndARefusedLinkLeavesItAndNoReference()
+        {
+            using (var folder = new TempFolder())
+            using (var db = OpenWithVendor(folder.Path, "Acme"))
+            {
+                var link = VendorLink("VendorLink", "Vendors");
+                link.DataSourceConnectionString = "Data Source=" + Path.Combine(folder.Path, "Vendors.sqlite");
+                db.ExternalLinksManager.AddExternalExtensionLink(link);
+                var refused = VendorLink("OtherLink", "Missing");
+                refused.DataSourceConnectionString = link.DataSourceConnectionString;
+                Assert.Throws<ValidationException>(() => db.ExternalLinksManager.AddExternalExtensionLink(refused));
+                Assert.Equal("Acme", VendorOfP101(db));
+                var manager = db.PnPDatabase.XDbReferenceManager;
+                Assert.Single(manager.Datasources);
+                Assert.DoesNotContain(manager.ProjectReferences, p => p.References.Contains("OtherLink"));
+            }
+        }
+
+        [Fact]
+        public void UdlFileOfASecondProjectReadsThatProjectsPath()
+        {
+            foreach (var vendor in new[] { "Acme", "Bolt" })
+            {
+                using (var folder = new TempFolder())
+                using (var db = OpenWithVendor(folder.Path, vendor))
+                {
+                    File.WriteAllText(Path.Combine(folder.Path, "Vendors.udl"), "[oledb]\r\nData Source=$(PP)/Vendors.sqlite\r\n");
+                    var link = VendorLink("VendorLink", "Vendors");
+                    link.DataSourceFileName = Path.Combine(folder.Path, "Vendors.udl");
+                    db.ExternalLinksManager.AddExternalExtensionLink(link);
+                    Assert.Equal(vendor, VendorOfP101(db));
+                }
+            }
+        }
     }
 }

@@ -27,6 +27,7 @@ namespace FenroNor.AcPlant.Database
                 this._plantDb = plantDb;
                 ExternalLinksManager._projectName = projectName;
                 ExternalLinksManager._projectPath = projectPath;
+                ExternalLinksManager._pathVariables = null;
                 this.XdbConfigFilePath = Path.Combine(projectPath, "XDB.edf");
             }
             catch (Exception ex)
@@ -74,6 +75,7 @@ namespace FenroNor.AcPlant.Database
                     throw new AcPlantException(ErrorType.ClassDefinitionNotFound, excMsg);
                 }
                 var pnpTable = pnPDatabase.Tables[linkInfo.ClassName];
+                bool isNewDatasource = !manager.Datasources.Contains(linkInfo.LinkHandlerName);
                 reference = this.CheckAndCreateDataSource(linkInfo, pnPDatabase, pnpTable, manager, ExternalLinksManager._isProjectPartVersion ? partType : ProjectPartType.ProjectDatabase, this._references, out pnpDs);
 
                 if (reference != null)
@@ -83,8 +85,8 @@ namespace FenroNor.AcPlant.Database
                     if (result != Autodesk.ProcessPower.DataObjects.PnPXDbValidationResult.VALIDATESUCCESS)
                     {
                         // Remove invalid reference
-                        manager.References.Remove(reference);
-                        if (pnpDs != null)
+                        (ExternalLinksManager._isProjectPartVersion ? manager.ProjectReference.References : manager.References).Remove(reference);
+                        if (pnpDs != null && isNewDatasource)
                         {
                             manager.Datasources.Remove(pnpDs);
                         }
@@ -203,7 +205,7 @@ namespace FenroNor.AcPlant.Database
                     }
                     else
                     {
-                        pnpXDbDatasource = new Autodesk.ProcessPower.DataObjects.PnPXDbDatasource(linkConfig.DataSourceName)
+                        pnpXDbDatasource = new Autodesk.ProcessPower.DataObjects.PnPXDbDatasource(linkConfig.LinkHandlerName)
                         {
                             ConnectionString = linkConfig.DataSourceConnectionString
                         };
@@ -488,7 +490,7 @@ namespace FenroNor.AcPlant.Database
                 }
 
                 if (reference != null && reference.ColumnMap != null && !string.IsNullOrWhiteSpace(classProperty) && !string.IsNullOrWhiteSpace(extColInfo.Key) &&
-                    !reference.ColumnMap.Any(o => classProperty.Equals(o.LocalColumn) && extColInfo.Key.Equals(o.ExternalColumn)))
+                    !reference.ColumnMap.Any(o => classProperty.Equals(o.LocalColumn) && extColInfo.Value.Equals(o.ExternalColumn)))
                 {
                     Autodesk.ProcessPower.DataObjects.PnPXDbColumnMapEntry column = new Autodesk.ProcessPower.DataObjects.PnPXDbColumnMapEntry(classProperty, extColInfo.Value);
                     if (!reference.ColumnMap.Contains(column))
