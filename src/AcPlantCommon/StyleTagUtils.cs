@@ -327,6 +327,7 @@ namespace FenroNor.AcPlant
         {
             try
             {
+                using var srcTr = srcDb.TransactionManager.StartTransaction(); // the source objects read below stay open until it ends
                 Style srcStyle = GetStyleDBObject(srcDb, type, styleName);
 
                 if (srcStyle == null)
@@ -401,6 +402,7 @@ namespace FenroNor.AcPlant
         {
             try
             {
+                using var srcTr = srcDb.TransactionManager.StartTransaction(); // the source objects read below stay open until it ends
                 TagFormat srcTagFormat = GetTagFormat(srcDb, tagName);
 
                 if (srcTagFormat == null)
@@ -455,6 +457,7 @@ namespace FenroNor.AcPlant
         {
             try
             {
+                using var srcTr = srcDb.TransactionManager.StartTransaction(); // the source objects read below stay open until it ends
                 Style srcStyle = GetStyleDBObject(srcDb, type, styleName);
                 if (srcStyle == null)
                 {
@@ -512,6 +515,7 @@ namespace FenroNor.AcPlant
             try
             {
 
+                using var srcTr = srcDb.TransactionManager.StartTransaction(); // the source objects read below stay open until it ends
                 TagFormat tagFormat = GetTagFormat(srcDb, tagName);
 
                 if (tagFormat == null)

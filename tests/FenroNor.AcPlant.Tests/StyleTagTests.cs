@@ -26,6 +26,7 @@ namespace FenroNor.AcPlant.Tests
             StyleTagUtils.CopyStyle(SampleDrawing.PumpTag, StyleType.Annotation, src, tgt);
             StyleTagUtils.CopyTag(SampleDrawing.TagFormatName, src, tgt);
 
+            using var tgtTr = tgt.TransactionManager.StartTransaction(); // what the getters return stays open until it ends, as in the host
             var copied = (AssetStyle)StyleTagUtils.GetStyleDBObject(tgt, StyleType.Symbol, SampleDrawing.PumpStyle);
             Assert.Same(tgt, copied.Database);
             Assert.Equal(("Pump", SampleDrawing.Block, "target.dwg", 2.0), (copied.ClassName, copied.SymbolName, copied.SymbolPath, copied.ScaleFactor));

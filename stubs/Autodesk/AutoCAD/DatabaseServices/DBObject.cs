@@ -22,6 +22,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         private int _openCount;
 
+        private bool _closed;
+
         public ObjectId ObjectId { get; internal set; }
 
         public override ObjectId Id => ObjectId;
@@ -118,6 +120,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal void Open(OpenMode mode)
         {
             _openCount++;
+            _closed = false;
             if (mode == OpenMode.ForWrite)
             {
                 MarkWritten();
@@ -130,8 +133,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 IsWriteEnabled = false;
                 IsNewObject = false;
+                _closed = true;
             }
         }
+
+        /// <summary>A property read: an object that the transactions it was opened in have closed throws, as in the host.</summary>
+        protected T Read<T>(T value) => _closed ? throw new Runtime.Exception(ErrorStatus.NotOpenForRead, ObjectId.ToString()) : value;
 
         /// <summary>A copy of the object for cloning, not yet in any database.</summary>
         internal virtual DBObject CloneObject()
@@ -140,6 +147,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             clone.ObjectId = ObjectId.Null;
             clone.OwnerId = ObjectId.Null;
             clone._openCount = 0;
+            clone._closed = false;
             clone.IsWriteEnabled = false;
             clone.IsErased = false;
             return clone;

@@ -132,7 +132,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private static DBObject CloneInto(DBObject source, DBObject owner, IdMapping mapping, List<DBObject> cloned)
         {
             var target = owner.Database;
-            var key = source is SymbolTableRecord record ? record.Name
+            var key = source is SymbolTableRecord record ? record.Key
                 : source.OwnerId.IsNull ? null
                 : (source.Database.GetObject(source.OwnerId) as DBDictionary)?.NameOf(source.ObjectId);
             var existing = owner is DBDictionary d && key != null && d.Contains(key) ? d.GetAt(key)

@@ -9,7 +9,12 @@ namespace Autodesk.AutoCAD.DatabaseServices
 {
     public abstract class SymbolTableRecord : DBObject
     {
-        public string Name { get; set; }
+        private string _name;
+
+        public string Name { get => Read(_name); set => _name = value; }
+
+        /// <summary>The name, for the stand-in's own look-ups, which need no open record.</summary>
+        internal string Key => _name;
     }
 
     /// <summary>A symbol table: records by name (compared without case); erased records drop out.</summary>
@@ -18,10 +23,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
         private List<ObjectId> _records = new List<ObjectId>();
 
         public ObjectId this[string key] =>
-            Records.FirstOrDefault(r => string.Equals(r.Name, key, StringComparison.OrdinalIgnoreCase))?.ObjectId
+            Records.FirstOrDefault(r => string.Equals(r.Key, key, StringComparison.OrdinalIgnoreCase))?.ObjectId
             ?? throw new Runtime.Exception(ErrorStatus.KeyNotFound, key);
 
-        public bool Has(string key) => Records.Any(r => string.Equals(r.Name, key, StringComparison.OrdinalIgnoreCase));
+        public bool Has(string key) => Records.Any(r => string.Equals(r.Key, key, StringComparison.OrdinalIgnoreCase));
 
         public bool Has(ObjectId id) => _records.Contains(id) && !id.IsErased;
 

@@ -20,20 +20,27 @@ namespace Autodesk.AutoCAD.DatabaseServices
             _database = database;
         }
 
-        public Transaction StartTransaction() => new Transaction(_database);
+        /// <summary>The innermost transaction that has not ended, or null.</summary>
+        public Transaction TopTransaction { get; internal set; }
+
+        public Transaction StartTransaction() => TopTransaction = new Transaction(_database, TopTransaction);
 
         public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(_database);
     }
 
-    /// <summary>A transaction: objects are opened through it and closed when it ends. The stand-in changes objects
+    /// <summary>A transaction: objects are opened through it and closed when it ends; a nested one hands them to the
+    /// transaction around it, so they are closed when the outermost ends. The stand-in changes objects
     /// in place, so what was written stays; ending without <see cref="Commit"/> does not roll it back.</summary>
     public class Transaction : IDisposable
     {
         private readonly List<DBObject> _opened = new List<DBObject>();
 
-        internal Transaction(Database database)
+        private readonly Transaction _outer;
+
+        internal Transaction(Database database, Transaction outer = null)
         {
             Database = database;
+            _outer = outer;
         }
 
         internal Database Database { get; }
@@ -70,12 +77,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Dispose()
         {
-            foreach (var obj in _opened)
+            if (_outer != null)
             {
-                obj.Close();
+                _outer._opened.AddRange(_opened);
+            }
+            else
+            {
+                foreach (var obj in _opened)
+                {
+                    obj.Close();
+                }
             }
 
             _opened.Clear();
+            if (Database.TransactionManager.TopTransaction == this)
+            {
+                Database.TransactionManager.TopTransaction = _outer;
+            }
         }
     }
 

@@ -10,6 +10,7 @@ namespace Autodesk.AutoCAD.Runtime
         InvalidExtents,
         FileNotFound,
         UndefinedLineType,
+        NotOpenForRead,
     }
 
     public class Exception : System.Exception

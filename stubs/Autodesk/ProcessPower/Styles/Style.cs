@@ -21,7 +21,9 @@ namespace Autodesk.ProcessPower.Styles
     /// <summary>A P&amp;ID style: the class it serves, its symbol block and its drawing properties.</summary>
     public class Style : DBObject
     {
-        public string Name { get; set; }
+        private string _name;
+
+        public string Name { get => Read(_name); set => _name = value; }
 
         public string Description { get; set; }
 

@@ -5,7 +5,11 @@ namespace Autodesk.ProcessPower.TagFormats
 {
     public class TagFormat : DBObject
     {
-        public string Name { get; set; }
+        private string _name;
+
+        private string _formatString;
+
+        public string Name { get => Read(_name); set => _name = value; }
 
         public string ClassName { get; set; }
 
@@ -14,6 +18,6 @@ namespace Autodesk.ProcessPower.TagFormats
         public int FlagValue { get; set; }
 
         /// <summary>The tag's format, e.g. "[Type]-[Number]".</summary>
-        public string FormatString { get; set; }
+        public string FormatString { get => Read(_formatString); set => _formatString = value; }
     }
 }
