@@ -1,5 +1,7 @@
 using System.IO;
+using System.Globalization;
 using System.Linq;
+using System.Threading;
 using Autodesk.AutoCAD.ApplicationServices.Core;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -45,6 +47,9 @@ namespace FenroNor.AcPlant.Tests
                 try
                 {
                     Assert.Equal(new[] { folder.Path }, Utils.GetAutocadSuportPathCollection(AutoCADVersion.AutoCAD2027, PlantType.Piping));
+                    // a trailing "\..." also trusts the subfolders: the folder itself is kept
+                    Application.SetSystemVariable("TRUSTEDPATHS", Path.Combine(folder.Path, "..."));
+                    Assert.Equal(new[] { folder.Path + Path.DirectorySeparatorChar }, Utils.GetAutocadSuportPathCollection(AutoCADVersion.AutoCAD2027, PlantType.Piping));
                 }
                 finally
                 {
@@ -56,6 +61,7 @@ namespace FenroNor.AcPlant.Tests
         [Fact]
         public void DimensionStringsComeFromTheSymbolsXDataOrTheSpecRow()
         {
+            var culture = Thread.CurrentThread.CurrentCulture;
             using (var folder = new TempFolder())
             {
                 int supportRow = 0;
@@ -66,11 +72,11 @@ namespace FenroNor.AcPlant.Tests
                     WriteSpec(Path.Combine(folder.Path, "Spec Sheets", "CS300.pspx"));
                     var doc = Application.DocumentManager.Add("PIPE001.dwg");
                     var db = doc.Database;
-                    ObjectId support, inline, pipe;
+                    ObjectId support, inline, pipe, halfInch, bare;
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
                         var data = new ResultBuffer(new TypedValue(1001, "PLANTPARTDATA"), new TypedValue(1013, new Point3d(2, 0, 0)), new TypedValue(1070, (short)8961),
-                            new TypedValue(1000, "L"), new TypedValue(1040, 150.0), new TypedValue(1000, "D"), new TypedValue(1040, 50.0),
+                            new TypedValue(1000, "L"), new TypedValue(1040, 150.25), new TypedValue(1000, "D"), new TypedValue(1040, 50.0),
                             new TypedValue(1000, "__selector__"), new TypedValue(1000, "H"), new TypedValue(1040, 1.0));
                         var symbol = SampleDrawing.AddBlock(db, tr, "SUPPORT");
                         tr.GetObject(symbol, OpenMode.ForWrite).XData = data;
@@ -80,25 +86,35 @@ namespace FenroNor.AcPlant.Tests
                         support = modelSpace.AppendEntity(new Support { SymbolId = symbol });
                         inline = modelSpace.AppendEntity(new InlineAsset { SymbolId = dynamicSymbol });
                         pipe = modelSpace.AppendEntity(new Pipe());
-                        var size = ((Pipe)tr.GetObject(pipe, OpenMode.ForWrite)).PartSizeProperties;
-                        size.Spec = "CS300";
-                        size.NominalDiameter = new NominalDiameter("mm", 100);
-                        size.SetPropValue("PartCategory", "Pipe");
-                        size.SetPropValue("ShortDescription", "PIPE, SEAMLESS");
+                        halfInch = modelSpace.AppendEntity(new Pipe());
+                        bare = modelSpace.AppendEntity(new Pipe());
+                        foreach (var (id, diameter) in new[] { (pipe, new NominalDiameter("mm", 100)), (halfInch, new NominalDiameter("in", 0.5)) })
+                        {
+                            var size = ((Pipe)tr.GetObject(id, OpenMode.ForWrite)).PartSizeProperties;
+                            size.Spec = "CS300";
+                            size.NominalDiameter = diameter;
+                            size.SetPropValue("PartCategory", "Pipe");
+                            size.SetPropValue("ShortDescription", "PIPE, SEAMLESS");
+                        }
                         tr.Commit();
                     }
                     var dlm = project.ProjectParts["Piping"].DataLinksManager;
                     dlm.LinkObject(support, supportRow, dlm.GetDrawingId(SampleProject.PipingDrawingGuid));
 
-                    Assert.Equal("L=300,D=100", Utils.GetDimensionsString(supportRow));
+                    // under a culture with decimal commas too, numbers are written and looked up in the invariant form
+                    Thread.CurrentThread.CurrentCulture = new CultureInfo("de-DE");
+                    Assert.Equal("L=300.5,D=100", Utils.GetDimensionsString(supportRow));
                     using (var tr = db.TransactionManager.StartTransaction())
                     {
-                        Assert.Equal("L=300,D=100", Utils.GetDimensionsString((Part)tr.GetObject(inline, OpenMode.ForRead)));
+                        Assert.Equal("L=300.5,D=100", Utils.GetDimensionsString((Part)tr.GetObject(inline, OpenMode.ForRead)));
                         Assert.Equal("OD=114.3,T=6.02", Utils.GetDimensionsString((Part)tr.GetObject(pipe, OpenMode.ForRead)));
+                        Assert.Equal("OD=21.3,T=2.77", Utils.GetDimensionsString((Part)tr.GetObject(halfInch, OpenMode.ForRead)));
+                        Assert.Null(Utils.GetDimensionsString((Part)tr.GetObject(bare, OpenMode.ForRead)));
                     }
                 }
                 finally
                 {
+                    Thread.CurrentThread.CurrentCulture = culture;
                     PlantApplication.CloseProject();
                 }
             }
@@ -205,6 +221,7 @@ namespace FenroNor.AcPlant.Tests
                 var items = SampleProject.AddClass(spec, "EngineeringItems", "PnPBase", "Engineering Items", false, "NominalUnit", "PartCategory", "ShortDescription", "ContentGeometryParamDefinition");
                 items.Columns.Add(new PnPColumn("NominalDiameter", typeof(double), -1));
                 SampleProject.AddRow(spec, "EngineeringItems", ("NominalDiameter", 50.0), ("NominalUnit", "mm"), ("PartCategory", "Pipe"), ("ShortDescription", "PIPE, SEAMLESS"), ("ContentGeometryParamDefinition", "OD=60.3,T=3.91"));
+                SampleProject.AddRow(spec, "EngineeringItems", ("NominalDiameter", 0.5), ("NominalUnit", "in"), ("PartCategory", "Pipe"), ("ShortDescription", "PIPE, SEAMLESS"), ("ContentGeometryParamDefinition", "OD=21.3,T=2.77"));
                 SampleProject.AddRow(spec, "EngineeringItems", ("NominalDiameter", 100.0), ("NominalUnit", "mm"), ("PartCategory", "Pipe"), ("ShortDescription", "PIPE, SEAMLESS"), ("ContentGeometryParamDefinition", "OD=114.3,T=6.02"));
             }
         }

@@ -70,7 +70,7 @@ namespace FenroNor.AcPlant
                 var newPath = path;
 
                 var remove = "...";
-                if (!newPath.EndsWith($"{Path.DirectorySeparatorChar}{remove}"))
+                if (newPath.EndsWith($"{Path.DirectorySeparatorChar}{remove}"))
                 {
                     newPath = path.Replace(remove, String.Empty);
                 }
@@ -106,7 +106,7 @@ namespace FenroNor.AcPlant
 
         public static string GetPipeDimensionsString(Pipe pipe)
         {
-            return GetPartSpecRow(GetPipePartSpec(pipe), pipe)["ContentGeometryParamDefinition"].ToString();
+            return GetPartSpecRow(GetPipePartSpec(pipe), pipe)?["ContentGeometryParamDefinition"].ToString();
         }
         public static string GetDimensionsString(int rowId)
         {
@@ -199,7 +199,7 @@ namespace FenroNor.AcPlant
                 {
                     sb.Append(",");
                 }
-                sb.Append($"{d.Key}={d.Value}");
+                sb.Append(FormattableString.Invariant($"{d.Key}={d.Value}"));
             }
             return sb.ToString();
         }
@@ -217,7 +217,7 @@ namespace FenroNor.AcPlant
             }
             //NominalUnit,NominalDiameter,PartCategory
 
-            var filter = "\"NominalDiameter\"=" + part.PartSizeProperties.NominalDiameter.Value.ToString();
+            var filter = "\"NominalDiameter\"=" + part.PartSizeProperties.NominalDiameter.Value.ToString(System.Globalization.CultureInfo.InvariantCulture);
             filter += " and \"NominalUnit\"='" + part.PartSizeProperties.NominalDiameter.Units + "'";
             filter += " and \"PartCategory\"='" + part.PartSizeProperties.PropValue("PartCategory")?.ToString()?.Replace("'", "''") + "'";
             filter += " and \"ShortDescription\"='" + part.PartSizeProperties.PropValue("ShortDescription")?.ToString()?.Replace("'", "''") + "'";
