@@ -573,6 +573,7 @@ namespace FenroNor.AcPlant
                         if (tagFormat != null && tagFormat.Name == tagName)
                         {
                             //// Return the first tag with that name.
+                            tr.Commit(); // committed, it hands the tag format to the caller's transaction
                             return tagFormat;
                         }
                     }
@@ -635,6 +636,7 @@ namespace FenroNor.AcPlant
                         Style style = tr.GetObject(stylesDict.GetAt(name), OpenMode.ForRead, false) as Style;
                         if (style != null)
                         {
+                            tr.Commit(); // committed, it hands the style to the caller's transaction
                             return style;
                         }
                     }

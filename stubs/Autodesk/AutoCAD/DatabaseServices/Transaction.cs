@@ -28,8 +28,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public OpenCloseTransaction StartOpenCloseTransaction() => new OpenCloseTransaction(_database);
     }
 
-    /// <summary>A transaction: objects are opened through it and closed when it ends; a nested one hands them to the
-    /// transaction around it, so they are closed when the outermost ends. The stand-in changes objects
+    /// <summary>A transaction: objects are opened through it and closed when it ends; a nested one that commits hands them
+    /// to the transaction around it, so they are closed when the outermost ends. The stand-in changes objects
     /// in place, so what was written stays; ending without <see cref="Commit"/> does not roll it back.</summary>
     public class Transaction : IDisposable
     {
@@ -72,21 +72,20 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public void Commit()
         {
+            if (_outer != null)
+            {
+                _outer._opened.AddRange(_opened);
+                _opened.Clear();
+            }
+
             Dispose();
         }
 
         public void Dispose()
         {
-            if (_outer != null)
+            foreach (var obj in _opened)
             {
-                _outer._opened.AddRange(_opened);
-            }
-            else
-            {
-                foreach (var obj in _opened)
-                {
-                    obj.Close();
-                }
+                obj.Close();
             }
 
             _opened.Clear();
