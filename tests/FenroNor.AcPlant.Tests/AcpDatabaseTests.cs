@@ -1,6 +1,7 @@
 using System.IO;
 using Autodesk.ProcessPower.DataObjects;
 using FenroNor.AcPlant.ACP;
+using FenroNor.AcPlant.Database;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.ACP;
 using FenroNor.PlantToolResources.Resources;
@@ -61,6 +62,19 @@ namespace FenroNor.AcPlant.Tests
                 p.Acp.EnsureMigratedPnpIdsTable();
                 Assert.True(acp.Tables["ACPMigratedPnpIds"].AllColumns.Contains(ACPDatabase.MigratedPnpIdsTableOldCol));
                 Assert.True(acp.Tables["ACPMigratedPnpIds"].AllColumns.Contains(ACPDatabase.MigratedPnpIdsTableNewCol));
+            }
+        }
+
+        [Fact]
+        public void AcpDatabaseIsReadAgainWithoutReplacingTheCurrentPlantDatabase()
+        {
+            using (var folder = new TempFolder())
+            using (var p = SampleProject.OpenForAcp(SampleProject.CreateForAcp(folder.Path)))
+            {
+                var current = PlantDatabase.Instance;
+                PlantDatabase.ACPProcessPower = null;
+                Assert.Equal(p.Pnp.Name, PlantDatabase.ACPProcessPower.Name);
+                Assert.Same(current, PlantDatabase.Instance);
             }
         }
 
@@ -315,8 +329,11 @@ namespace FenroNor.AcPlant.Tests
                 p.Acp.SetObjectProperty(gnpo, "Tag", "P-500");
                 var owner = p.AddNpo("Pump", false);
                 var owned = p.AddNpo("Pump", false);
+                var onOther = p.AddNpo("Pump", false);
                 p.Acp.AddRelationship(owner, gnpo);
                 p.Acp.AddRelationship(gnpo, owned);
+                p.Acp.AddRelationship(gnpo, onOther);
+                p.Pnp.Tables["PnPDataLinks"].Select("RowId=" + onOther.RowId)[0]["DwgId"] = SampleProject.AddRow(p.Pnp, "PnPDrawings", ("PnPDrawingGuid", Guid.NewGuid().ToString()));
                 var placed = Place(p, "Pump", 0x500);
 
                 p.Acp.HandleGNPOPlaced(Dwg, gnpo, placed);
@@ -325,8 +342,8 @@ namespace FenroNor.AcPlant.Tests
                 Assert.Empty(p.Pnp.Tables["PnPTagRegistry"].Select());
                 Assert.Equal(PlantObjectType.PO, p.Acp.GetObjectType((int)placed.RowId));
                 Assert.Equal(new[] { owner }, p.Acp.GetOwners(placed));
-                Assert.Equal(new[] { owned }, p.Acp.GetOwnedObjects(placed));
-                Assert.Equal(new[] { DrawingRow(p) }, DwgIdsOf(p, owned));
+                Assert.Equal(new[] { owned, onOther }, p.Acp.GetOwnedObjects(placed));
+                Assert.Equal(new[] { DrawingRow(p) }, DwgIdsOf(p, owned).Concat(DwgIdsOf(p, onOther)).Distinct());
                 Assert.True(p.Acp.HasGNPOChanges(Dwg));
             }
         }
@@ -410,6 +427,7 @@ namespace FenroNor.AcPlant.Tests
 
                     var owner = p.Acp.GenerateId(migrated[legacy.Owner]);
                     var owned = p.Acp.GenerateId(migrated[legacy.Owned]);
+                    Assert.Equal("Blower", p.Pnp.Tables["Blower"].GetTableAttributeValue(PnPDatabase.DisplayNameAttribute));
                     Assert.Equal(("Blower", PlantObjectType.GNPO, "B-201"), (owner.ClassName, owner.ObjectType, p.Acp.GetObjectProperty(owner, "Tag")));
                     Assert.Equal(("Blower", PlantObjectType.NGNPO, "B-202"), (owned.ClassName, owned.ObjectType, p.Acp.GetObjectProperty(owned, "Tag")));
                     Assert.Equal(new[] { DrawingRow(p) }, DwgIdsOf(p, owner));
@@ -443,7 +461,6 @@ namespace FenroNor.AcPlant.Tests
                     bool? isChecked = null;
                     PnPRow[] rows = null;
                     ACPDatabase.StatusFromDbSet("PnId", ACPDatabase.BoltDataSyncedMarker, value, ref isChecked, ref rows);
-                    isChecked = null;
                     Assert.Equal(value, ACPDatabase.StatusFromDbGet("PnId", ACPDatabase.BoltDataSyncedMarker, ref isChecked, ref rows));
                 }
                 Assert.False(ACPDatabase.IsMigrateToPnPGuid(p.Pnp));

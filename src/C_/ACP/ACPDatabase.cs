@@ -497,7 +497,7 @@ namespace FenroNor.AcPlant.ACP
                                 if (dwgRow is { })
                                 {
                                     string pnpDwgGuid = (string)dwgRow["PnPDrawingGuid"];
-                                    if (poDwgGuid.Equals(gnpoDwgGuid))
+                                    if (poDwgGuid.Equals(pnpDwgGuid))
                                     {
                                         isFirstTime = false;
                                     }

@@ -495,7 +495,7 @@ namespace FenroNor.AcPlant.ACP
       {
         if (!string.IsNullOrEmpty(attrname))
         {
-          newTable.SetTableAttribute(attrname, newTable.GetTableAttributeValue(attrname), newTable.GetTableAttributeType(attrname));
+          newTable.SetTableAttribute(attrname, sourceTbl.GetTableAttributeValue(attrname), sourceTbl.GetTableAttributeType(attrname));
         }
       }
 

@@ -3484,11 +3484,13 @@ namespace FenroNor.AcPlant.Database
                             {
                                 PnPDatabase pnpDatabase = prjPnId.DataLinksManager.GetPnPDatabase();
                                 StandardType standardType = PlantUtils.GetStandardTypeFromString(ProjectUtils.GetProjectStandardType(prjPnId));
+                                PlantDatabase currentInstance = Instance;
                                 INPOUtils currentNpoxUtils = Instance?.NPOxUtils;
                                 PlantDatabase pdb = new PlantDatabase(pnpDatabase, standardType, null, "PnId", plantProj.ProjectFolderPath, true)
                                 {
                                     NPOxUtils = currentNpoxUtils
                                 };
+                                Instance = currentInstance; // the database read here is no project's current one
                                 acpDb = pdb.ACPDatabaseInternal;
                                 if (acpDb == null)
                                 {

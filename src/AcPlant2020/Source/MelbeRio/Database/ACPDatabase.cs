@@ -552,6 +552,7 @@ namespace FenroNor.AcPlant.ACP
 						statusCheckedRow.Delete();
 					}
 				}
+				isStatusChecked = false;
 			}
 
 			if (changedRowIds.Count > 0)
