@@ -2,6 +2,7 @@ using System.IO;
 using System.Linq;
 using System.Xml.Linq;
 using Autodesk.ProcessPower.DataObjects;
+using Autodesk.ProcessPower.PlantInstance;
 using FenroNor.AcPlant.Database;
 using FenroNor.AcPlant.Project;
 using FenroNor.AcPlantCommon;
@@ -34,6 +35,28 @@ namespace FenroNor.AcPlant.Tests
                 new XElement("TagFormat", new XAttribute("Name", formatName), new XAttribute("ClassName", "Pump"), new XAttribute("FormatString", "P-[SEQ]"))));
             SampleProject.WriteFile(folder, Path.Combine("ACPlantTools", "PIDStyleDefinitions.xml"), new XElement("PIDStyleDefinitions",
                 new XElement("PIDStyleDefinition", new XAttribute("ClassName", "Pump"), new XAttribute("StyleName", "PumpStyle"), new XAttribute("SymbolName", "CentrifugalPump"))));
+        }
+
+        [Fact]
+        public void PidTagFormatsAreReadFromTheOpenProjectsSymbolDrawing()
+        {
+            using (var folder = new TempFolder())
+            {
+                var project = PlantApplication.OpenProject(SampleProject.Create(folder.Path));
+                try
+                {
+                    project.ProjectParts["PnId"].SymbolAndStyleDwg = SampleDrawing.Create();
+                    using (var db = new PlantDatabase(Path.Combine(folder.Path, SampleProject.DatabaseFile), null, SampleProject.Name, "PnId", folder.Path, null, null))
+                    {
+                        Assert.Equal("P-[Number]", db.GetTagFormatByName(SampleDrawing.TagFormatName).FormatString);
+                        Assert.Equal(new[] { SampleDrawing.TagFormatName }, db.GetTagFormatNamesForClassHierarchy(db.GetClassDefinition("Pump")));
+                    }
+                }
+                finally
+                {
+                    PlantApplication.CloseProject();
+                }
+            }
         }
 
         [Fact]

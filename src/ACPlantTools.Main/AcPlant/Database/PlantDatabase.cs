@@ -2121,6 +2121,7 @@ namespace FenroNor.AcPlant.Database
                 return null;
             }
 
+            using var tr = project.SymbolAndStyleDwg.TransactionManager.StartTransaction(); // the tag formats read below stay open until it ends
             List<Autodesk.ProcessPower.TagFormats.TagFormat> live = StyleTagUtils.GetTagFormats(project.SymbolAndStyleDwg);
             _liveSourceAvailable = true;
             sourceWorked = true;
@@ -2147,6 +2148,7 @@ namespace FenroNor.AcPlant.Database
                 return false;
             }
 
+            using var tr = project.SymbolAndStyleDwg.TransactionManager.StartTransaction(); // the tag formats read below stay open until it ends
             List<Autodesk.ProcessPower.TagFormats.TagFormat> live = StyleTagUtils.GetTagFormats(project.SymbolAndStyleDwg);
             _liveSourceAvailable = true;
 
