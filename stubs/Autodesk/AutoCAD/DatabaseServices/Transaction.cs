@@ -21,7 +21,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         /// <summary>The innermost transaction that has not ended, or null.</summary>
-        public Transaction TopTransaction { get; internal set; }
+        internal Transaction TopTransaction { get; set; }
 
         public Transaction StartTransaction() => TopTransaction = new Transaction(_database, TopTransaction);
 
