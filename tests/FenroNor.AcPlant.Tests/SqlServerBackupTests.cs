@@ -49,7 +49,7 @@ namespace FenroNor.AcPlant.Tests
                 using (var connection = SqlServerHelper.OpenConnection(master))
                 {
                     new SqlCommand($"CREATE DATABASE [{other}]", connection).ExecuteNonQuery();
-                    var file = SqlServerHelper.GetDefaultBackupFilePath(Path.Combine(ServerFolder, "Backup"), builder.InitialCatalog);
+                    var file = SqlServerHelper.GetDefaultBackupFilePath(SqlServerHelper.GetDatabaseDefaultLocation(connection, FenroNor.BelvoVia.ExternalData.DatabaseLocationTypes.Backup), builder.InitialCatalog);
                     SqlServerHelper.BackupDatabase(connection, other, file, "other", FenroNor.BelvoVia.ExternalData.BackupCompressionTypes.DefaultSettings);
                 }
 
