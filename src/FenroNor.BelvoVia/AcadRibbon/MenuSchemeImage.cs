@@ -7,8 +7,6 @@ using FenroNor.AcPlantCommon;
 using FenroNor.PlantToolLogger;
 using log4net;
 
-using AutodeskImageFormat = System.Drawing.Imaging;
-
 namespace FenroNor.BelvoVia.AcadRibbon
 {
   public class MenuSchemeImage
@@ -112,7 +110,7 @@ namespace FenroNor.BelvoVia.AcadRibbon
     {
       using (MemoryStream memory = new MemoryStream())
       {
-        image.Save(memory, AutodeskImageFormat.ImageFormat.Png);
+        image.Save(memory, ImageFormat.Png);
         memory.Seek(0, SeekOrigin.Begin);
 
         var bitmapimage = new BitmapImage();
