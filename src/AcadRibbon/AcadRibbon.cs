@@ -97,7 +97,6 @@ namespace FenroNor.AcPlant.AcadRibbon
             if ((parent == null) || (menuMacro == null)) return;
             menuMacro.ResourceManager = resourceManager;
             menuMacro.ResourceCulture = culture;
-            string uid = menuMacro.UID;
 
             switch (menuMacro.Type)
             {
@@ -723,7 +722,6 @@ namespace FenroNor.AcPlant.AcadRibbon
             foreach (var item in SchemeImagesByKey)
             {
                 var uid = item.Key;
-                var objectKey = item.Value.ObjectKey;
                 var ribbonItem = ribbonControl.FindItem(uid, false, true) as Autodesk.Windows.RibbonItem;
                 if (ribbonItem != null)
                 {
@@ -875,7 +873,6 @@ namespace FenroNor.AcPlant.AcadRibbon
                     {
                         if (ribbonControl.FindItem(uid, false, true) is Autodesk.Windows.RibbonItem ribbonItem)
                         {
-                            var name = ribbonItem.Name;
                             if ((ignoreObjectKeys == null) || (!ignoreObjectKeys.Contains(menuMacro.ObjectKey)))
                             {
                                 ribbonItem.IsEnabled = enable;
