@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PnP3dObjects;
 using Microsoft.Win32;
-using ExternalDataSource = FenroNor.AcPlant.ExternalData.ExternalDataSourceImp;
 
 namespace FenroNor.AcPlant.ExternalData
 {
@@ -98,7 +97,7 @@ namespace FenroNor.AcPlant.ExternalData
 
         #endregion
 
-        private readonly ExternalDataSource _extDataSource;
+        private readonly ExternalDataSourceImp _extDataSource;
         private readonly string _externalTableName;
         private DataTable _externalDataTable;
         private readonly IDataFilter _dataFilter;
@@ -113,7 +112,7 @@ namespace FenroNor.AcPlant.ExternalData
         
         #region Construction & Disposal
 
-        public ExternalDataSelector(ExternalDataSource extDataSource, IDataFilter dataFilter, string externalTableName)
+        public ExternalDataSelector(ExternalDataSourceImp extDataSource, IDataFilter dataFilter, string externalTableName)
         {
             _extDataSource = extDataSource;
             _dataFilter = dataFilter;
