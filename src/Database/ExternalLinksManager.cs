@@ -143,7 +143,7 @@ namespace FenroNor.AcPlant.Database
 
         public string XdbConfigFilePath { get; private set; }
 
-        public static bool Dummy_ValidateExtensionLinkExternalColumnName(string columnName, string linkName)
+        public static bool ValidateExtensionLinkExternalColumnName(string columnName, string linkName)
         {
             bool isValid = true;
 
@@ -238,7 +238,7 @@ namespace FenroNor.AcPlant.Database
                     {
                         continue;
                     }
-                    if (!ExternalLinksManager.Dummy_ValidateExtensionLinkExternalColumnName(extColInfo.Value, linkConfig.Name))
+                    if (!ExternalLinksManager.ValidateExtensionLinkExternalColumnName(extColInfo.Value, linkConfig.Name))
                     {
                         if (_notValidColumnNames == null)
                         {
