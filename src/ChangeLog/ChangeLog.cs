@@ -239,9 +239,9 @@ namespace FenroNor.AcPlant.ChangeLog
             return _dbProcessor.ExecuteQuery(query);
         }
 
-        void OnCreatingIndex(string indexName)
+        void OnCreatingIndex(string column)
         {
-            CreatingIndex?.Invoke(this, indexName);
+            CreatingIndex?.Invoke(this, column);
         }
 
         void OnIndexCreated(string e)

@@ -63,8 +63,8 @@ namespace FenroNor.AcPlant.ChangeLog
             {
                 while (reader.Read())
                 {
-                    var rowGuid = reader.GetGuid(0);
-                    petGuids.Add(rowGuid.ToString());
+                    var petGuid = reader.GetGuid(0);
+                    petGuids.Add(petGuid.ToString());
                 }
             }
 
@@ -90,7 +90,7 @@ namespace FenroNor.AcPlant.ChangeLog
         List<PnPRow> GetRows(List<string> petGuids)
         {
             var db = ((PlantDatabase) _database).PnPDatabase;
-            var list = new HashSet<string>(petGuids);
+            var remainingPetGuids = new HashSet<string>(petGuids);
             
             var parentTables = _parentTables[_projectPart.PartType];
             
@@ -103,25 +103,25 @@ namespace FenroNor.AcPlant.ChangeLog
             
             foreach (var parentTable in parentTables)
             {
-                if (list.Count == 0)
+                if (remainingPetGuids.Count == 0)
                     continue;
                 
                 var pntRows = db.Tables[parentTable].Select(null, columnsToRetrieve);
 
                 foreach (var row in pntRows )
                 {
-                    if (list.Count == 0)
+                    if (remainingPetGuids.Count == 0)
                         break;
                     
                     var petGuid = row["PET_GUID"]?.ToString();
 
-                    if (!list.Contains(petGuid))
+                    if (!remainingPetGuids.Contains(petGuid))
                     {
                         continue;
                     }
                     
                     rows.Add(row);
-                    list.Remove(petGuid);
+                    remainingPetGuids.Remove(petGuid);
                 }
             }
 

@@ -107,11 +107,11 @@ namespace FenroNor.AcPlant.Database
             {
                 PnPDatabaseLink sourceLink = PnPDatabaseLink.FromXmlFile(sourceLinkPath);
 
-                string connectionString = sourceLink.GetParameter("Initial Catalog").ToString();
-                connectionString = connectionString.Replace("PnId", System.IO.Path.GetFileNameWithoutExtension(destination));
+                string catalog = sourceLink.GetParameter("Initial Catalog").ToString();
+                catalog = catalog.Replace("PnId", System.IO.Path.GetFileNameWithoutExtension(destination));
 
 
-                sourceLink.SetParameter("Initial Catalog", connectionString);
+                sourceLink.SetParameter("Initial Catalog", catalog);
                 System.IO.Directory.CreateDirectory(System.IO.Path.GetDirectoryName(destination));
                 sourceLink.ToXmlFile(destination);
 
@@ -130,9 +130,9 @@ namespace FenroNor.AcPlant.Database
 
             try
             {
-                string connectionString = sourceLink.GetParameter("Initial Catalog").ToString();
-                connectionString = connectionString.Replace("PnId", System.IO.Path.GetFileNameWithoutExtension(destination));
-                sourceLink.SetParameter("Initial Catalog", connectionString);
+                string catalog = sourceLink.GetParameter("Initial Catalog").ToString();
+                catalog = catalog.Replace("PnId", System.IO.Path.GetFileNameWithoutExtension(destination));
+                sourceLink.SetParameter("Initial Catalog", catalog);
                 sourceLink.ToXmlFile(destination);
             }
             catch

@@ -87,13 +87,13 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
         try
         {
             // Not connected to the DB to check for DB existence, so use sys.Databases to check for DB existence.
-            var table = "select * from sys.Databases where Name=@name";
+            var query = "select * from sys.Databases where Name=@name";
             DbConnectionStringBuilder builder = new SqlConnectionStringBuilder(connectionString);
             builder.Remove("Initial Catalog");
             var result = new DataTable();
             using (var connection = new SqlConnection(builder.ConnectionString))
             {
-                var command = new SqlCommand(table, connection);
+                var command = new SqlCommand(query, connection);
                 command.Parameters.AddWithValue("@name", (object)_dbName ?? DBNull.Value);
                 connection.Open();
                 var reader = command.ExecuteReader();
@@ -134,8 +134,8 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
 
     public override bool ContainsColumn(string tableName, string name)
     {
-        var tables = DbConnection.GetSchema("COLUMNS").Select($"COLUMN_NAME = '{name}' AND TABLE_NAME = '{tableName}'");
-        return tables.Length != 0;
+        var rows = DbConnection.GetSchema("COLUMNS").Select($"COLUMN_NAME = '{name}' AND TABLE_NAME = '{tableName}'");
+        return rows.Length != 0;
     }
 
     public override void CreateDataBase()
@@ -280,13 +280,13 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
 
     public override void Insert(string tableName, Dictionary<string, object> data)
     {
-        var constaraintFields = GetConstraintFields(tableName);
+        var constraintFields = GetConstraintFields(tableName);
         var tableAlias = "[Target]";
         var sourceAlias = "[Source]";
         var columnAliases = new List<string>();
         var columnAliasClause = "";
 
-        var colmnNames = new List<string>();
+        var columnNames = new List<string>();
         var columnNameClause = "";
 
         var columnEqualsClause = new List<string>();
@@ -296,7 +296,7 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
         var columnConstraintUpdateClauseText = "";
 
         var insertColumnClause = new List<string>();
-        var insertColClosureText = "";
+        var insertColumnClauseText = "";
 
         var insertcolumnValueClause = new List<string>();
         var columnValues = "";
@@ -309,10 +309,10 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
             var value = entry.Value;
             if (value is null) value = DBNull.Value;
             command.Parameters.AddWithValue(columnAlias, value);
-            if (constaraintFields.Contains(entry.Key))
+            if (constraintFields.Contains(entry.Key))
             {
                 columnAliases.Add(columnAlias);
-                colmnNames.Add(columnName);
+                columnNames.Add(columnName);
 
                 columnEqualsClause.Add(tableAlias + "." + columnName + "=" + sourceAlias + "." + columnName);
             }
@@ -323,10 +323,10 @@ public class MSSqlDBProcessor(string dbName, string user, string password) : ADB
         }
 
         columnAliasClause = string.Join(",", columnAliases);
-        columnNameClause = string.Join(",", colmnNames);
+        columnNameClause = string.Join(",", columnNames);
         columnEqualsCondition = string.Join(" AND ", columnEqualsClause);
         columnConstraintUpdateClauseText = string.Join(",", columnConstraintUpdateClause);
-        insertColClosureText = string.Join(",", insertColumnClause);
+        insertColumnClauseText = string.Join(",", insertColumnClause);
         columnValues = string.Join(",", insertcolumnValueClause);
 
         var queryText = $@"MERGE {tableName} AS {tableAlias}
@@ -334,14 +334,14 @@ USING (SELECT {columnAliasClause})
 AS {sourceAlias} ({columnNameClause})
 ON({columnEqualsCondition})
 WHEN MATCHED THEN  UPDATE SET {columnConstraintUpdateClauseText}
-WHEN NOT MATCHED THEN  INSERT ({insertColClosureText})
+WHEN NOT MATCHED THEN  INSERT ({insertColumnClauseText})
 VALUES ({columnValues});";
 
        
-        if (constaraintFields == null || constaraintFields.Count == 0)
+        if (constraintFields == null || constraintFields.Count == 0)
         {
           queryText =
-            $@"INSERT INTO {tableName} ({insertColClosureText}) VALUES ({columnValues})";
+            $@"INSERT INTO {tableName} ({insertColumnClauseText}) VALUES ({columnValues})";
        }
         command.CommandText = queryText;
         command.Connection = DbConnection;

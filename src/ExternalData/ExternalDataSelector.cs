@@ -512,20 +512,20 @@ namespace FenroNor.AcPlant.ExternalData
         public bool SetExternalColumnValue(IPropertyAccessor propAccessor, string classProperty, object value, object currentvalue)
         {
             //Find first write back mapping for this class property
-            string pathColumn = null;
+            string externalColumn = null;
             foreach (MappedColumn mappedColumn in _mappedColumns)
             {
                 if (mappedColumn.ClassColumn == classProperty)
                 {
                     if (mappedColumn.WriteBack)
 					{
-						pathColumn = mappedColumn.ExternalColumn;
+						externalColumn = mappedColumn.ExternalColumn;
 					}
 					break;
                 }
             }
 
-            if (string.IsNullOrEmpty(pathColumn))
+            if (string.IsNullOrEmpty(externalColumn))
             {
                 return false;
             }
@@ -553,27 +553,27 @@ namespace FenroNor.AcPlant.ExternalData
             }
             
             //2. Set external column value
-            if (matchingRow != null && !Utils.AreEqual(matchingRow[pathColumn], value))
+            if (matchingRow != null && !Utils.AreEqual(matchingRow[externalColumn], value))
             {
                 //open edit mode
                 try
                 {
                     matchingRow.BeginEdit();
-                    matchingRow[pathColumn] = value;
+                    matchingRow[externalColumn] = value;
                     matchingRow.EndEdit();
 
                     //a cell is being changed for the first time
                     if (_changedRows.ContainsKey(matchingRow))
                     {
-                        if (!_changedRows[matchingRow].Contains(pathColumn))
+                        if (!_changedRows[matchingRow].Contains(externalColumn))
                         {
-                            _changedRows[matchingRow].Add(pathColumn);
+                            _changedRows[matchingRow].Add(externalColumn);
                         }
                     }
                     else //a new row is being changed
                     {
                         StringCollection stringColl = new StringCollection();
-                        stringColl.Add(pathColumn);
+                        stringColl.Add(externalColumn);
 
                         _changedRows.Add(matchingRow, stringColl);
                     }

@@ -174,23 +174,23 @@ namespace FenroNor.AcPlant.ExternalData
             string query = "RESTORE HEADERONLY FROM DISK = @FilePath";
             SqlDataAdapter adapter = new SqlDataAdapter(query, connection);
             adapter.SelectCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
-            DataTable dataSet = new DataTable();
-            adapter.Fill(dataSet);
+            DataTable backupSets = new DataTable();
+            adapter.Fill(backupSets);
 
-            int count = dataSet.Rows.Count;
-            int backupNameColumnIndex = dataSet.Columns.IndexOf("BackupName");
-            int positionColumnIndex = dataSet.Columns.IndexOf("Position");
+            int count = backupSets.Rows.Count;
+            int backupNameColumnIndex = backupSets.Columns.IndexOf("BackupName");
+            int positionColumnIndex = backupSets.Columns.IndexOf("Position");
             if (backupNameColumnIndex >= 0 &&
                 positionColumnIndex >= 0 &&
                 count > 0)
             {
                 for (int row = count - 1; row >= 0; row--)
                 {
-                    if (string.Equals(backupName, dataSet.Rows[row][backupNameColumnIndex] as string))
-                        return Convert.ToInt32(dataSet.Rows[row][positionColumnIndex]); ;
+                    if (string.Equals(backupName, backupSets.Rows[row][backupNameColumnIndex] as string))
+                        return Convert.ToInt32(backupSets.Rows[row][positionColumnIndex]); ;
                 }
                 if (lastPositionIfNotFound)
-                    return Convert.ToInt32(dataSet.Rows[count -1][positionColumnIndex]);
+                    return Convert.ToInt32(backupSets.Rows[count -1][positionColumnIndex]);
             }
             return -1;
         }
@@ -312,12 +312,12 @@ namespace FenroNor.AcPlant.ExternalData
 
         public static void CreateDirectory( SqlConnection connection, string directoryPath)
         {
-            SqlCommand regCommand = new SqlCommand("master.dbo.xp_create_subdir", connection);
-            regCommand.CommandType = CommandType.StoredProcedure;
+            SqlCommand command = new SqlCommand("master.dbo.xp_create_subdir", connection);
+            command.CommandType = CommandType.StoredProcedure;
             string directoryPathVarName = "@Path";
-            regCommand.Parameters.Add(directoryPathVarName, SqlDbType.VarChar, 512);
-            regCommand.Parameters[directoryPathVarName].Value = directoryPath;
-            regCommand.ExecuteNonQuery();
+            command.Parameters.Add(directoryPathVarName, SqlDbType.VarChar, 512);
+            command.Parameters[directoryPathVarName].Value = directoryPath;
+            command.ExecuteNonQuery();
         }
     }
 }
