@@ -181,9 +181,7 @@ namespace FenroNor.AcPlant.ChangeLog
                     // Some are even not unique at all.
                     query.Append($"WHERE {TableColumns.PlantToolsName} = '{PlantToolsName.PET}' AND {TableColumns.GUID} IN ({petGuidsString})");
 
-                    var query2 = query.ToString();
-
-                    _dbProcessor.ExecuteNonQuery(query2);                    
+                    _dbProcessor.ExecuteNonQuery(query.ToString());                    
                 }
             }
             

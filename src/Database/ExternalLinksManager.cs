@@ -211,7 +211,6 @@ namespace FenroNor.AcPlant.Database
                         };
                         if (linkConfig.DataSourceParameters != null && linkConfig.DataSourceParameters.Count > 0)
                         {
-                            Autodesk.ProcessPower.DataObjects.PnPXDbConnectionParameters pnpXDbConnectionParameters = new Autodesk.ProcessPower.DataObjects.PnPXDbConnectionParameters();
                             foreach (var parameter in linkConfig.DataSourceParameters)
                             {
                                 pnpXDbDatasource.Parameters.Add(new Autodesk.ProcessPower.DataObjects.PnPXDbConnectionParameter(parameter.Key, parameter.Value));
@@ -396,7 +395,7 @@ namespace FenroNor.AcPlant.Database
                         }
                     }
 
-                    xDbReferenceInfo = new XDbReferenceInfo(reference, syncMode, linkConfig.WriteBack); ;
+                    xDbReferenceInfo = new XDbReferenceInfo(reference, syncMode, linkConfig.WriteBack);
                     xdbReferenceInfosList.Add(xDbReferenceInfo);
 
                     if (reference.Validate() == Autodesk.ProcessPower.DataObjects.PnPXDbValidationResult.TableNotFound)

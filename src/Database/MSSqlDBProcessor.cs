@@ -346,7 +346,7 @@ VALUES ({columnValues});";
         command.CommandText = queryText;
         command.Connection = DbConnection;
         command.Transaction = _transaction;
-        var result = command.ExecuteNonQuery();
+        command.ExecuteNonQuery();
     }
 
     public override void Insert(string tableName, List<Dictionary<string, object>> records)

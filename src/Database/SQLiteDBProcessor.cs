@@ -173,11 +173,9 @@ namespace FenroNor.AcPlant.Database
         /// <param name="data">The data, containing the column and values</param>
         public override void Insert(string tableName, Dictionary<string, object> data)
         {
-            string nameColumns = string.Join(", ", 
-                new List<string>(data.Keys).ToArray().Select(o => o.ToString()).ToArray());
+            string nameColumns = string.Join(", ", data.Keys);
 
-            var nameParamColumns = "@" + string.Join(", @", 
-                new List<string>(data.Keys).ToArray());
+            var nameParamColumns = "@" + string.Join(", @", data.Keys);
 
             SQLiteCommand command = new SQLiteCommand(string.Format("INSERT INTO {0} ({1}) VALUES ({2})",
                 tableName, nameColumns, nameParamColumns), DbConnection);
@@ -426,8 +424,7 @@ namespace FenroNor.AcPlant.Database
         public override IDataReader ExecuteReader(string query)
         {
             SQLiteCommand command = new SQLiteCommand(query, DbConnection);
-            var dr = command.ExecuteReader();
-            return dr;
+            return command.ExecuteReader();
         }
         
         /// <summary>

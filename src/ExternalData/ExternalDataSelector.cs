@@ -363,9 +363,7 @@ namespace FenroNor.AcPlant.ExternalData
                 }
             }
             
-            DataRow[] retValue = _dataFilter.SelectRows(_externalDataTable, row, allLinkedValuesMustBePresent);
-            
-            return retValue;
+            return _dataFilter.SelectRows(_externalDataTable, row, allLinkedValuesMustBePresent);
         }
 
         /// <summary>

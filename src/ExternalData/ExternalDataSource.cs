@@ -309,8 +309,7 @@ namespace FenroNor.AcPlant.ExternalData
             // Remove the decoration from the column names.
             foreach (DataColumn column in table.Columns)
             {
-                string newName = UnDecorateColumnName(column.ColumnName);
-                column.ColumnName = newName;
+                column.ColumnName = UnDecorateColumnName(column.ColumnName);
             }
             return table;
         }

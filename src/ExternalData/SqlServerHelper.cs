@@ -156,7 +156,7 @@ namespace FenroNor.AcPlant.ExternalData
 
                 //create the command
                 SqlCommand backupCommand = new SqlCommand(query, connection);
-                backupCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
+                backupCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
                 if (!string.IsNullOrEmpty(backupName))
                     backupCommand.Parameters.AddWithValue("@BackupName", backupName);
                 backupCommand.ExecuteNonQuery();
@@ -173,7 +173,7 @@ namespace FenroNor.AcPlant.ExternalData
             //get the header data
             string query = "RESTORE HEADERONLY FROM DISK = @FilePath";
             SqlDataAdapter adapter = new SqlDataAdapter(query, connection);
-            adapter.SelectCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
+            adapter.SelectCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
             DataTable backupSets = new DataTable();
             adapter.Fill(backupSets);
 
@@ -187,7 +187,7 @@ namespace FenroNor.AcPlant.ExternalData
                 for (int row = count - 1; row >= 0; row--)
                 {
                     if (string.Equals(backupName, backupSets.Rows[row][backupNameColumnIndex] as string))
-                        return Convert.ToInt32(backupSets.Rows[row][positionColumnIndex]); ;
+                        return Convert.ToInt32(backupSets.Rows[row][positionColumnIndex]);
                 }
                 if (lastPositionIfNotFound)
                     return Convert.ToInt32(backupSets.Rows[count -1][positionColumnIndex]);
@@ -220,7 +220,7 @@ namespace FenroNor.AcPlant.ExternalData
             commands.Add(new SqlCommand(commandText, connection));
             commandText = $"RESTORE DATABASE {QuoteName(databaseName)} FROM DISK = @FilePath WITH FILE = {position}";
             SqlCommand restoreCommand = new SqlCommand(commandText, connection);
-            restoreCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
+            restoreCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
             commands.Add(restoreCommand);
             commandText = "ALTER DATABASE " + QuoteName(databaseName) + " SET MULTI_USER";
             commands.Add(new SqlCommand(commandText, connection));
