@@ -12,7 +12,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.ProcessPower.DataObjects;
 using Autodesk.ProcessPower.PnP3dObjects;
 using Microsoft.Win32;
-using ExternalDataSource = FenroNor.AcPlant.ExternalData.ExternalDataSourceImp;
 
 namespace FenroNor.AcPlant.ExternalData
 {
@@ -98,7 +97,7 @@ namespace FenroNor.AcPlant.ExternalData
 
         #endregion
 
-        private readonly ExternalDataSource _extDataSource;
+        private readonly ExternalDataSourceImp _extDataSource;
         private readonly string _externalTableName;
         private DataTable _externalDataTable;
         private readonly IDataFilter _dataFilter;
@@ -113,7 +112,7 @@ namespace FenroNor.AcPlant.ExternalData
         
         #region Construction & Disposal
 
-        public ExternalDataSelector(ExternalDataSource extDataSource, IDataFilter dataFilter, string externalTableName)
+        public ExternalDataSelector(ExternalDataSourceImp extDataSource, IDataFilter dataFilter, string externalTableName)
         {
             _extDataSource = extDataSource;
             _dataFilter = dataFilter;
@@ -364,9 +363,7 @@ namespace FenroNor.AcPlant.ExternalData
                 }
             }
             
-            DataRow[] retValue = _dataFilter.SelectRows(_externalDataTable, row, allLinkedValuesMustBePresent);
-            
-            return retValue;
+            return _dataFilter.SelectRows(_externalDataTable, row, allLinkedValuesMustBePresent);
         }
 
         /// <summary>
@@ -513,20 +510,20 @@ namespace FenroNor.AcPlant.ExternalData
         public bool SetExternalColumnValue(IPropertyAccessor propAccessor, string classProperty, object value, object currentvalue)
         {
             //Find first write back mapping for this class property
-            string pathColumn = null;
+            string externalColumn = null;
             foreach (MappedColumn mappedColumn in _mappedColumns)
             {
                 if (mappedColumn.ClassColumn == classProperty)
                 {
                     if (mappedColumn.WriteBack)
 					{
-						pathColumn = mappedColumn.ExternalColumn;
+						externalColumn = mappedColumn.ExternalColumn;
 					}
 					break;
                 }
             }
 
-            if (string.IsNullOrEmpty(pathColumn))
+            if (string.IsNullOrEmpty(externalColumn))
             {
                 return false;
             }
@@ -554,27 +551,27 @@ namespace FenroNor.AcPlant.ExternalData
             }
             
             //2. Set external column value
-            if (matchingRow != null && !Utils.AreEqual(matchingRow[pathColumn], value))
+            if (matchingRow != null && !Utils.AreEqual(matchingRow[externalColumn], value))
             {
                 //open edit mode
                 try
                 {
                     matchingRow.BeginEdit();
-                    matchingRow[pathColumn] = value;
+                    matchingRow[externalColumn] = value;
                     matchingRow.EndEdit();
 
                     //a cell is being changed for the first time
                     if (_changedRows.ContainsKey(matchingRow))
                     {
-                        if (!_changedRows[matchingRow].Contains(pathColumn))
+                        if (!_changedRows[matchingRow].Contains(externalColumn))
                         {
-                            _changedRows[matchingRow].Add(pathColumn);
+                            _changedRows[matchingRow].Add(externalColumn);
                         }
                     }
                     else //a new row is being changed
                     {
                         StringCollection stringColl = new StringCollection();
-                        stringColl.Add(pathColumn);
+                        stringColl.Add(externalColumn);
 
                         _changedRows.Add(matchingRow, stringColl);
                     }

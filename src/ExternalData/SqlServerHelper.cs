@@ -156,7 +156,7 @@ namespace FenroNor.AcPlant.ExternalData
 
                 //create the command
                 SqlCommand backupCommand = new SqlCommand(query, connection);
-                backupCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
+                backupCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
                 if (!string.IsNullOrEmpty(backupName))
                     backupCommand.Parameters.AddWithValue("@BackupName", backupName);
                 backupCommand.ExecuteNonQuery();
@@ -173,24 +173,24 @@ namespace FenroNor.AcPlant.ExternalData
             //get the header data
             string query = "RESTORE HEADERONLY FROM DISK = @FilePath";
             SqlDataAdapter adapter = new SqlDataAdapter(query, connection);
-            adapter.SelectCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
-            DataTable dataSet = new DataTable();
-            adapter.Fill(dataSet);
+            adapter.SelectCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
+            DataTable backupSets = new DataTable();
+            adapter.Fill(backupSets);
 
-            int count = dataSet.Rows.Count;
-            int backupNameColumnIndex = dataSet.Columns.IndexOf("BackupName");
-            int positionColumnIndex = dataSet.Columns.IndexOf("Position");
+            int count = backupSets.Rows.Count;
+            int backupNameColumnIndex = backupSets.Columns.IndexOf("BackupName");
+            int positionColumnIndex = backupSets.Columns.IndexOf("Position");
             if (backupNameColumnIndex >= 0 &&
                 positionColumnIndex >= 0 &&
                 count > 0)
             {
                 for (int row = count - 1; row >= 0; row--)
                 {
-                    if (string.Equals(backupName, dataSet.Rows[row][backupNameColumnIndex] as string))
-                        return Convert.ToInt32(dataSet.Rows[row][positionColumnIndex]); ;
+                    if (string.Equals(backupName, backupSets.Rows[row][backupNameColumnIndex] as string))
+                        return Convert.ToInt32(backupSets.Rows[row][positionColumnIndex]);
                 }
                 if (lastPositionIfNotFound)
-                    return Convert.ToInt32(dataSet.Rows[count -1][positionColumnIndex]);
+                    return Convert.ToInt32(backupSets.Rows[count -1][positionColumnIndex]);
             }
             return -1;
         }
@@ -220,7 +220,7 @@ namespace FenroNor.AcPlant.ExternalData
             commands.Add(new SqlCommand(commandText, connection));
             commandText = $"RESTORE DATABASE {QuoteName(databaseName)} FROM DISK = @FilePath WITH FILE = {position}";
             SqlCommand restoreCommand = new SqlCommand(commandText, connection);
-            restoreCommand.Parameters.AddWithValue("@FilePath", (object)filePath ?? string.Empty);
+            restoreCommand.Parameters.AddWithValue("@FilePath", filePath ?? string.Empty);
             commands.Add(restoreCommand);
             commandText = "ALTER DATABASE " + QuoteName(databaseName) + " SET MULTI_USER";
             commands.Add(new SqlCommand(commandText, connection));
@@ -312,12 +312,12 @@ namespace FenroNor.AcPlant.ExternalData
 
         public static void CreateDirectory( SqlConnection connection, string directoryPath)
         {
-            SqlCommand regCommand = new SqlCommand("master.dbo.xp_create_subdir", connection);
-            regCommand.CommandType = CommandType.StoredProcedure;
+            SqlCommand command = new SqlCommand("master.dbo.xp_create_subdir", connection);
+            command.CommandType = CommandType.StoredProcedure;
             string directoryPathVarName = "@Path";
-            regCommand.Parameters.Add(directoryPathVarName, SqlDbType.VarChar, 512);
-            regCommand.Parameters[directoryPathVarName].Value = directoryPath;
-            regCommand.ExecuteNonQuery();
+            command.Parameters.Add(directoryPathVarName, SqlDbType.VarChar, 512);
+            command.Parameters[directoryPathVarName].Value = directoryPath;
+            command.ExecuteNonQuery();
         }
     }
 }

@@ -181,9 +181,7 @@ namespace FenroNor.AcPlant.ChangeLog
                     // Some are even not unique at all.
                     query.Append($"WHERE {TableColumns.PlantToolsName} = '{PlantToolsName.PET}' AND {TableColumns.GUID} IN ({petGuidsString})");
 
-                    var query2 = query.ToString();
-
-                    _dbProcessor.ExecuteNonQuery(query2);                    
+                    _dbProcessor.ExecuteNonQuery(query.ToString());                    
                 }
             }
             
@@ -239,9 +237,9 @@ namespace FenroNor.AcPlant.ChangeLog
             return _dbProcessor.ExecuteQuery(query);
         }
 
-        void OnCreatingIndex(string indexName)
+        void OnCreatingIndex(string column)
         {
-            CreatingIndex?.Invoke(this, indexName);
+            CreatingIndex?.Invoke(this, column);
         }
 
         void OnIndexCreated(string e)
