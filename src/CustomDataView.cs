@@ -37,7 +37,7 @@ namespace FenroNor.AcPlant.DataViews
         /// <summary>
         /// Constructs the Custom DataView.
         /// </summary>
-        public CustomDataView(IDatabase_ database, bool readOnlyMode, CustomViewInfo viewDefinition, bool is2009, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
+        public CustomDataView(IDatabase database, bool readOnlyMode, CustomViewInfo viewDefinition, bool is2009, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
             :this(database, readOnlyMode, viewDefinition,null, is2009, null, dataViewObjectType, npoxUtils)
         {
         }
@@ -45,7 +45,7 @@ namespace FenroNor.AcPlant.DataViews
         /// <summary>
         /// Constructs the Custom DataView.
         /// </summary>
-        public CustomDataView(IDatabase_ database, bool readOnlyMode, CustomViewInfo viewDefinition, StringCollection dwgs, bool is2009,DataViewObjectType dataViewObjectType,INPOUtils npoxUtils)
+        public CustomDataView(IDatabase database, bool readOnlyMode, CustomViewInfo viewDefinition, StringCollection dwgs, bool is2009,DataViewObjectType dataViewObjectType,INPOUtils npoxUtils)
             : this(database, readOnlyMode, viewDefinition, dwgs, is2009, null, dataViewObjectType, npoxUtils)
         {
         }
@@ -53,7 +53,7 @@ namespace FenroNor.AcPlant.DataViews
         /// <summary>
         /// Constructs the Custom DataView.
         /// </summary>
-        public CustomDataView(IDatabase_ database, bool readOnlyMode, CustomViewInfo viewDefinition, StringCollection dwgs, bool is2009, List<PlantObjectId> filteredObjectIds,DataViewObjectType dataViewObjectType,INPOUtils npoxUtils)
+        public CustomDataView(IDatabase database, bool readOnlyMode, CustomViewInfo viewDefinition, StringCollection dwgs, bool is2009, List<PlantObjectId> filteredObjectIds,DataViewObjectType dataViewObjectType,INPOUtils npoxUtils)
             : base(database, readOnlyMode, filteredObjectIds,dataViewObjectType,false,null, npoxUtils)
         {
             if (viewDefinition == null)

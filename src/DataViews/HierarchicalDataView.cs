@@ -28,19 +28,19 @@ namespace FenroNor.AcPlant.DataViews
         public abstract List<PlantObjectId> GetNodeRowIds(NodeView nodeView);
         public abstract void RefreshChildNodes(NodeView nodeView, NodeViewCollection childNodes);
 
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
             : this(database, readOnlyMode, null, dataViewObjectType, false, null, npoxUtils)
         {
 
         }
 
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils)
             : this(database, readOnlyMode, null, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, npoxUtils)
         {
 
         }
 
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils)
             : this(database, readOnlyMode, null, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, mergeSymbolRows, symbolDrawingNumberDelimiter, npoxUtils)
         {
 
@@ -50,7 +50,7 @@ namespace FenroNor.AcPlant.DataViews
         /// Supports filtering of loaded data via a Select command, based on
         /// a filtered list of supplied Plant Object Ids.
         /// </summary>
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils)
             : base(database, readOnlyMode, filteredObjectIds, dataViewObjectType, npoxUtils)
         { }
 
@@ -58,7 +58,7 @@ namespace FenroNor.AcPlant.DataViews
         /// if mergePipeAndSignalLineGroupRows = true -> PipeRuns and SignalLineGroups are merged together and only one node exists in the Line Tree
         /// if mergePipeAndSignalLineGroupRows = false -> PipeRuns and SignalLineGroups are displayed separately and 2 nodes  exists in the Line Tree
         /// </summary>
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils)
             : base(database, readOnlyMode, filteredObjectIds, dataViewObjectType, npoxUtils)
         {
             this.MergePipeAndSignalLineGroupRows = mergePipeAndSignalLineGroupRows;
@@ -69,7 +69,7 @@ namespace FenroNor.AcPlant.DataViews
         /// if mergeSymbolRows = true -> 2D and 3D Symbols are merged together and only one node exists in the Symbol Tree
         /// if mergeSymbolRows = false -> 2D an 3D Symbols are displayed separately and 2 nodes  exists in the Symbol Tree
         /// </summary>
-        protected HierarchicalDataView(IDatabase_ database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils)
+        protected HierarchicalDataView(IDatabase database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds, DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils)
             : base(database, readOnlyMode, filteredObjectIds, dataViewObjectType, npoxUtils)
         {
             this.MergePipeAndSignalLineGroupRows = mergePipeAndSignalLineGroupRows;

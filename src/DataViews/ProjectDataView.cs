@@ -35,7 +35,7 @@ namespace FenroNor.AcPlant.DataViews
 		#region Constructors
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			DataViewObjectType dataViewObjectType,
 			INPOUtils npoxUtils)
@@ -43,7 +43,7 @@ namespace FenroNor.AcPlant.DataViews
 		{ }
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			DataViewObjectType dataViewObjectType,
 			bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter,
@@ -52,7 +52,7 @@ namespace FenroNor.AcPlant.DataViews
 		{ }
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			List<PlantObjectId> filteredObjectIds,
 			DataViewObjectType dataViewObjectType,
@@ -61,7 +61,7 @@ namespace FenroNor.AcPlant.DataViews
 		{ }
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			List<PlantObjectId> filteredObjectIds,
 			DataViewObjectType dataViewObjectType,
@@ -71,7 +71,7 @@ namespace FenroNor.AcPlant.DataViews
 		{ }
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			DataViewObjectType dataViewObjectType,
 			bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter,
@@ -81,7 +81,7 @@ namespace FenroNor.AcPlant.DataViews
 		{ }
 
 		public ProjectDataView(
-			IDatabase_ database,
+			IDatabase database,
 			bool readOnlyMode,
 			List<PlantObjectId> filteredObjectIds,
 			DataViewObjectType dataViewObjectType,

@@ -33,7 +33,7 @@ namespace FenroNor.AcPlant.DataViews
 		#region Constructors
 
 		public ProjectReportsDataView(
-			IDatabase_ database, 
+			IDatabase database, 
 			bool readOnlyMode, 
 			Collection<ReportInfo> reports, 
 			DataViewObjectType dataViewObjectType,
@@ -42,7 +42,7 @@ namespace FenroNor.AcPlant.DataViews
 		{}
 
 		public ProjectReportsDataView(
-			IDatabase_ database, 
+			IDatabase database, 
 			bool readOnlyMode,
 			Collection<ReportInfo> reports, 
 			List<PlantObjectId> filteredObjectIds, 

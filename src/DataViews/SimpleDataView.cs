@@ -14,7 +14,7 @@ namespace FenroNor.AcPlant.DataViews
 			get { return PlantToolLogger.LogHelper.Log(); }
 		}
 
-		protected SimpleDataView(IDatabase_ database, bool readOnlyMode, DataViewObjectType dataViewObjectTypeFlag, INPOUtils npoxUtils)
+		protected SimpleDataView(IDatabase database, bool readOnlyMode, DataViewObjectType dataViewObjectTypeFlag, INPOUtils npoxUtils)
 			: base(database, readOnlyMode, dataViewObjectTypeFlag, npoxUtils) 
 		{}
 

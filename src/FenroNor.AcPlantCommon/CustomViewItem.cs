@@ -25,7 +25,7 @@ namespace FenroNor.AcPlantCommon
             public string Property { get; }
         }
 
-        public CustomViewItem(IProjectPart_ projectPart, string name, bool isDrawingScope, string id, Collection<Level> levels)
+        public CustomViewItem(IProjectPart projectPart, string name, bool isDrawingScope, string id, Collection<Level> levels)
         {
             ProjectPart = projectPart;
             Name = name;
@@ -34,7 +34,7 @@ namespace FenroNor.AcPlantCommon
             Levels = levels;
         }
 
-        public IProjectPart_ ProjectPart { get; }
+        public IProjectPart ProjectPart { get; }
 
         public string Name { get; }
 

@@ -13,7 +13,7 @@ namespace FenroNor.AcPlantCommon
         /// <param name="id">The drawing's guid (PnPDrawingGuid).</param>
         /// <param name="title">The drawing's title.</param>
         /// <param name="drawingTitle">The drawing's name (Dwg Name), its title when it has none.</param>
-        public DrawingFileProjectItem(IProjectPart_ projectPart, string fileName, string relativeFileName, string uncFileName,
+        public DrawingFileProjectItem(IProjectPart projectPart, string fileName, string relativeFileName, string uncFileName,
             string resolvedFileName, string id, string title, string drawingTitle)
             : base(projectPart, fileName, relativeFileName, uncFileName, resolvedFileName)
         {

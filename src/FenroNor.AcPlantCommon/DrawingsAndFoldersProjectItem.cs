@@ -7,13 +7,13 @@ namespace FenroNor.AcPlantCommon
     /// </summary>
     public class DrawingsAndFoldersProjectItem : ProjectItem
     {
-        public DrawingsAndFoldersProjectItem(IProjectPart_ projectPart, Collection<ProjectItem> childItems)
+        public DrawingsAndFoldersProjectItem(IProjectPart projectPart, Collection<ProjectItem> childItems)
         {
             ProjectPart = projectPart;
             ChildItems = childItems;
         }
 
-        public IProjectPart_ ProjectPart { get; }
+        public IProjectPart ProjectPart { get; }
 
         public Collection<ProjectItem> ChildItems { get; }
     }

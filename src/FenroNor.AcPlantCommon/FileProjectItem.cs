@@ -7,7 +7,7 @@ namespace FenroNor.AcPlantCommon
     /// </summary>
     public class FileProjectItem : ProjectItem
     {
-        public FileProjectItem(IProjectPart_ projectPart, string fileName, string relativeFileName, string uncFileName, string resolvedFileName)
+        public FileProjectItem(IProjectPart projectPart, string fileName, string relativeFileName, string uncFileName, string resolvedFileName)
         {
             ProjectPart = projectPart;
             FileName = fileName;
@@ -17,7 +17,7 @@ namespace FenroNor.AcPlantCommon
         }
 
         /// <summary>The part the file belongs to; null for a file of the project itself.</summary>
-        public IProjectPart_ ProjectPart { get; }
+        public IProjectPart ProjectPart { get; }
 
         public string FileName { get; }
 

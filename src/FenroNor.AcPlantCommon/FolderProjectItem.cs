@@ -7,7 +7,7 @@ namespace FenroNor.AcPlantCommon
     /// </summary>
     public class FolderProjectItem : ProjectItem
     {
-        public FolderProjectItem(IProjectPart_ projectPart, string name, string directoryName, string relativeDirectoryName, string uncDirectoryName)
+        public FolderProjectItem(IProjectPart projectPart, string name, string directoryName, string relativeDirectoryName, string uncDirectoryName)
         {
             ProjectPart = projectPart;
             Name = name;
@@ -16,7 +16,7 @@ namespace FenroNor.AcPlantCommon
             UncDirectoryName = uncDirectoryName;
         }
 
-        public IProjectPart_ ProjectPart { get; }
+        public IProjectPart ProjectPart { get; }
 
         public string Name { get; }
 

@@ -5,7 +5,7 @@ namespace FenroNor.AcPlantCommon
     /// </summary>
     public class ReportFileProjectItem : FileProjectItem
     {
-        public ReportFileProjectItem(IProjectPart_ projectPart, string fileName, string relativeFileName, string uncFileName,
+        public ReportFileProjectItem(IProjectPart projectPart, string fileName, string relativeFileName, string uncFileName,
             string resolvedFileName, string name, bool isSystem)
             : base(projectPart, fileName, relativeFileName, uncFileName, resolvedFileName)
         {

@@ -33,7 +33,7 @@ public abstract class CategorizedPropertiesImpl : CategorizedProperties {
 
 	#region Constructor
 
-	protected CategorizedPropertiesImpl(IDatabase_ database)
+	protected CategorizedPropertiesImpl(IDatabase database)
 	{
 		PlantDatabase pdb = database as PlantDatabase;
 		if (pdb == null) {

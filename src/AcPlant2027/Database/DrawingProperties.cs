@@ -11,7 +11,7 @@ namespace FenroNor.AcPlant.Database;
 public class DrawingProperties : CategorizedPropertiesImpl {
 	private readonly string _dwgGUID;
 
-	public DrawingProperties(IDatabase_ database, string dwgGuid)
+	public DrawingProperties(IDatabase database, string dwgGuid)
 		: base(database)
 	{
 		_dwgGUID = dwgGuid;

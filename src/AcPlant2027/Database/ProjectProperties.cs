@@ -36,7 +36,7 @@ public class ProjectProperties : CategorizedPropertiesImpl
 
 	#region Constructors
 
-	public ProjectProperties(IDatabase_ database) : base(database)
+	public ProjectProperties(IDatabase database) : base(database)
 	{
 	}
 

@@ -21,7 +21,7 @@ namespace FenroNor.AcPlant.Database
 		private PnPTable PnPDrawingsTable =>
 			_pnpDrawingsTable ??= _db?.Tables["PnPDrawings"];
 
-		public MiscUtilsExe(IPlantProject_ pProject)
+		public MiscUtilsExe(IPlantProject pProject)
 		{
 			_projectFolderPath = pProject.ProjectFolder;
 			if (pProject.MiscProjectPart.Database is PlantDatabase db)

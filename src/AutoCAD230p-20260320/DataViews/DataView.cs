@@ -40,13 +40,13 @@ namespace FenroNor.AcPlant.DataViews
 
     #region Constructors
 
-    protected DataView(IDatabase_ database, bool readOnlyMode,
+    protected DataView(IDatabase database, bool readOnlyMode,
       DataViewObjectType dataViewObjectTypeFlag, INPOUtils npoxUtils): this(database, readOnlyMode, null, dataViewObjectTypeFlag, npoxUtils)
     {
 
     }
 
-    protected DataView(IDatabase_ database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds,
+    protected DataView(IDatabase database, bool readOnlyMode, List<PlantObjectId> filteredObjectIds,
       DataViewObjectType dataViewObjectTypeFlag, INPOUtils npoxUtils)
     {
       NPOxUtils = npoxUtils;

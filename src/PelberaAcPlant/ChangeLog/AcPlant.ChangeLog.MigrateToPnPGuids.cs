@@ -18,11 +18,11 @@ namespace FenroNor.AcPlant.ChangeLog
             {ProjectPartType.Plant3D, new []{"EngineeringItems", "P3dLineGroup", "SteelStructure"} }
         };
         
-        readonly IProjectPart_ _projectPart;
-        readonly IDatabase_ _database;
+        readonly IProjectPart _projectPart;
+        readonly IDatabase _database;
         readonly ChangeLog _changeLog;
 
-        public ChangeLogMigrationService(IProjectPart_ projectPart, ChangeLog changeLog)
+        public ChangeLogMigrationService(IProjectPart projectPart, ChangeLog changeLog)
         {
             _projectPart = projectPart;
             _database = projectPart.Database;

@@ -911,7 +911,7 @@ namespace FenroNor.AcPlant.ACP
       return _pnpDatabase.Tables.Contains(className) && _pnpDatabase.Tables[className].AllColumns.Contains(propertyName);
     }
 
-    public void AttachDatabase(string partName, IDatabase_ db)
+    public void AttachDatabase(string partName, IDatabase db)
     {
       PlantDatabase plantDatabase = db as PlantDatabase;
       if (plantDatabase == null)

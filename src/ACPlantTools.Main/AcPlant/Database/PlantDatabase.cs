@@ -35,7 +35,7 @@ using FenroNor.UI;
 namespace FenroNor.AcPlant.Database
 {
     public class PlantDatabase
-        : IDatabase_, IDisposable, IObjectDataAccessor
+        : IDatabase, IDisposable, IObjectDataAccessor
     {
         private readonly Dictionary<string, PnPDbSelectCommand> _rowIdSelectCommands = new Dictionary<string, PnPDbSelectCommand>();
         private PnPDbSelectCommand _rowIdSelectCommand;
@@ -717,7 +717,7 @@ namespace FenroNor.AcPlant.Database
         }
 
         /// <inheritdoc/>
-        public void AttachDatabase(string partName, IDatabase_ db)
+        public void AttachDatabase(string partName, IDatabase db)
         {
             PlantDatabase pdb = db as PlantDatabase;
             if (pdb is null)

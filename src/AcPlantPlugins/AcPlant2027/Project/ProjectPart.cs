@@ -26,7 +26,7 @@ namespace FenroNor.AcPlant.Project
     /// <summary>
     /// Implementation of the IPlantProjectPart_ interface, based on a XMLDocument.
     /// </summary>
-    public class ProjectPart_ : IProjectPart_, IDisposable
+    public class ProjectPart_ : IProjectPart, IDisposable
     {
         #region private fields
 
@@ -127,10 +127,10 @@ namespace FenroNor.AcPlant.Project
 
         #region data access functions
 
-        #region IProjectPart_ public members
+        #region IProjectPart public members
 
         /// <summary>
-        ///  Implementation of IProjectPart_.Name
+        ///  Implementation of IProjectPart.Name
         /// </summary>
         public string Name
         {
@@ -138,7 +138,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.PartType
+        /// Implementation of IProjectPart.PartType
         /// </summary>
         public ProjectPartType PartType
         {
@@ -146,7 +146,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.Description
+        /// Implementation of IProjectPart.Description
         /// </summary>
         public string Description
         {
@@ -154,7 +154,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.ProjectStandard
+        /// Implementation of IProjectPart.ProjectStandard
         /// </summary>
         public StandardType ProjectStandard
         {
@@ -162,7 +162,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.DataCacheFile
+        /// Implementation of IProjectPart.DataCacheFile
         /// </summary>
         public string DataCacheFile
         {
@@ -172,7 +172,7 @@ namespace FenroNor.AcPlant.Project
         /// <summary>
         /// Implementation of IPlantProjectPart_.Database
         /// </summary>
-        public IDatabase_ Database
+        public IDatabase Database
         {
             get { return DatabaseInternal; }
         }
@@ -180,7 +180,7 @@ namespace FenroNor.AcPlant.Project
         /// <summary>
         /// Implementation of IPlantProjectPart_.PlantProject
         /// </summary>
-        public IPlantProject_ PlantProject
+        public IPlantProject PlantProject
         {
             get { return _plantProject; }
         }
@@ -189,7 +189,7 @@ namespace FenroNor.AcPlant.Project
         #region IPlantProjectPart_ public members
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetDrawingProperties
+        /// Implementation of IProjectPart.GetDrawingProperties
         /// </summary>
         /// <param name="dwgGuid">GUID of the drawing</param>
         /// <returns>CategorizedProperties containing drawing properties.</returns>
@@ -207,7 +207,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetDrawingProperty
+        /// Implementation of IProjectPart.GetDrawingProperty
         /// </summary>
         /// <param name="category">The category of the drawing property</param>
         /// <param name="property">The name of the drawing property</param>
@@ -223,7 +223,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetProjectProperty
+        /// Implementation of IProjectPart.GetProjectProperty
         /// </summary>
         /// <param name="category">The category of the project properties</param>
         /// <param name="property">The name of the project property</param>
@@ -234,7 +234,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetDatabaseFile
+        /// Implementation of IProjectPart.GetDatabaseFile
         /// </summary>
         /// <returns></returns>
         public string GetDatabaseFile()
@@ -261,7 +261,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetDrawingsAndFolders
+        /// Implementation of IProjectPart.GetDrawingsAndFolders
         /// </summary>
         /// <returns></returns>
         public DrawingsAndFoldersProjectItem GetDrawingsAndFolders()
@@ -276,7 +276,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetDrawings
+        /// Implementation of IProjectPart.GetDrawings
         /// </summary>
         /// <returns>Drawings</returns>
         public Collection<DrawingFileProjectItem> GetDrawings()
@@ -306,7 +306,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetReports
+        /// Implementation of IProjectPart.GetReports
         /// </summary>
         /// <returns>Report collection</returns>
         public Collection<ReportFileProjectItem> GetReports()
@@ -331,7 +331,7 @@ namespace FenroNor.AcPlant.Project
         }
 
         /// <summary>
-        /// Implementation of IProjectPart_.GetCustomViews
+        /// Implementation of IProjectPart.GetCustomViews
         /// </summary>
         /// <returns>CustomView collection</returns>
         public Collection<CustomViewItem> GetCustomViews()

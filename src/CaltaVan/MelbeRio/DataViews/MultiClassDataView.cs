@@ -58,7 +58,7 @@ namespace FenroNor.AcPlant.DataViews
         private static bool IsPipeOrSignalLineGroupTable(string className)
             => className == "PipeLineGroup" || className == "SignalLineGroup";
 
-        public MultiClassDataView(IDatabase_ database, StringCollection dwgGuids, 
+        public MultiClassDataView(IDatabase database, StringCollection dwgGuids, 
             bool readOnlyMode, DataViewObjectType dataViewObjectTypeFlag, 
             bool addClassOrderColumn, INPOUtils npoxUtils)
             : base(database, readOnlyMode, dataViewObjectTypeFlag, npoxUtils)

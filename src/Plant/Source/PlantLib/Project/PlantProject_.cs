@@ -18,7 +18,7 @@ using FenroNor.PlantToolResources.Resources;
 using FenroNor.PlantToolsCommon;
 namespace FenroNor.AcPlant.Project
 {
-    public sealed class PlantProject_ : IPlantProject_, IDisposable
+    public sealed class PlantProject_ : IPlantProject, IDisposable
     {
         #region Members
 
@@ -158,7 +158,7 @@ namespace FenroNor.AcPlant.Project
         }
 
 
-        #region Implements IPlantProject_
+        #region Implements IPlantProject
 
         public string FilePath
         {
@@ -268,27 +268,27 @@ namespace FenroNor.AcPlant.Project
             get { return AutoCADVersionHelper.GetProjectVersion(Version, VersionMinor); }
         }
 
-        public IProjectPart_ PnIdProjectPart
+        public IProjectPart PnIdProjectPart
         {
             get { return GetProjectPart(ProjectPartType.PnId); }
         }
 
-        public IProjectPart_ PipingProjectPart
+        public IProjectPart PipingProjectPart
         {
             get { return GetProjectPart(ProjectPartType.Piping); }
         }
 
-        public IProjectPart_ IsoProjectPart
+        public IProjectPart IsoProjectPart
         {
             get { return GetProjectPart(ProjectPartType.Iso); }
         }
 
-        public IProjectPart_ OrthoProjectPart
+        public IProjectPart OrthoProjectPart
         {
             get { return GetProjectPart(ProjectPartType.Ortho); }
         }
 
-        public IProjectPart_ MiscProjectPart
+        public IProjectPart MiscProjectPart
         {
             get { return GetProjectPart(ProjectPartType.Misc); }
         }
@@ -329,11 +329,11 @@ namespace FenroNor.AcPlant.Project
         #region Methods
 
         /// <summary>
-        /// Gets the IProjectPart_ for a ProjectPartType.
+        /// Gets the IProjectPart for a ProjectPartType.
         /// </summary>
         /// <param name="partType"></param>
         /// <returns></returns>
-        public IProjectPart_ GetProjectPart(ProjectPartType partType)
+        public IProjectPart GetProjectPart(ProjectPartType partType)
         {
             foreach (var part in _projectParts)
             {
@@ -345,11 +345,11 @@ namespace FenroNor.AcPlant.Project
 
 
         /// <summary>
-        /// Gets the IProjectPart_ with the specified name.
+        /// Gets the IProjectPart with the specified name.
         /// </summary>
         /// <param name="name">Name of the ProjectPart.</param>
         /// <returns></returns>
-        public IProjectPart_ GetProjectPart(string name)
+        public IProjectPart GetProjectPart(string name)
         {
             foreach (var part in _projectParts)
             {

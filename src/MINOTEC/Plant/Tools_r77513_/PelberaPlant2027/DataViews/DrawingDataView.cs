@@ -27,24 +27,24 @@ namespace FenroNor.AcPlant.DataViews
         static ILog Log { get { return LogHelper.Log(); } }
         #endregion Private Properties
         #region Constructor
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils) : 
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType, INPOUtils npoxUtils) : 
             this(database, readOnlyMode, dwgGuids, null, dataViewObjectType, npoxUtils)
         {
         }
 
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType,
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType,
             bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils) :
             this(database, readOnlyMode, dwgGuids, null, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, npoxUtils)
         {
         }
 
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
             DataViewObjectType dataViewObjectType, INPOUtils npoxUtils) : 
             this(database, readOnlyMode, dwgGuids, filteredObjectIds, dataViewObjectType, false, null, npoxUtils)
         {
         }
 
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
             DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, INPOUtils npoxUtils) :
             base(database, readOnlyMode, filteredObjectIds, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, npoxUtils)
         {
@@ -60,13 +60,13 @@ namespace FenroNor.AcPlant.DataViews
             }
         }
 
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType,
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, DataViewObjectType dataViewObjectType,
             bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils) :
             this(database, readOnlyMode, dwgGuids, null, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, mergeSymbolRows, symbolDrawingNumberDelimiter, npoxUtils)
         {
         }
 
-        public DrawingDataView(IDatabase_ database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
+        public DrawingDataView(IDatabase database, bool readOnlyMode, StringCollection dwgGuids, List<PlantObjectId> filteredObjectIds,
             DataViewObjectType dataViewObjectType, bool mergePipeAndSignalLineGroupRows, string drawingNumberDelimiter, bool mergeSymbolRows, string symbolDrawingNumberDelimiter, INPOUtils npoxUtils) :
             base(database, readOnlyMode, filteredObjectIds, dataViewObjectType, mergePipeAndSignalLineGroupRows, drawingNumberDelimiter, mergeSymbolRows, symbolDrawingNumberDelimiter, npoxUtils)
         {

@@ -24,7 +24,7 @@ namespace FenroNor.AcPlant.DataViews
         static ILog Log { get { return LogHelper.Log(); } }
         #endregion Private Properties
         #region Constructor
-        public DrawingsDataView(IDatabase_ database, INPOUtils npoxUtils)
+        public DrawingsDataView(IDatabase database, INPOUtils npoxUtils)
             : base(database, true, DataViewObjectType.Po, npoxUtils)
         {
             _dwgsTable = Database.GetDrawingsClassDefinitionInternal();

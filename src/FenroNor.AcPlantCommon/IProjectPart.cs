@@ -5,7 +5,7 @@ namespace FenroNor.AcPlantCommon
     /// <summary>
     /// A part of a Plant project (P&amp;ID, Piping, ...).
     /// </summary>
-    public interface IProjectPart_
+    public interface IProjectPart
     {
         string Name { get; }
 
@@ -16,7 +16,7 @@ namespace FenroNor.AcPlantCommon
         StandardType ProjectStandard { get; }
 
         /// <summary>The part's database.</summary>
-        IDatabase_ Database { get; }
+        IDatabase Database { get; }
 
         /// <summary>The part's database file (.dcf or .dbl), resolved.</summary>
         string GetDatabaseFile();

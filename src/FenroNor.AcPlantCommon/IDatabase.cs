@@ -6,7 +6,7 @@ namespace FenroNor.AcPlantCommon
     /// <summary>
     /// A project part's database: its class schema, objects, properties, relationships and tags.
     /// </summary>
-    public interface IDatabase_
+    public interface IDatabase
     {
         /// <summary>The part's database of not-placed objects; null when it is not loaded.</summary>
         IACPDatabase ACPDatabase { get; }
