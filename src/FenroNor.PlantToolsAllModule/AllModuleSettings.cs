@@ -4,7 +4,7 @@ using FenroNor.AcPlantDwg.Plant;
 namespace FenroNor.PlantToolsAllModule
 {
     /// <summary>
-    /// Settings and events shared by all modules of the maker's tools.
+    /// Settings and events shared by all modules of the PlantTools.
     /// </summary>
     public static class AllModuleSettings
     {

@@ -1,7 +1,7 @@
 namespace FenroNor.PlantToolsCommon
 {
     /// <summary>
-    /// The messages <see cref="GenericDialog"/> shows, by their number in the maker's message list.
+    /// The messages <see cref="GenericDialog"/> shows, by their number in the PlantTools' message list.
     /// </summary>
     public enum GenericDialogAnswer
     {
