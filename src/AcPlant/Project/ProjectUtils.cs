@@ -16,7 +16,6 @@ using FenroNor.AcPlant.ACP;
 using Autodesk.ProcessPower.PnP3dObjects;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.Enums;
-using AcPlantCommon.Interfaces;
 using FenroNor.AcPlantCommon.Interfaces;
 using FenroNor.PlantToolLogger;
 using Microsoft.Win32;

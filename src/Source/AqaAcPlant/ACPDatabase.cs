@@ -13,7 +13,6 @@ using FenroNor.AcPlantCommon;
 using FenroNor.PlantToolLogger;
 using log4net;
 using System.Reflection;
-using AcPlant;
 
 namespace FenroNor.AcPlant.ACP
 {

@@ -18,7 +18,6 @@ using System.Xml.Serialization;
 using System.Xml.XPath;
 using FenroNor.PlantToolLogger;
 using FenroNor.PlantToolResources.Resources;
-using FenroNor.AcPlant.PlantACDBUtilities;
 namespace FenroNor.AcPlant.Project
 {
     #region public classes

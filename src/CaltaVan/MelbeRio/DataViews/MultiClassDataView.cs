@@ -15,7 +15,6 @@ using FenroNor.AcPlantCommon.ACP;
 using FenroNor.PlantToolResources;
 using log4net;
 using FenroNor.PlantToolLogger;
-using MelbeRio.DataObjects;
 
 
 namespace FenroNor.AcPlant.DataViews

@@ -14,7 +14,6 @@ namespace FenroNor.AcPlant.ACP
 	using FenroNor.AcPlantCommon;
 	using FenroNor.AcPlantCommon.ACP;
 	using FenroNor.AcPlant.Database;
-	using FenroNor.AcPlant.Utilities;
 	using DevExpress.XtraSplashScreen;
 	using Autodesk.ProcessPower.PnPProjectManager.Structures;
 	using PlantToolResources.Resources;

@@ -1,6 +1,5 @@
 using System.Collections.Generic;
 using FenroNor.AcPlantCommon;
-using FenroNor.AcPlant.AcPlantUtils;
 
 namespace FenroNor.AcPlant.DataViews
 {

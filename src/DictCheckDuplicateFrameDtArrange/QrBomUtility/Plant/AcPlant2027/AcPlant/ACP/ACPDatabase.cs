@@ -1,8 +1,4 @@
 using FenroNor.AcPlant.Database;
-using FenroNor.AcPlant.DBTableParameterForm;
-using FenroNor.AcPlant.Environment;
-using FenroNor.AcPlant.EventArguments;
-using FenroNor.AcPlant.LogManager;
 using FenroNor.AcPlant.Project;
 using FenroNor.AcPlantCommon;
 using FenroNor.AcPlantCommon.ACP;
@@ -20,7 +16,6 @@ using System.Collections.Specialized;
 using System.Data;
 using System.IO;
 using System.Linq;
-using Application = FenroNor.AcPlantUI.Application;
 
 namespace FenroNor.AcPlant.ACP
 {
