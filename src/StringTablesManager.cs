@@ -71,14 +71,12 @@ namespace FenroNor.AcPlant
             if (!File.Exists(mainEn))
             {
                 mainEn = Path.Combine(tempPath, @"PnPen-US.xml");
-                var r = PlantToolsResources.PnPen_US;
                 File.WriteAllText(mainEn, PlantToolsResources.PnPen_US);
             }
 
             if (!File.Exists(mainDe))
             {
                 mainDe = Path.Combine(tempPath, @"PnPde-DE.xml");
-                var r = PlantToolsResources.PnPde_DE;
                 File.WriteAllText(mainDe, PlantToolsResources.PnPde_DE);
             }
         }

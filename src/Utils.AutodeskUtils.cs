@@ -262,8 +262,7 @@ namespace FenroNor.AcPlant
             {
                 if (document != null && layerObjectId.IsValid)
                 {
-                    Document actDocument = document;
-                    Autodesk.AutoCAD.DatabaseServices.Database actDbase = actDocument.Database;
+                    Autodesk.AutoCAD.DatabaseServices.Database actDbase = document.Database;
                     using (var tr = actDbase.TransactionManager.StartTransaction())
                     {
                         if (!ignoreCurrent || layerObjectId != actDbase.Clayer)
@@ -279,7 +278,7 @@ namespace FenroNor.AcPlant
                     }
                     if (updateNowView)
                     {
-                        Editor ed = actDocument.Editor;
+                        Editor ed = document.Editor;
                         ed.ApplyCurDwgLayerTableChanges();
                         ed.Regen();
                     }

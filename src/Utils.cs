@@ -38,8 +38,7 @@ namespace FenroNor.AcPlant
         public static List<string> GetAutocadSuportPathCollection(AutoCADVersion version, PlantType type)
         {
             var sPaths =
-                (Application.GetSystemVariable("TRUSTEDPATHS") as string)?.Split(Path.PathSeparator).ToList() ??
-                null;
+                (Application.GetSystemVariable("TRUSTEDPATHS") as string)?.Split(Path.PathSeparator).ToList();
             if (sPaths == null || sPaths.Count == 0 ||
                 (sPaths.Count == 1 && String.IsNullOrEmpty(sPaths[0])))
             {
