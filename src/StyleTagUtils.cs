@@ -848,12 +848,12 @@ namespace FenroNor.AcPlant
                     }
 
                     //// could be PNID LineSegment
-                    LineSegment linesex = entity as LineSegment;
-                    if (linesex != null)
+                    LineSegment lineSegment = entity as LineSegment;
+                    if (lineSegment != null)
                     {
-                        if (linesex.StyleID.IsValid)
+                        if (lineSegment.StyleID.IsValid)
                         {
-                            return GetStyleNameFromId(linesex.StyleID);
+                            return GetStyleNameFromId(lineSegment.StyleID);
                         }
 
                         return null;
@@ -934,12 +934,12 @@ namespace FenroNor.AcPlant
                     }
 
                     //// could be PNID LineSegment
-                    LineSegment linesex = entity as LineSegment;
-                    if (linesex != null)
+                    LineSegment lineSegment = entity as LineSegment;
+                    if (lineSegment != null)
                     {
-                        if (linesex.StyleID.IsValid)
+                        if (lineSegment.StyleID.IsValid)
                         {
-                            return GetStyleSymbolNameFromId(linesex.StyleID);
+                            return GetStyleSymbolNameFromId(lineSegment.StyleID);
                         }
 
                         return null;
@@ -1319,7 +1319,7 @@ namespace FenroNor.AcPlant
         private static void SyncFlowArrowStyle(LineStyle srcLineStyle, LineStyle tgtLineStyle)
         {
             
-    if (srcLineStyle.FlowArrowStyleId != ObjectId.Null)
+            if (srcLineStyle.FlowArrowStyleId != ObjectId.Null)
             {
                 AssetStyle srcFlowArrow = GetDBObject(srcLineStyle.Database, srcLineStyle.FlowArrowStyleId) as AssetStyle;
                 if (srcFlowArrow != null)

@@ -254,7 +254,7 @@ namespace FenroNor.AcPlant
                 return pipingData;
             }
 
-            bool cultiplication = false;
+            bool readingParameters = false;
             foreach (var xDataValue in result)
             {
                 if (xDataValue.TypeCode == (int)DxfCode.ExtendedDataWorldXDir)
@@ -280,11 +280,11 @@ namespace FenroNor.AcPlant
                 {
                     if (xDataValue.Value?.ToString() == "8961")
                     {
-                        cultiplication = true;
+                        readingParameters = true;
                         continue;
                     }
                 }
-                if (cultiplication)
+                if (readingParameters)
                 {
                     if (xDataValue.Value?.ToString() == "__selector__")
                     {
