@@ -38,8 +38,7 @@ namespace FenroNor.AcPlant
         public static List<string> GetAutocadSuportPathCollection(AutoCADVersion version, PlantType type)
         {
             var sPaths =
-                (Application.GetSystemVariable("TRUSTEDPATHS") as string)?.Split(Path.PathSeparator).ToList() ??
-                null;
+                (Application.GetSystemVariable("TRUSTEDPATHS") as string)?.Split(Path.PathSeparator).ToList();
             if (sPaths == null || sPaths.Count == 0 ||
                 (sPaths.Count == 1 && String.IsNullOrEmpty(sPaths[0])))
             {
@@ -255,7 +254,7 @@ namespace FenroNor.AcPlant
                 return pipingData;
             }
 
-            bool cultiplication = false;
+            bool readingParameters = false;
             foreach (var xDataValue in result)
             {
                 if (xDataValue.TypeCode == (int)DxfCode.ExtendedDataWorldXDir)
@@ -281,11 +280,11 @@ namespace FenroNor.AcPlant
                 {
                     if (xDataValue.Value?.ToString() == "8961")
                     {
-                        cultiplication = true;
+                        readingParameters = true;
                         continue;
                     }
                 }
-                if (cultiplication)
+                if (readingParameters)
                 {
                     if (xDataValue.Value?.ToString() == "__selector__")
                     {
