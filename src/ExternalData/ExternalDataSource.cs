@@ -5,7 +5,6 @@ using System.Data;
 using System.Data.Common;
 using FenroNor.AcPlantCommon.ExternalData;
 using FenroNor.PlantToolsCommon;
-using FenroNor.PlantToolsCommon.Enums;
 using FenroNor.PlantToolsCommon.ExternalData;
 
 namespace FenroNor.AcPlant.ExternalData
