@@ -22,8 +22,8 @@ namespace FenroNor.AcPlant.DataViews
 
         public AreaNodeView(AreaNodeViewType nodeType, string areaName, StringCollection dwgsGuids, 
             string tableName, HierarchicalDataView parentDataView, AreaNodeView baseClass, 
-            AqaDataTable aqaDataTable)
-            : base(parentDataView, baseClass, aqaDataTable)
+            PelberaDataTable dataTable)
+            : base(parentDataView, baseClass, dataTable)
         {
             if (dwgsGuids == null || dwgsGuids.Count == 0) {
                 throw new ArgumentNullException("dwgsGuids");

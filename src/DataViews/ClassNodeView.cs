@@ -11,8 +11,8 @@ namespace FenroNor.AcPlant.DataViews
 
         private string _tableName;
 
-        internal ClassNodeView(HierarchicalDataView parentDataView, ClassNodeView baseClass, AqaDataTable aqaDataTable, string tableName)
-            : base(parentDataView, baseClass, aqaDataTable)
+        internal ClassNodeView(HierarchicalDataView parentDataView, ClassNodeView baseClass, PelberaDataTable dataTable, string tableName)
+            : base(parentDataView, baseClass, dataTable)
         {
             _tableName = tableName;
         }

@@ -197,7 +197,7 @@ namespace FenroNor.AcPlant.DataViews
             return childNodeCollection;
         }
 
-        public override AqaDataTable PrepareDataTable(NodeView nodeView)
+        public override PelberaDataTable PrepareDataTable(NodeView nodeView)
         {
             if (!IncludePOs)
                 return null;
@@ -252,7 +252,7 @@ namespace FenroNor.AcPlant.DataViews
                 new PnPDataView(query, (string)null, ConvertToPnPRowIdArray(node.GetRowIds(), PlantObjectType.PlantItem)) :
                 new PnPDataView(query, (string)null))
             {
-                AqaDataTable table = GetDataTable(dataView, query.PrimaryTable.Name, false, _dwgGuids);
+                PelberaDataTable table = GetDataTable(dataView, query.PrimaryTable.Name, false, _dwgGuids);
                 if(table != null && _viewDefinition.ViewScope == DataViewScope.Document)
                 {
                     AddDrawingNumberColumn(table, _dwgGuids, true, null);

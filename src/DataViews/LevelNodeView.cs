@@ -72,7 +72,7 @@ namespace FenroNor.AcPlant.DataViews
         private void RefreshRowsAndData()
         {
             _rowIds = null;
-            _aqaDataTable = null;
+            _dataTable = null;
             
             if (ParentNode != null)
             {

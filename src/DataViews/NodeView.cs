@@ -18,15 +18,15 @@ namespace FenroNor.AcPlant.DataViews
 
         protected NodeViewCollection _childNodes;
 
-        protected AqaDataTable _aqaDataTable;
+        protected PelberaDataTable _dataTable;
         protected DateTime _dataTableSyncTime = DateTime.UtcNow;
         protected List<PlantObjectId> _rowIds;
 
-        protected NodeView(HierarchicalDataView parentDataView, NodeView parentNode, AqaDataTable aqaDataTable)
+        protected NodeView(HierarchicalDataView parentDataView, NodeView parentNode, PelberaDataTable dataTable)
         {
             _parentDataView = parentDataView ?? throw new ArgumentNullException ("parentDataView");
             _parentNode = parentNode;
-            _aqaDataTable = aqaDataTable;
+            _dataTable = dataTable;
         }
 
         protected NodeView (HierarchicalDataView parentDataView, NodeView parentNode, List<PlantObjectId> rowIds)
@@ -58,10 +58,10 @@ namespace FenroNor.AcPlant.DataViews
 
         public void Dispose()
         {
-            if (_aqaDataTable != null)
+            if (_dataTable != null)
             {
-                _aqaDataTable.Dispose();
-                _aqaDataTable = null;
+                _dataTable.Dispose();
+                _dataTable = null;
             }
             if (_childNodes != null)
             {
@@ -84,10 +84,10 @@ namespace FenroNor.AcPlant.DataViews
 
             // we must refresh even if this is null because refreshing
             // child notes will create the data table
-            if (_aqaDataTable != null)
+            if (_dataTable != null)
             {
-                _aqaDataTable.Dispose();
-                _aqaDataTable = null;
+                _dataTable.Dispose();
+                _dataTable = null;
             }
             // new for Filter &  Data Table cache & incremental update
             _rowIds = null;
@@ -108,11 +108,11 @@ namespace FenroNor.AcPlant.DataViews
         /// Gets the data table.
         /// </summary>
         /// <returns></returns>
-        public AqaDataTable GetDataTable()
+        public PelberaDataTable GetDataTable()
     {
             try
             {
-                return _aqaDataTable ?? (_aqaDataTable = _parentDataView. PrepareDataTable(this));
+                return _dataTable ?? (_dataTable = _parentDataView. PrepareDataTable(this));
        }
             catch (AcPlantException ex)
             {
@@ -134,13 +134,13 @@ namespace FenroNor.AcPlant.DataViews
                 {
                     return _rowIds;
                 }
-                if (_aqaDataTable == null)
+                if (_dataTable == null)
                 {
                     _rowIds = _parentDataView.GetNodeRowIds(this);
        }
                 if (_rowIds == null)
                 {
-                    AqaDataTable dt = GetDataTable();
+                    PelberaDataTable dt = GetDataTable();
                     if (dt != null)
                     {
                         _rowIds = dt.GetRowObjectIds();
@@ -167,10 +167,10 @@ namespace FenroNor.AcPlant.DataViews
         protected void CleanData()
         {
             // clean cached vars
-            if (_aqaDataTable != null)
+            if (_dataTable != null)
             {
-                _aqaDataTable.Dispose(); 
-                _aqaDataTable = null;
+                _dataTable.Dispose(); 
+                _dataTable = null;
             }
             _rowIds = null;
         }

@@ -84,7 +84,7 @@ namespace FenroNor.AcPlant.DataViews
                 nodes.Add(node);
         }
 
-        internal override AqaDataTable PrepareDataTable(NodeView nodeView)
+        internal override PelberaDataTable PrepareDataTable(NodeView nodeView)
         {
             var item = ((ReportNodeView)nodeView).ReportInfo;
             return null; 

@@ -7,9 +7,9 @@ namespace FenroNor.AcPlant.DataViews
     {
         private readonly ProjectReportsDataView.ReportInfo _reportInfo;
 
-        internal ReportNodeView(HierarchicalDataView parentDataView, ReportNodeView baseView, AqaDataTable aqaDataTable,
+        internal ReportNodeView(HierarchicalDataView parentDataView, ReportNodeView baseView, PelberaDataTable dataTable,
             ProjectReportsDataView.ReportInfo reportProjectItem)
-            : base(parentDataView, baseView, aqaDataTable)
+            : base(parentDataView, baseView, dataTable)
         {
             _reportInfo = reportProjectItem;
         }

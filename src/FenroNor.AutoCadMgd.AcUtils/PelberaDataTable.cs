@@ -1,5 +1,4 @@
-global using AqaDataTable = FenroNor.AutoCadMgd.AcUtils.AqaDataTable;
-global using PelberaDataTable = FenroNor.AutoCadMgd.AcUtils.AqaDataTable;
+global using PelberaDataTable = FenroNor.AutoCadMgd.AcUtils.PelberaDataTable;
 
 using System;
 using System.Collections.Generic;
@@ -10,12 +9,11 @@ using FenroNor.AcPlantCommon;
 namespace FenroNor.AutoCadMgd.AcUtils
 {
     /// <summary>
-    /// A data view's table: one <see cref="PelberaDataRow"/> per plant object. The code calls it AqaDataTable and
-    /// PelberaDataTable; both names stand for this type.
+    /// A data view's table: one <see cref="PelberaDataRow"/> per plant object.
     /// </summary>
-    public class AqaDataTable : DataTable
+    public class PelberaDataTable : DataTable
     {
-        public AqaDataTable(string tableName)
+        public PelberaDataTable(string tableName)
             : base(tableName)
         {
         }
