@@ -172,7 +172,7 @@ namespace FenroNor.AcPlant.DataViews
             if (childRows.Length == 0)
                 return childNodeCollection;
 
-            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in GetDictinctValues(childRows, childLevel.Property, childColumn.ColumnType))
+            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType))
             {
                 try
                 {
@@ -329,7 +329,7 @@ namespace FenroNor.AcPlant.DataViews
                 return;
             }
 
-            Dictionary<object, List<PlantObjectId>> dic = GetDictinctValues(childRows, childLevel.Property, childColumn.ColumnType);
+            Dictionary<object, List<PlantObjectId>> dic = GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType);
 
             Dictionary<string, string> dic2 = new Dictionary<string,string>();
 
@@ -383,7 +383,7 @@ namespace FenroNor.AcPlant.DataViews
             return property + " - " + value;
         }
 
-        private static Dictionary<object, List<PlantObjectId>> GetDictinctValues(PnPRow[] rows, string property, Type dataType)
+        private static Dictionary<object, List<PlantObjectId>> GetDistinctValues(PnPRow[] rows, string property, Type dataType)
         {
             Dictionary<object, List<PlantObjectId>> distinctValues = new Dictionary<object, List<PlantObjectId>>();
             foreach (PnPRow row in rows)

@@ -419,7 +419,7 @@ namespace FenroNor.AcPlant.DataViews
         colPnIDDw.Caption = caption;
         pelberaDt.Columns.Add(colPnIDDw);
 
-        var newRows1 = new List<PelberaDataRow>();
+        var newRows = new List<PelberaDataRow>();
         var drawingIds = Database.RelationsManager.GetDrawingIds(dwgGuids);
         foreach (PelberaDataRow pelberaDr in pelberaDt.Rows)
         {
@@ -530,7 +530,7 @@ namespace FenroNor.AcPlant.DataViews
                 {
                   newRw[colPnIDDw] = drawingNumber;
                 }
-                newRows1.Add(newRw);
+                newRows.Add(newRw);
               }
               else
               {
@@ -543,7 +543,7 @@ namespace FenroNor.AcPlant.DataViews
           }
         }
 
-        foreach (var r in newRows1)
+        foreach (var r in newRows)
         {
           pelberaDt.Rows.Add(r);
         }

@@ -148,9 +148,9 @@ namespace FenroNor.AcPlant.DataViews
             if (IncludeGNPOs) plantObjectTypes.Add(PlantObjectType.GnPo);
 
             PnPTable table = pnpDatabase.Tables[classNode.TableName];
-            bool isFabGroupTable = (table.Name == "PipeLineGroup" || table.Name == "SignalLineGroup");
-            bool mergeRows = (isFabGroupTable ? MergePipeAndSignalLineGroupRows : MergeSymbolRows);
-            string delimiter = (isFabGroupTable ? DataView.DrawingNumberDelimiter : DataView.SymbolDrawingNumberDelimiter);
+            bool isLineGroupTable = (table.Name == "PipeLineGroup" || table.Name == "SignalLineGroup");
+            bool mergeRows = (isLineGroupTable ? MergePipeAndSignalLineGroupRows : MergeSymbolRows);
+            string delimiter = (isLineGroupTable ? DataView.DrawingNumberDelimiter : DataView.SymbolDrawingNumberDelimiter);
 
             using (PnPDataView dataView = PreparePnPDataView(table, plantObjectTypes.ToArray()))
             {
@@ -203,9 +203,9 @@ namespace FenroNor.AcPlant.DataViews
             foreach (PnPTable derivedTable in GetValidDerivedTables(parentTable))
             {
                 List<PlantObjectId> rowIds = GetRowIdsInternal(derivedTable.Name);
-                bool addFabGroupTable = (derivedTable.Name == "PipeLineGroup" || derivedTable.Name == "SignalLineGroup");
+                bool isLineGroupTable = (derivedTable.Name == "PipeLineGroup" || derivedTable.Name == "SignalLineGroup");
 
-                if (rowIds.Count == 0 && !addFabGroupTable)
+                if (rowIds.Count == 0 && !isLineGroupTable)
                     continue;
 
                 if (rowIds.Count > 0)

@@ -88,14 +88,14 @@ namespace FenroNor.AcPlant.DataViews
 		public override PelberaDataTable GetDataTable()
 		{
 			PelberaDataTable result = null;
-			var _classOrder = 0;
+			var classOrder = 0;
 
 			foreach (var kvp in _selectedClasses)
 			{
-				ProgressCallback?.Invoke(_classOrder + 1, _selectedClasses.Count, kvp.Key.Name);
+				ProgressCallback?.Invoke(classOrder + 1, _selectedClasses.Count, kvp.Key.Name);
 				try
 				{
-					_classOrder++;
+					classOrder++;
 					var clsDef = kvp.Key;
 					var columnFilters = kvp.Value;
 					var clsDt = PreparePlacedObjectsClassData(clsDef, columnFilters);
@@ -111,7 +111,7 @@ namespace FenroNor.AcPlant.DataViews
 							col = clsDt.Columns.Add(ACPClassOrderColumn, typeof(int));
 							foreach (DataRow row in clsDt.Rows)
 							{
-								row[col] = _classOrder;
+								row[col] = classOrder;
 							}
 						}
 						finally
@@ -372,14 +372,14 @@ namespace FenroNor.AcPlant.DataViews
                 using (PnPDataView pnpDataView = new PnPDataView(new PnPQuery(Database.PnPDatabase, pnpqueryDefinition)))
                 {
                     // Determine whether we need merging for this specific class table
-                    bool isMergedTable = IsPipeOrSignalLineGroupTable(clsDef.Name);
-                    bool isDminTable = isMergedTable ? MergePipeAndSignalLineGroupRows : MergeSymbolRows;
-                    string delimiter = isMergedTable
+                    bool isLineGroupTable = IsPipeOrSignalLineGroupTable(clsDef.Name);
+                    bool mergeRows = isLineGroupTable ? MergePipeAndSignalLineGroupRows : MergeSymbolRows;
+                    string delimiter = isLineGroupTable
                         ? LineGroupDrawingNumberDelimiter
                         : SymbolRowsDrawingNumberDelimiter;
 
-                    clsDt = GetDataTable(pnpDataView, clsDef.Name, true, isDminTable,
-                        isDminTable ? delimiter : null, _selectedDrawings);
+                    clsDt = GetDataTable(pnpDataView, clsDef.Name, true, mergeRows,
+                        mergeRows ? delimiter : null, _selectedDrawings);
                     foreach (var pnpCol in pnpDataView.DescribeResults())
                     {
                         var clm = pnpCol.Value;
