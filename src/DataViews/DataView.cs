@@ -474,9 +474,8 @@ namespace FenroNor.AcPlant.DataViews
 
           if (!pelberaDr.PlantObjectId.IsInXmlDataCache)
           {
-            foreach (var o in idColl)
+            foreach (var rowId in idColl)
             {
-              var rowId = (int)o;
               string drawingNumber = null;
               string drawingName = null;
               if (pelberaDr.PlantObjectId.IsPlaced)
@@ -609,8 +608,7 @@ namespace FenroNor.AcPlant.DataViews
         foreach (PelberaDataRow acpDr in acpDt.Rows)
         {
           var mainDr = (PelberaDataRow)mainDt.NewRow();
-          var objType = acpDr.PlantObjectType;
-          objType = Database.ACPDatabaseInternal.GetObjectType(acpDr.RowId);
+          var objType = Database.ACPDatabaseInternal.GetObjectType(acpDr.RowId);
           mainDr.PlantObjectId = new PlantObjectId(acpDr.RowId, objType);
           if (objType != acpDr.PlantObjectType)
           {

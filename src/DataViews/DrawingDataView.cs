@@ -421,7 +421,7 @@ namespace FenroNor.AcPlant.DataViews
 
                 PnPQuery query = new PnPQuery(table.Database, queryDef);
                 PnPRowIdArray rowIds = GetFilteredObjectIds(plantObjectTypes);
-                if (rowIds != null && rowIds.Count() > 0)
+                if (rowIds != null && rowIds.Count > 0)
                     dataView = new PnPDataView(query, String.Empty, rowIds);
                 else
                     dataView = new PnPDataView(query);

@@ -383,7 +383,7 @@ namespace FenroNor.AcPlant.DataViews
 			List<NPOTransferClass> nponetIdNpoTransferClasses =
 				NPOxUtils?.GetRelatedTaskObjectIds(NPOTaskAction.Copy, acpInternalDb,
 					primaryClassName, null, _filteredObjectIds,
-					DataViewObjectType.NonGraphicalNotPlacedObjects) ?? null;
+					DataViewObjectType.NonGraphicalNotPlacedObjects);
 
 			if (nponetIdNpoTransferClasses != null)
 				foreach (NPOTransferClass transferClass in nponetIdNpoTransferClasses)
@@ -444,7 +444,7 @@ namespace FenroNor.AcPlant.DataViews
 				List<NPOTransferClass> nponetIdNpoTransferClasses =
 					NPOxUtils?.GetRelatedTaskObjectIds(NPOTaskAction.Copy, acpInternalDb,
 					primaryClassName, null, _filteredObjectIds,
-					DataViewObjectType.NonGraphicalNotPlacedObjects) ?? null;
+					DataViewObjectType.NonGraphicalNotPlacedObjects);
 
 				if (nponetIdNpoTransferClasses != null)
 					foreach (NPOTransferClass transferClass in nponetIdNpoTransferClasses)
