@@ -329,17 +329,17 @@ namespace FenroNor.AcPlant.DataViews
                 return;
             }
 
-            Dictionary<object, List<PlantObjectId>> dic = GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType);
+            Dictionary<object, List<PlantObjectId>> distinctValues = GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType);
 
-            Dictionary<string, string> dic2 = new Dictionary<string,string>();
+            Dictionary<string, string> childNodeNames = new Dictionary<string,string>();
 
-            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in dic)
+            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in distinctValues)
             {
                 List<PlantObjectId> childRowIds = kvp.Value;
                 if (childRowIds.Count > 0)
                 {
                     string name = GenerateNameForDistinctValue(childLevel.Property, kvp.Key);
-                    dic2.Add(name, null);
+                    childNodeNames.Add(name, null);
                     if(!childNodes.Contains(name))
                     {
                         string nameLocal = GenerateNameForDistinctValue(Database.GetLocalizedPropertyDisplayName(childTable.Name, childColumn.Name, false), kvp.Key);
@@ -357,7 +357,7 @@ namespace FenroNor.AcPlant.DataViews
             for (int i = 0; i < childNodes.Count; i++)
             {
                 NodeView cn = childNodes[i];
-                if(!dic2.ContainsKey(cn.Name))
+                if(!childNodeNames.ContainsKey(cn.Name))
                 {
                     childNodes.RemoveAt(i--);
                     cn.Dispose();
