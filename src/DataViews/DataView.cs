@@ -419,7 +419,7 @@ namespace FenroNor.AcPlant.DataViews
         colPnIDDw.Caption = caption;
         pelberaDt.Columns.Add(colPnIDDw);
 
-        var newRows1 = new List<PelberaDataRow>();
+        var newRows = new List<PelberaDataRow>();
         var drawingIds = Database.RelationsManager.GetDrawingIds(dwgGuids);
         foreach (PelberaDataRow pelberaDr in pelberaDt.Rows)
         {
@@ -474,9 +474,8 @@ namespace FenroNor.AcPlant.DataViews
 
           if (!pelberaDr.PlantObjectId.IsInXmlDataCache)
           {
-            foreach (var o in idColl)
+            foreach (var rowId in idColl)
             {
-              var rowId = (int)o;
               string drawingNumber = null;
               string drawingName = null;
               if (pelberaDr.PlantObjectId.IsPlaced)
@@ -530,7 +529,7 @@ namespace FenroNor.AcPlant.DataViews
                 {
                   newRw[colPnIDDw] = drawingNumber;
                 }
-                newRows1.Add(newRw);
+                newRows.Add(newRw);
               }
               else
               {
@@ -543,7 +542,7 @@ namespace FenroNor.AcPlant.DataViews
           }
         }
 
-        foreach (var r in newRows1)
+        foreach (var r in newRows)
         {
           pelberaDt.Rows.Add(r);
         }
@@ -609,8 +608,7 @@ namespace FenroNor.AcPlant.DataViews
         foreach (PelberaDataRow acpDr in acpDt.Rows)
         {
           var mainDr = (PelberaDataRow)mainDt.NewRow();
-          var objType = acpDr.PlantObjectType;
-          objType = Database.ACPDatabaseInternal.GetObjectType(acpDr.RowId);
+          var objType = Database.ACPDatabaseInternal.GetObjectType(acpDr.RowId);
           mainDr.PlantObjectId = new PlantObjectId(acpDr.RowId, objType);
           if (objType != acpDr.PlantObjectType)
           {

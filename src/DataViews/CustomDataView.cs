@@ -172,7 +172,7 @@ namespace FenroNor.AcPlant.DataViews
             if (childRows.Length == 0)
                 return childNodeCollection;
 
-            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in GetDictinctValues(childRows, childLevel.Property, childColumn.ColumnType))
+            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType))
             {
                 try
                 {
@@ -197,7 +197,7 @@ namespace FenroNor.AcPlant.DataViews
             return childNodeCollection;
         }
 
-        public override AqaDataTable PrepareDataTable(NodeView nodeView)
+        public override PelberaDataTable PrepareDataTable(NodeView nodeView)
         {
             if (!IncludePOs)
                 return null;
@@ -252,7 +252,7 @@ namespace FenroNor.AcPlant.DataViews
                 new PnPDataView(query, (string)null, ConvertToPnPRowIdArray(node.GetRowIds(), PlantObjectType.PlantItem)) :
                 new PnPDataView(query, (string)null))
             {
-                AqaDataTable table = GetDataTable(dataView, query.PrimaryTable.Name, false, _dwgGuids);
+                PelberaDataTable table = GetDataTable(dataView, query.PrimaryTable.Name, false, _dwgGuids);
                 if(table != null && _viewDefinition.ViewScope == DataViewScope.Document)
                 {
                     AddDrawingNumberColumn(table, _dwgGuids, true, null);
@@ -329,17 +329,17 @@ namespace FenroNor.AcPlant.DataViews
                 return;
             }
 
-            Dictionary<object, List<PlantObjectId>> dic = GetDictinctValues(childRows, childLevel.Property, childColumn.ColumnType);
+            Dictionary<object, List<PlantObjectId>> distinctValues = GetDistinctValues(childRows, childLevel.Property, childColumn.ColumnType);
 
-            Dictionary<string, string> dic2 = new Dictionary<string,string>();
+            Dictionary<string, string> childNodeNames = new Dictionary<string,string>();
 
-            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in dic)
+            foreach (KeyValuePair<object, List<PlantObjectId>> kvp in distinctValues)
             {
                 List<PlantObjectId> childRowIds = kvp.Value;
                 if (childRowIds.Count > 0)
                 {
                     string name = GenerateNameForDistinctValue(childLevel.Property, kvp.Key);
-                    dic2.Add(name, null);
+                    childNodeNames.Add(name, null);
                     if(!childNodes.Contains(name))
                     {
                         string nameLocal = GenerateNameForDistinctValue(Database.GetLocalizedPropertyDisplayName(childTable.Name, childColumn.Name, false), kvp.Key);
@@ -357,7 +357,7 @@ namespace FenroNor.AcPlant.DataViews
             for (int i = 0; i < childNodes.Count; i++)
             {
                 NodeView cn = childNodes[i];
-                if(!dic2.ContainsKey(cn.Name))
+                if(!childNodeNames.ContainsKey(cn.Name))
                 {
                     childNodes.RemoveAt(i--);
                     cn.Dispose();
@@ -383,7 +383,7 @@ namespace FenroNor.AcPlant.DataViews
             return property + " - " + value;
         }
 
-        private static Dictionary<object, List<PlantObjectId>> GetDictinctValues(PnPRow[] rows, string property, Type dataType)
+        private static Dictionary<object, List<PlantObjectId>> GetDistinctValues(PnPRow[] rows, string property, Type dataType)
         {
             Dictionary<object, List<PlantObjectId>> distinctValues = new Dictionary<object, List<PlantObjectId>>();
             foreach (PnPRow row in rows)
