@@ -13,7 +13,6 @@ using Autodesk.ProcessPower.DataObjects;
 using log4net;
 using FormatUtils = FenroNor.AcPlantCommon.FormatUtils;
 using StringUtils = FenroNor.PlantToolsCommon.StringUtils;
-using Utils = FenroNor.AcPlantCommon.Utils;
 
 namespace FenroNor.AcPlant.DataViews
 {
