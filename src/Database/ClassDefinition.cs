@@ -18,7 +18,7 @@ namespace FenroNor.AcPlant.Database
         // Represents the root class of the hierarchy
         private readonly IClassDefinition _baseClass;
 
-        // Indicates if the child classes are not generated yet.
+        // Indicates if the derived classes are loaded yet.
         private bool _derivedClassesLoaded = false;
 
         #endregion
@@ -246,7 +246,7 @@ namespace FenroNor.AcPlant.Database
                 uint uiStdValue;
                 if (uint.TryParse(PnpTable.GetTableAttributeValue("BitwiseFlagValue"), out uiStdValue))
                 {
-                    uint valueToSet = ((uiStdValue & (uint)1) == 1) ? (value + (uint)1) : (value);
+                    uint valueToSet = ((uiStdValue & 1u) == 1) ? (value + 1u) : (value);
                     string sAttrType = PnpTable.GetTableAttributeType("BitwiseFlagValue");
                     PnpTable.SetTableAttribute("BitwiseFlagValue", valueToSet.ToString(), sAttrType);
 
@@ -646,7 +646,7 @@ namespace FenroNor.AcPlant.Database
         {
             foreach (IClassPropertyDefinition prop in _allProperties)
             {
-                if (((ClassPropertyDefinition)prop).Name == propertyName)
+                if (prop.Name == propertyName)
                 {
                     return true;
                 }
@@ -1070,7 +1070,7 @@ namespace FenroNor.AcPlant.Database
 
         private void PropagateNewlyCreatedProperty(ClassPropertyDefinition propDef)
         {
-            ClassPropertyDefinition tempProp = new ClassPropertyDefinition((ClassDefinition)this, propDef.Column, true);
+            ClassPropertyDefinition tempProp = new ClassPropertyDefinition(this, propDef.Column, true);
             _properties.Add(tempProp);
             _allProperties.Add(tempProp);
             foreach (ClassDefinition clsDef in _derivedClasses)
@@ -1087,9 +1087,9 @@ namespace FenroNor.AcPlant.Database
             }
 
             PnPDatabase pnpDatabase = pnpTable.Database;
-            foreach (string colName in pnpTable.DerivedTables)
+            foreach (string derivedTableName in pnpTable.DerivedTables)
             {
-                if (pnpDatabase.Tables.Contains(colName) && ClassDefinition.IsPropertyNameInUse(pnpDatabase.Tables[colName], propName))
+                if (pnpDatabase.Tables.Contains(derivedTableName) && ClassDefinition.IsPropertyNameInUse(pnpDatabase.Tables[derivedTableName], propName))
                 {
                     return true;
                 }
@@ -1148,7 +1148,6 @@ namespace FenroNor.AcPlant.Database
         {
             get
             {
-                _ = _pnpTable;
                 return _pnpTable;
             }
             set { _pnpTable = value; }
