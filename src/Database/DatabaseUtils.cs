@@ -142,7 +142,7 @@ namespace FenroNor.AcPlant.Database
             try
             {
                 StringCollection propertyNames = new StringCollection { propName };
-                row = pnpDb.GetRow((int)rowId, propertyNames);
+                row = pnpDb.GetRow(rowId, propertyNames);
             }
             catch (Exception ex)
             {
@@ -174,7 +174,7 @@ namespace FenroNor.AcPlant.Database
             PnPRow row = null;
             try
             {
-                row = pnpDb.GetRow((int)rowId, propertyNames);
+                row = pnpDb.GetRow(rowId, propertyNames);
             }
             catch (Exception)
             {
@@ -721,7 +721,6 @@ namespace FenroNor.AcPlant.Database
                                     string name = dictionaryEntry.Key;
                                     ObjectId id = dictionaryEntry.Value;
                                     object styleObject = acTrans.GetObject(id, OpenMode.ForRead);
-                                    Type t = styleObject.GetType();
                                     LineStyle slineStyle = styleObject as LineStyle;
                                     if (slineStyle != null)
                                     {
@@ -731,7 +730,7 @@ namespace FenroNor.AcPlant.Database
                                             EditorHelper.WriteLine($"SLine ... Name: \"{name}\", Description: \"{slineStyle.Description}\", is Multiline Type: {slineStyle.SlineType == SlineType.Multiline}");
                                         }
                                         if (slines == null) slines = new Dictionary<string, LineStyle>();
-                                        slines[name] = (LineStyle)slineStyle;
+                                        slines[name] = slineStyle;
                                     }
                                 }
                             }
@@ -753,16 +752,16 @@ namespace FenroNor.AcPlant.Database
         #region - layers -
         public static ObjectId GetLayerId(Database db, Transaction tr, string layerName, bool createIfDoesntExist)
         {
-            LayerTable ltt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (ltt.Has(layerName))
+            LayerTable layerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+            if (layerTable.Has(layerName))
             {
-                return ltt[layerName];
+                return layerTable[layerName];
             }
             if (createIfDoesntExist)
             {
                 LayerTableRecord ltr = new LayerTableRecord { Name = layerName };
-                ltt.UpgradeOpen();
-                ltt.Add(ltr);
+                layerTable.UpgradeOpen();
+                layerTable.Add(ltr);
                 tr.AddNewlyCreatedDBObject(ltr, true);
                 return ltr.ObjectId;
             }
@@ -771,8 +770,8 @@ namespace FenroNor.AcPlant.Database
 
         public static string GetLayerName(Database db, Transaction tr, ObjectId layerId)
         {
-            LayerTable ltt = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
-            if (ltt.Has(layerId))
+            LayerTable layerTable = (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead);
+            if (layerTable.Has(layerId))
             {
                 LayerTableRecord ltr = tr.GetObject(layerId, OpenMode.ForRead) as LayerTableRecord;
                 if (ltr != null)
@@ -787,8 +786,8 @@ namespace FenroNor.AcPlant.Database
         {
             using (Transaction tr = layerId.Database.TransactionManager.StartTransaction())
             {
-                LayerTable ltt = (LayerTable)tr.GetObject(layerId.Database.LayerTableId, OpenMode.ForRead);
-                if (ltt.Has(layerId))
+                LayerTable layerTable = (LayerTable)tr.GetObject(layerId.Database.LayerTableId, OpenMode.ForRead);
+                if (layerTable.Has(layerId))
                 {
                     LayerTableRecord ltr = tr.GetObject(layerId, OpenMode.ForRead) as LayerTableRecord;
                     if (ltr != null)
@@ -804,10 +803,10 @@ namespace FenroNor.AcPlant.Database
         {
             using (Transaction tr = objectId.Database.TransactionManager.StartTransaction())
             {
-                Entity ltr = tr.GetObject(objectId, OpenMode.ForRead) as Entity;
-                if (ltr != null)
+                Entity entity = tr.GetObject(objectId, OpenMode.ForRead) as Entity;
+                if (entity != null)
                 {
-                    return ltr.Layer;
+                    return entity.Layer;
                 }
                 return null;
             }
