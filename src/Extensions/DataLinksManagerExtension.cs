@@ -253,8 +253,7 @@ namespace FenroNor.AcPlant.Extensions
       {
         if (!ppObjectId.IsNull)
         {
-          var rowId = dlm.FindAcPpRowId(ppObjectId);
-          return rowId;
+          return dlm.FindAcPpRowId(ppObjectId);
         }
       }
       catch (Exception) { }
@@ -293,8 +292,7 @@ namespace FenroNor.AcPlant.Extensions
         var ids = dlm.FindAcPpObjectIds(rowId);
         if (ids != null && ids.Count > 0)
         {
-          var ppId = ids.First.Value;
-          return ppId;
+          return ids.First.Value;
         }
       }
       catch (Exception) { }
@@ -383,8 +381,7 @@ namespace FenroNor.AcPlant.Extensions
     {
       try
       {
-        var rowId = dlm.FindAcPpRowId(objId);
-        return rowId;
+        return dlm.FindAcPpRowId(objId);
       }
       catch (Exception) { }
 
