@@ -81,7 +81,7 @@ namespace FenroNor.AcPlant.Database
                         SymbolStyleDb_DBDictionary(prjSymbolTr, objEnt);
                         break;
                     case "AssetStyle":
-                        SymbolStyleDb_AssetStyley(prjSymbolTr, objEnt);
+                        SymbolStyleDb_AssetStyle(prjSymbolTr, objEnt);
                         break;
                     case "LineStyle":
                         SymbolStyleDb_LineStyle(prjSymbolTr, objEnt);
@@ -114,10 +114,10 @@ namespace FenroNor.AcPlant.Database
                 {
                     if (dico != null)
                     {
-                        foreach (DBDictionaryEntry sharedSymbolDico2 in dico)
+                        foreach (DBDictionaryEntry dicoEntry in dico)
                         {
-                            var key = sharedSymbolDico2.Key;
-                            var value = sharedSymbolDico2.Value;
+                            var key = dicoEntry.Key;
+                            var value = dicoEntry.Value;
                             SymbolStyleDb(prjSymbolTr, value, key);
                         }
                     }
@@ -313,7 +313,7 @@ namespace FenroNor.AcPlant.Database
             }
         }
 
-        private static void SymbolStyleDb_AssetStyley(Transaction prjSymbolTr, DBObject dbObject,
+        private static void SymbolStyleDb_AssetStyle(Transaction prjSymbolTr, DBObject dbObject,
             bool isInherited = false)
         {
             var dico_type = dbObject?.GetType();

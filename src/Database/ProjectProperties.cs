@@ -72,7 +72,7 @@ public class ProjectProperties : CategorizedPropertiesImpl
 			_projectProperties = new Collection<CategorizedProperty>();
 			PnPTable projectTable = _database.PnPDatabase.Tables["PnPProject"];
 			foreach (PnPColumn column in projectTable.Columns) {
-				string catrgory = projectTable.GetColumnAttribute(column.Name, ProjectCategoryAttribute);
+				string category = projectTable.GetColumnAttribute(column.Name, ProjectCategoryAttribute);
 				string property = projectTable.GetColumnAttribute(column.Name, ProjectPropertyAttribute);
 				string displayName = null;
 				if (_database.ProjectLocalizationManager != null) {
@@ -88,7 +88,7 @@ public class ProjectProperties : CategorizedPropertiesImpl
 					|| property.Equals("Project_Standard", StringComparison.InvariantCultureIgnoreCase)
 					|| property.Equals(ToolPaletteGroupName, StringComparison.InvariantCultureIgnoreCase)
 					|| property.Equals(ToolPaletteGroupNameForPiping, StringComparison.InvariantCultureIgnoreCase);
-				CategorizedProperty cp = new CategorizedProperty(property, displayName, catrgory, column.Name, isReadOnly, null);
+				CategorizedProperty cp = new CategorizedProperty(property, displayName, category, column.Name, isReadOnly, null);
 
 				_projectProperties.Add(cp);
 			}
