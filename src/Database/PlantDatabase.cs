@@ -82,7 +82,7 @@ namespace FenroNor.AcPlant.Database
             },
             { ProjectPartType.P3d, new[] { "EngineeringItems", "P3dLineGroup", "SteelStructure" } }
         };
-        private static PnPDatabase _acpProcessPowerDcl = null;
+        private static PnPDatabase _acpProcessPowerDb = null;
 
         public PlantDatabase(string databaseFileName, IProjectLocalizationManager strTableMng, string projectName, string projectPartName, 
             string projectPath, string user, string password)
@@ -1435,7 +1435,6 @@ namespace FenroNor.AcPlant.Database
         public PlantObjectId GetPlantObjectId(long pnpId, out string dwgGuid, string objTypeString = null)
         {
             dwgGuid = null;
-            PlantObjectId result = PlantObjectId.Null;
             return GetPlantObjectId((int)pnpId, out dwgGuid, objTypeString);
         }
 
@@ -2319,7 +2318,7 @@ namespace FenroNor.AcPlant.Database
 
             foreach (string cn in classNames)
             {
-                if (!includeACP || _acpDb?.PnPDatabase != _pnpDatabase) // the ACP database in the part's own: one scan, typed by the ACP
+                if (!includeACP || _acpDb?.PnPDatabase != _pnpDatabase) // the ACP database is the part's own: one scan, typed by the ACP
                 CollectAllNonEmptyValuesFromOneDbLive(
                     _pnpDatabase, cn, propertyName,
                     _ => PlantObjectType.Dynamic,
@@ -3153,7 +3152,7 @@ namespace FenroNor.AcPlant.Database
 
             if (_acpDb is not null)
             {
-                _acpProcessPowerDcl = _acpDb.PnPDatabase;
+                _acpProcessPowerDb = _acpDb.PnPDatabase;
             }
         }
 
@@ -3472,7 +3471,7 @@ namespace FenroNor.AcPlant.Database
         {
             get
             {
-                if (_acpProcessPowerDcl == null || _acpProcessPowerDcl.IsDisposed == true)
+                if (_acpProcessPowerDb == null || _acpProcessPowerDb.IsDisposed == true)
                 {
                     // Need to get the database again - so clear the reference     
 
@@ -3501,22 +3500,22 @@ namespace FenroNor.AcPlant.Database
                                 }
                                 if (acpDb != null)
                                 {
-                                    _acpProcessPowerDcl = acpDb.PnPDatabase;
+                                    _acpProcessPowerDb = acpDb.PnPDatabase;
                                 }
                             }
                         }
                     }
                 }
-                if (_acpProcessPowerDcl != null)
+                if (_acpProcessPowerDb != null)
                 {
-                    if (_acpProcessPowerDcl.IsOpen == false)
+                    if (_acpProcessPowerDb.IsOpen == false)
                     {
-                        _acpProcessPowerDcl.Open();
+                        _acpProcessPowerDb.Open();
                     }
                 }
-                return _acpProcessPowerDcl;
+                return _acpProcessPowerDb;
             }
-            set => _acpProcessPowerDcl = value;
+            set => _acpProcessPowerDb = value;
         }
 
         private INPOUtils _npoxUtils;
