@@ -3,7 +3,7 @@ using FenroNor.PlantToolLogger;
 using log4net;
 using FenroNor.PlantToolResources.Resources;
 using FenroNor.AcPlant.Project;
-using FilesInMiscEventArgs = FenroNor.BelvoVia.Project.FilesInMiscEventArgs;
+using FenroNor.BelvoVia.Project;
 
 
 namespace FenroNor.AcPlant;

@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 
 using FenroNor.BelvoViaCommon;
-using IAcquisitionRule = FenroNor.AcPlantCommon.IAcquisitionRule;
+using FenroNor.AcPlantCommon;
 
 namespace FenroNor.BelvoVia.Project
 {
