@@ -418,9 +418,6 @@ namespace FenroNor.AcPlant.Database
 
 			pnpDrawing.EndEdit();
 
-			var relatedRows = new PnPRowIdArray();
-			relatedRows.AddLast(pnpDrawing.RowId);
-
 			_db.AcceptChanges();
 
 			return pnpDrawing;

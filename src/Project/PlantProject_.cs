@@ -663,8 +663,6 @@ namespace FenroNor.AcPlant.Project
 
         public string GetDrawingDisplayName(DrawingFileProjectItem dwgProjectItem)
         {
-            var part = dwgProjectItem.ProjectPart;
-
             string displayName = null;
 
             if (string.IsNullOrEmpty(displayName))

@@ -440,9 +440,7 @@ namespace FenroNor.AcPlant.Project
                     {
                         using (doc.LockDocument())
                         {
-                            ViewTableRecord vrt = null;
-                            vrt = currViewTableRecord as ViewTableRecord;
-                            doc.Editor.SetCurrentView(vrt);
+                            doc.Editor.SetCurrentView(currViewTableRecord);
                             _lastViewStorrage.Remove(doc);
                         }
                     }
@@ -516,9 +514,7 @@ namespace FenroNor.AcPlant.Project
                 viewTableRecord.Height = maxPoint2d.Y - minPoint2d.Y;
                 viewTableRecord.Width = maxPoint2d.X - minPoint2d.X;
 
-                ViewTableRecord view = viewTableRecord;
-
-                doc.Editor.SetCurrentView(view);
+                doc.Editor.SetCurrentView(viewTableRecord);
             }
             catch (System.Exception ex)
             {
@@ -617,9 +613,7 @@ namespace FenroNor.AcPlant.Project
                                 viewTableRecord.Height = maxPoint2d.Y - minPoint2d.Y;
                                 viewTableRecord.Width = maxPoint2d.X - minPoint2d.X;
 
-                                ViewTableRecord view = viewTableRecord;
-
-                                document.Editor.SetCurrentView(view);
+                                document.Editor.SetCurrentView(viewTableRecord);
                             }
                         }
                         tr.Commit();
@@ -654,8 +648,6 @@ namespace FenroNor.AcPlant.Project
                 UnhighlightPreviousObjects(document: document);
 
                 Autodesk.AutoCAD.DatabaseServices.Database database = document.Database;
-                var entityList = new List<Entity>();
-                var linesHighlighted = new List<ObjectId>();
                 var idCollection = new ObjectIdCollection(new ObjectId[] { objectId });
 
                 using (document.LockDocument())
