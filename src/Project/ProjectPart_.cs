@@ -102,8 +102,7 @@ namespace FenroNor.AcPlant.Project
             catch (System.IO.IOException ex)
             {
                 Log.Error("[Constructor] - exception", ex);
-                var ex2 = new System.IO.FileNotFoundException(string.Format(PlantToolsResources.FileNotFound, _filePath), _filePath, ex);
-                throw ex2;
+                throw new System.IO.FileNotFoundException(string.Format(PlantToolsResources.FileNotFound, _filePath), _filePath, ex);
             }
             catch (System.Xml.XmlException ex)
             {
@@ -292,7 +291,7 @@ namespace FenroNor.AcPlant.Project
                     DrawingFileProjectItem dfpi = projItem as DrawingFileProjectItem;
                     if (dfpi != null)
                     {
-                        drawings.Add(dfpi as DrawingFileProjectItem);
+                        drawings.Add(dfpi);
                         continue;
                     }
                     // The children of a folder item may be other folder items.
@@ -424,12 +423,12 @@ namespace FenroNor.AcPlant.Project
                     rules = new ProjectPartRules(GetAcquisitionRules(), GetTriggers());
                 }
 
-                string ProjectFilePath = GetDatabaseFile();
+                string databaseFileName = GetDatabaseFile();
                 string username;
                 string password;
                 _plantProject.GetSignInData(out username, out password);
 
-                _database = new PlantDatabase(ProjectFilePath,
+                _database = new PlantDatabase(databaseFileName,
                                               _plantProject.ProjectLocalizationManager,
                                               _plantProject.Name,
                                               _name,
