@@ -94,8 +94,8 @@ namespace FenroNor.AcPlant.Project
 
                     if (xmlNode.Attributes != null)
                     {
-                        XmlNode original = xmlNode.Attributes.GetNamedItem("name");
-                        string partName = (original != null) ? original.InnerText : prjItem.FileName;
+                        XmlNode nameAttribute = xmlNode.Attributes.GetNamedItem("name");
+                        string partName = (nameAttribute != null) ? nameAttribute.InnerText : prjItem.FileName;
                         ProjectPartType partType = PlantUtils.GetPartTypeFromName(partName);
                         ProjectPart_ projectPart = new ProjectPart_(this, partType, partName, prjItem.ResolvedFileName, loadACPDatabase, loadAcquisitionRules);
                         _projectParts.Add(projectPart);

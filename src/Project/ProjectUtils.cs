@@ -2048,12 +2048,12 @@ namespace FenroNor.AcPlant.Project
                     {
                         if (pnpDatabase.RelationshipTypes.Contains("P3dPartConnection"))
                         {
-                            PnPRelationshipType cableConnTask = pnpDatabase.RelationshipTypes["P3dPartConnection"];
+                            PnPRelationshipType partConnectionType = pnpDatabase.RelationshipTypes["P3dPartConnection"];
                             var rowId1 = TryFindRowId(pipingDataLinksManager, part1);
                             var rowId2 = TryFindRowId(pipingDataLinksManager, part2);
                             if (rowId1 != 0 && rowId2 != 0)
                             {
-                                int[] connectedRowIds = cableConnTask.FindRelatedRows(new KeyValuePair<string, int>("Part1", rowId1), "Part2");
+                                int[] connectedRowIds = partConnectionType.FindRelatedRows(new KeyValuePair<string, int>("Part1", rowId1), "Part2");
                                 if (connectedRowIds != null && connectedRowIds.Length > 0)
                                 {
                                     foreach (int connectedRowId in connectedRowIds)
@@ -2065,7 +2065,7 @@ namespace FenroNor.AcPlant.Project
                                             if (!newId.IsNull && IsPnP3dConnector(newId))
                                             {
                                                 var rtPart = TryFindRowId(pipingDataLinksManager, newId);
-                                                var connectedRowId2 = cableConnTask.FindRelatedRows(new KeyValuePair<string, int>("Part1", rtPart), "Part2");
+                                                var connectedRowId2 = partConnectionType.FindRelatedRows(new KeyValuePair<string, int>("Part1", rtPart), "Part2");
                                                 foreach (int connectedRow2 in connectedRowId2)
                                                 {
                                                     if (connectedRow2 == rowId2)
@@ -2097,16 +2097,16 @@ namespace FenroNor.AcPlant.Project
 
         public static double GetMatchingPipeOD(SpecPort port)
         {
-            double bfo = 0d;
+            double matchingPipeOd = 0d;
             if (port.PropNames.Contains("MatchingPipeOd"))
             {
-                var port2Bfo = port.PropValue("MatchingPipeOd");
-                if (port2Bfo is double)
+                var value = port.PropValue("MatchingPipeOd");
+                if (value is double)
                 {
-                    bfo = (double)port2Bfo;
+                    matchingPipeOd = (double)value;
                 }
             }
-            return bfo;
+            return matchingPipeOd;
         }
 
         public static PnPProjectFile FindProjectDrawingByActiveDocument()
