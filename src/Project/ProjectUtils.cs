@@ -439,9 +439,7 @@ namespace FenroNor.AcPlant.Project
                     {
                         using (doc.LockDocument())
                         {
-                            ViewTableRecord vrt = null;
-                            vrt = currViewTableRecord as ViewTableRecord;
-                            doc.Editor.SetCurrentView(vrt);
+                            doc.Editor.SetCurrentView(currViewTableRecord);
                             _lastViewStorrage.Remove(doc);
                         }
                     }
@@ -515,9 +513,7 @@ namespace FenroNor.AcPlant.Project
                 viewTableRecord.Height = maxPoint2d.Y - minPoint2d.Y;
                 viewTableRecord.Width = maxPoint2d.X - minPoint2d.X;
 
-                ViewTableRecord view = viewTableRecord;
-
-                doc.Editor.SetCurrentView(view);
+                doc.Editor.SetCurrentView(viewTableRecord);
             }
             catch (System.Exception ex)
             {
@@ -616,9 +612,7 @@ namespace FenroNor.AcPlant.Project
                                 viewTableRecord.Height = maxPoint2d.Y - minPoint2d.Y;
                                 viewTableRecord.Width = maxPoint2d.X - minPoint2d.X;
 
-                                ViewTableRecord view = viewTableRecord;
-
-                                document.Editor.SetCurrentView(view);
+                                document.Editor.SetCurrentView(viewTableRecord);
                             }
                         }
                         tr.Commit();
@@ -653,8 +647,6 @@ namespace FenroNor.AcPlant.Project
                 UnhighlightPreviousObjects(document: document);
 
                 Autodesk.AutoCAD.DatabaseServices.Database database = document.Database;
-                var entityList = new List<Entity>();
-                var linesHighlighted = new List<ObjectId>();
                 var idCollection = new ObjectIdCollection(new ObjectId[] { objectId });
 
                 using (document.LockDocument())
@@ -2055,12 +2047,12 @@ namespace FenroNor.AcPlant.Project
                     {
                         if (pnpDatabase.RelationshipTypes.Contains("P3dPartConnection"))
                         {
-                            PnPRelationshipType cableConnTask = pnpDatabase.RelationshipTypes["P3dPartConnection"];
+                            PnPRelationshipType partConnectionType = pnpDatabase.RelationshipTypes["P3dPartConnection"];
                             var rowId1 = TryFindRowId(pipingDataLinksManager, part1);
                             var rowId2 = TryFindRowId(pipingDataLinksManager, part2);
                             if (rowId1 != 0 && rowId2 != 0)
                             {
-                                int[] connectedRowIds = cableConnTask.FindRelatedRows(new KeyValuePair<string, int>("Part1", rowId1), "Part2");
+                                int[] connectedRowIds = partConnectionType.FindRelatedRows(new KeyValuePair<string, int>("Part1", rowId1), "Part2");
                                 if (connectedRowIds != null && connectedRowIds.Length > 0)
                                 {
                                     foreach (int connectedRowId in connectedRowIds)
@@ -2072,7 +2064,7 @@ namespace FenroNor.AcPlant.Project
                                             if (!newId.IsNull && IsPnP3dConnector(newId))
                                             {
                                                 var rtPart = TryFindRowId(pipingDataLinksManager, newId);
-                                                var connectedRowId2 = cableConnTask.FindRelatedRows(new KeyValuePair<string, int>("Part1", rtPart), "Part2");
+                                                var connectedRowId2 = partConnectionType.FindRelatedRows(new KeyValuePair<string, int>("Part1", rtPart), "Part2");
                                                 foreach (int connectedRow2 in connectedRowId2)
                                                 {
                                                     if (connectedRow2 == rowId2)
@@ -2104,16 +2096,16 @@ namespace FenroNor.AcPlant.Project
 
         public static double GetMatchingPipeOD(SpecPort port)
         {
-            double bfo = 0d;
+            double matchingPipeOd = 0d;
             if (port.PropNames.Contains("MatchingPipeOd"))
             {
-                var port2Bfo = port.PropValue("MatchingPipeOd");
-                if (port2Bfo is double)
+                var value = port.PropValue("MatchingPipeOd");
+                if (value is double)
                 {
-                    bfo = (double)port2Bfo;
+                    matchingPipeOd = (double)value;
                 }
             }
-            return bfo;
+            return matchingPipeOd;
         }
 
         public static PnPProjectFile FindProjectDrawingByActiveDocument()
