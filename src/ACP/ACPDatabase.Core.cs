@@ -887,15 +887,15 @@ namespace FenroNor.AcPlant.ACP
     {
       get
       {
-        if (!_isIsCloudProjectChecked)
+        if (!_isCloudProjectChecked)
         {
           _isCloudProject = Utils.IsCollaborationProject(Project.PlantProject_.ProjectFolderPath);
-          _isIsCloudProjectChecked = true;
+          _isCloudProjectChecked = true;
         }
         return _isCloudProject;
       }
     }
-    private bool _isIsCloudProjectChecked = false;
+    private bool _isCloudProjectChecked = false;
     public bool _isCloudProject = false;
 
     /// <summary>

@@ -312,7 +312,7 @@ namespace FenroNor.AcPlant.ACP
         /// <param name="dwgId"></param>
         /// <param name="className"></param>
         /// <param name="row"></param>
-        private int UpdateataLinkRecord(int rowId, int dwgId, string className, PnPRow row)
+        private int UpdateDataLinkRecord(int rowId, int dwgId, string className, PnPRow row)
         {
             PnPTable tbl = _pnpDatabase.Tables["PnPDataLinks"];
 
@@ -342,7 +342,7 @@ namespace FenroNor.AcPlant.ACP
         /// <param name="className"></param>
         private int AddDataLinkRecord(int rowId, int dwgId, string className)
         {
-            return UpdateataLinkRecord(rowId, dwgId, className, null);
+            return UpdateDataLinkRecord(rowId, dwgId, className, null);
         }
 
         /// <summary>

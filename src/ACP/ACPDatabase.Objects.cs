@@ -514,7 +514,7 @@ namespace FenroNor.AcPlant.ACP
 
                             if (isDifferent)
                             {
-                                var a1 = UpdateataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
+                                var a1 = UpdateDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
                                 ChangedRowIdListAdd(changedRowIdList, a1);
                                 isFirstTime = false;
                             }
@@ -545,8 +545,8 @@ namespace FenroNor.AcPlant.ACP
             try
             {
                 // moving relationships to the placed object
-                var relationshis = GetRelationshipsInternal(gnpoObjId, isMain ? RelationshipRole.Main : RelationshipRole.Related, true);
-                foreach (var rel in relationshis)
+                var relationships = GetRelationshipsInternal(gnpoObjId, isMain ? RelationshipRole.Main : RelationshipRole.Related, true);
+                foreach (var rel in relationships)
                 {
                     string mainRole = rel.MainObjectRole;
                     var mainObjId = rel.MainPlantObjectId;

@@ -357,8 +357,8 @@ namespace FenroNor.AcPlant.ACP
 			string guid = null;
 			if (pnpDatabase != null)
 			{
-				var unsignedRowIid = Math.Abs(rowId);
-				var pnpRow = pnpDatabase.GetRow(unsignedRowIid);
+				var unsignedRowId = Math.Abs(rowId);
+				var pnpRow = pnpDatabase.GetRow(unsignedRowId);
 				if (pnpRow != null)
 				{
 					guid = pnpRow.RowGuid.ToString();

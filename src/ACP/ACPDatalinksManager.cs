@@ -20,9 +20,9 @@ namespace FenroNor.AcPlant.ACP
     {
     }
 
-    public ACPRelationshipTypesChangedArgs(ACPRelationshipTypes acpPRelationshipTypes, CollaborationMode mode, AcPlantCommon.ProjectPartType partType)
+    public ACPRelationshipTypesChangedArgs(ACPRelationshipTypes acpRelationshipTypes, CollaborationMode mode, AcPlantCommon.ProjectPartType partType)
     {
-      RelationshipTypes = acpPRelationshipTypes;
+      RelationshipTypes = acpRelationshipTypes;
       Mode = mode;
       PartType = partType;
     }
@@ -289,14 +289,14 @@ namespace FenroNor.AcPlant.ACP
 
     public void Relate(string relationshipType, string role1, int rowId1, string role2, int rowId2)
     {
-      bool preformRelate = true;
+      bool performRelate = true;
 
       var relatedRowIds = GetRelatedRowIds(relationshipType, role1, rowId1, role2);
       if (relatedRowIds != null && relatedRowIds.Contains(rowId2))
       {
-        preformRelate = false;
+        performRelate = false;
       }
-      if (preformRelate)
+      if (performRelate)
       {
         var dataLinksRelationshipTypes = _pnpDatabase.RelationshipTypes;
 
