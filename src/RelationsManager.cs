@@ -549,7 +549,7 @@ namespace FenroNor.AcPlant
             if (dwgPnPTable == null || !dwgPnPTable.AllColumns.Contains(DBFieldNames.PnPDrawingGuid))
                 return;
 
-            var _hasPnIdField = dwgPnPTable.AllColumns.Contains(DBFieldNames.PnID);
+            var hasPnIdField = dwgPnPTable.AllColumns.Contains(DBFieldNames.PnID);
 
             foreach (var pnpRow in dwgPnPTable.Select())
             {
@@ -589,7 +589,7 @@ namespace FenroNor.AcPlant
                 }
 
                 string dwgNumber = null;
-                if (_hasPnIdField)
+                if (hasPnIdField)
                 {
                     object pnIdObj = pnpRow[DBFieldNames.PnID];
                     if (pnIdObj != null)

@@ -382,10 +382,10 @@ namespace FenroNor.AcPlant.ACP
                     {
                         int rowIdFromTagRegistry = (int)row["RowId"];
                         int tagTableRowId = row.RowId;
-                        bool result1 = rowId == rowIdFromTagRegistry;
+                        bool isEntryOfRow = rowId == rowIdFromTagRegistry;
 
                         object value = row["Tag"];
-                        if (result1)
+                        if (isEntryOfRow)
                         {
                             elRowsToDelete[tagTableRowId] = row;
                         }

@@ -301,8 +301,8 @@ namespace FenroNor.AcPlant.ACP
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(plantObjId, out var tableName, out var isGraphical);
                 DatabaseUtils.SetAcquisitionMode(_pnpDatabase, pnpRowid, propertyName, acqMode);
                 var dwgGuid = GetObjectDrawingGuid(plantObjId);
-                var l = new List<int>() { pnpRowid };
-                StoreChangedRowIds(dwgGuid, l);
+                var changedRowIds = new List<int>() { pnpRowid };
+                StoreChangedRowIds(dwgGuid, changedRowIds);
                 RaiseOperationEvent(ACPOperationType.AcquisitionModeChange, plantObjId, propertyName);
                 return;
             }
@@ -332,8 +332,8 @@ namespace FenroNor.AcPlant.ACP
                 }
 
                 NPOxUtils.ChangeAcquisitionMode(plantObjId, dwgGuid, isPiping ? ProjectPart.Piping : ProjectPart.Plant, propertyName, newAcquisitionMode, currentAcqMode);
-                var l = new List<int>() { pnpRowid };
-                StoreChangedRowIds(dwgGuid, l);
+                var changedRowIds = new List<int>() { pnpRowid };
+                StoreChangedRowIds(dwgGuid, changedRowIds);
                 RaiseOperationEvent(ACPOperationType.AcquisitionModeChange, plantObjId, propertyName);
                 return;
             }
@@ -470,7 +470,7 @@ namespace FenroNor.AcPlant.ACP
         {
             if (updateDwgAssignment is { } && updateDwgAssignment.Count > 0)
             {
-                PnPTable nspObj = _pnpDatabase.Tables["PnPDataLinks"];
+                PnPTable dataLinksTable = _pnpDatabase.Tables["PnPDataLinks"];
                 PnPTable drwTable = _pnpDatabase.Tables["PnPDrawings"];
 
                 int poDwgRowId = -1;
@@ -488,12 +488,12 @@ namespace FenroNor.AcPlant.ACP
                         bool isFirstTime = true;
                         bool isDifferent = false;
                         string selectFilter = $"RowId={objId.RowId}";
-                        foreach (var objDataLink in nspObj.Select(selectFilter))
+                        foreach (var objDataLink in dataLinksTable.Select(selectFilter))
                         {
-                            var dd = System.Convert.ToInt32(objDataLink["DwgId"]);
-                            if (dd > 0)
+                            var dwgId = System.Convert.ToInt32(objDataLink["DwgId"]);
+                            if (dwgId > 0)
                             {
-                                var dwgRow = _mainDb.PnPDatabase.GetRow(dd);
+                                var dwgRow = _mainDb.PnPDatabase.GetRow(dwgId);
                                 if (dwgRow is { })
                                 {
                                     string pnpDwgGuid = (string)dwgRow["PnPDrawingGuid"];
@@ -514,28 +514,28 @@ namespace FenroNor.AcPlant.ACP
 
                             if (isDifferent)
                             {
-                                var a1 = UpdateDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
-                                ChangedRowIdListAdd(changedRowIdList, a1);
+                                var dataLinkRowId = UpdateDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
+                                ChangedRowIdListAdd(changedRowIdList, dataLinkRowId);
                                 isFirstTime = false;
                             }
                         }
 
                         if (isFirstTime)
                         {
-                            var a1 = AddDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName);
-                            ChangedRowIdListAdd(changedRowIdList, a1);
+                            var dataLinkRowId = AddDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName);
+                            ChangedRowIdListAdd(changedRowIdList, dataLinkRowId);
                         }
 
-                        var l = new List<PlantObjectId>();
+                        var relatedObjIds = new List<PlantObjectId>();
                         foreach (var rel in GetRelationshipsInternal(objId, RelationshipRole.Main, true))
                         {
                             var mainObjId = rel.MainPlantObjectId;
                             var relObjId = rel.RelatedPlantObjectId;
-                            if (!l.Contains(relObjId))
-                                l.Add(relObjId);
+                            if (!relatedObjIds.Contains(relObjId))
+                                relatedObjIds.Add(relObjId);
                         }
-                        if (l.Count > 0)
-                            HandleGNPOPlaced_DataLink(l, gnpoDwgGuid, poDwgGuid, changedRowIdList);
+                        if (relatedObjIds.Count > 0)
+                            HandleGNPOPlaced_DataLink(relatedObjIds, gnpoDwgGuid, poDwgGuid, changedRowIdList);
                     }
                 }
             }

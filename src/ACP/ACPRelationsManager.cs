@@ -130,14 +130,14 @@ namespace FenroNor.AcPlant.ACP
             {
                 if (tableName.StartsWith("PnP", StringComparison.OrdinalIgnoreCase) || tablesToIgnore.Contains(tableName) || _pnpDb.DBEngine.TableExists(tableName) == false) continue;
                 
-                var personalTable = _pnpDb.Tables[tableName];
-                if (personalTable.IsDisposed) continue;
+                var derivedTable = _pnpDb.Tables[tableName];
+                if (derivedTable.IsDisposed) continue;
 
-                if (personalTable.AllColumns.Contains("PT_ObjectType"))
+                if (derivedTable.AllColumns.Contains("PT_ObjectType"))
                 {
 
                     var searchCondition = string.Format("{0} IS NOT NULL AND NOT {0} = ''", "PT_ObjectType");
-                    foreach (var row in personalTable.Select(searchCondition))
+                    foreach (var row in derivedTable.Select(searchCondition))
                     {
                         var value = row["PT_ObjectType"];
                         var type = PlantObjectTypeExtension.ToTypeFromString(value == DBNull.Value || value == null ? "" : value.ToString());
