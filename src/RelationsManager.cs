@@ -373,7 +373,7 @@ namespace FenroNor.AcPlant
                 return _dwgIdToNumberDict.ContainsKey(dwgId) ? _dwgIdToNumberDict[dwgId] : null;
             }
             else
-                return DatabaseUtils.TryGetObjectPropertyAsString(_pnpDb, dwgId, "PnID") as string;
+                return DatabaseUtils.TryGetObjectPropertyAsString(_pnpDb, dwgId, "PnID");
         }
 
         public string GetDrawingName(int dwgId)
@@ -615,8 +615,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = (int)rel["LineGroup"];
-                int partId = (int)rel["Part"];
+                int lineGroupId = rel["LineGroup"];
+                int partId = rel["Part"];
 
                 if (!_p3dLineGroupToPartDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToPartDict.Add(lineGroupId, []);
@@ -637,8 +637,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = (int)rel["LineGroup"];
-                int dwgId = (int)rel["Drawing"];
+                int lineGroupId = rel["LineGroup"];
+                int dwgId = rel["Drawing"];
 
                 if (!_p3dLineGroupToDwgIdDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToDwgIdDict.Add(lineGroupId, []);
@@ -667,8 +667,8 @@ namespace FenroNor.AcPlant
 
                 foreach (PnPRelationship rel in relationshipType.Select())
                 {
-                    int lineGroupId = (int)rel["LineGroup"];
-                    int drawingId = (int)rel["Drawing"];
+                    int lineGroupId = rel["LineGroup"];
+                    int drawingId = rel["Drawing"];
 
                     if (drawingId == dwgId && !dwgObjectsIds.Contains(lineGroupId))
                         dwgObjectsIds.Add(lineGroupId);
@@ -713,8 +713,8 @@ namespace FenroNor.AcPlant
                 var relationshipType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
                 foreach (PnPRelationship pnpRelationship in relationshipType.Select())
                 {
-                    int relLineGroupId = (int)pnpRelationship["LineGroup"];
-                    int relDwgId = (int)pnpRelationship["Drawing"];
+                    int relLineGroupId = pnpRelationship["LineGroup"];
+                    int relDwgId = pnpRelationship["Drawing"];
 
                     if (relLineGroupId == objectId && !dwgIds.Contains(relDwgId))
                         dwgIds.Add(relDwgId);
@@ -821,9 +821,9 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                if ((int)rel["LineGroup"] == lineGroupId)
+                if (rel["LineGroup"] == lineGroupId)
                 {
-                    int partId = (int)rel["Part"];
+                    int partId = rel["Part"];
                     if (!ids.Contains(partId))
                         ids.Add(partId);
                 }

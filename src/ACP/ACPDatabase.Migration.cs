@@ -152,7 +152,7 @@ namespace FenroNor.AcPlant.ACP
 								var dwgRows = pnpDrawingsTable.Select(whereClause);
 								if (dwgRows != null && dwgRows.Length > 0)
 								{
-									result[((PnPRow)externalAcpPnPDrawingsRow).RowId] = ((PnPRow)dwgRows[0]).RowId;
+									result[externalAcpPnPDrawingsRow.RowId] = dwgRows[0].RowId;
 								}
 							}
 						}

@@ -715,7 +715,7 @@ namespace FenroNor.AcPlant.ACP
                 var dwgObjIds = _relationsMng.GetDrawingObjectIds(dwgGuid);
                 if (dwgObjIds is { } && dwgObjIds.Count > 0)
                 {
-                    var rows = (LinkedList<int>)table.SelectIds(null, (PnPRowIdArray)null);
+                    var rows = table.SelectIds(null, (PnPRowIdArray)null);
                     foreach (var rowId in rows)
                     {
                         if (dwgObjIds.Contains(rowId))
