@@ -474,16 +474,14 @@ namespace FenroNor.AcPlant
                 int pipelineGroupId = pnpRelationship[DBFieldNames.PipeLineGroup];
                 int pipelineId = pnpRelationship[DBFieldNames.PipeLine];
 
-                IdCollection _dwgIds = null;
-                if (_objIdToDwgIdDict.TryGetValue(pipelineId, out IdCollection _tmpIdCollection))
-                    _dwgIds = _tmpIdCollection;
+                _objIdToDwgIdDict.TryGetValue(pipelineId, out IdCollection dwgIds);
 
-                if (_dwgIds != null && _dwgIds.Count > 0)
+                if (dwgIds != null && dwgIds.Count > 0)
                 {
                     if (!_objIdToDwgIdDict.ContainsKey(pipelineGroupId))
                         _objIdToDwgIdDict.Add(pipelineGroupId, []);
 
-                    foreach (int dwgId in _dwgIds)
+                    foreach (int dwgId in dwgIds)
                     {
                         if (!_objIdToDwgIdDict[pipelineGroupId].Contains(dwgId))
                         {

@@ -160,7 +160,6 @@ namespace FenroNor.AcPlant.ACP
         /// <returns>Returns plant object id of the new object.</returns>
         public PlantObjectId AddNPO_Xml(IClassDefinition clsDef, IClassDefinition bodyClsDef, IClassDefinition actClsDef, string dwgGuid, bool addGraphicalObject, User user)
         {
-            PlantObjectId addedPlantObjectId = PlantObjectId.Null;
             return AddNPOInternal_Xml(clsDef: clsDef, bodyClsDef: bodyClsDef, actClsDef: actClsDef, dwgGuid: dwgGuid, isGraphical: addGraphicalObject, user: user, raiseAddedEvent: true, ownerId: PlantObjectId.Null);
         }
 
@@ -306,7 +305,6 @@ namespace FenroNor.AcPlant.ACP
 
         public PlantObjectId AddOwnedNPO(PlantObjectId ownerId, IClassDefinition clsDef, IClassDefinition bodyClsDef, IClassDefinition actClsDef, bool addGraphicalObject, User user)
         {
-            PlantObjectId addedPlantObjectId = PlantObjectId.Null;
             return AddOwnedNPOInternal(ownerId: ownerId, clsDef: clsDef, bodyClsDef: bodyClsDef, actClsDef: actClsDef, addGraphicalObject: addGraphicalObject, user: user);
         }
 
@@ -373,7 +371,6 @@ namespace FenroNor.AcPlant.ACP
         /// <param name="clsDef">class of the owned plant object.</param>
         public PlantObjectId AddOwnedNPO_Xml(PlantObjectId ownerId, IClassDefinition clsDef, IClassDefinition bodyClsDef, IClassDefinition actClsDef, bool addGraphicalObject, User user)
         {
-            PlantObjectId addedPlantObjectId = PlantObjectId.Null;
             return AddOwnedNPOInternal_Xml(ownerId: ownerId, clsDef: clsDef, bodyClsDef: bodyClsDef, actClsDef: actClsDef, addGraphicalObject: addGraphicalObject, user: user);
         }
 

@@ -926,8 +926,6 @@ namespace FenroNor.AcPlant.ACP
 
     public PlantObjectId AddNPO(IClassDefinition clsDef, IClassDefinition bodyClsDef, IClassDefinition actClsDef, string dwgGuid, bool addGraphicalObject, User user)
     {
-      PlantObjectId npo = PlantObjectId.Null;
-
       return AddNPOInternal(clsDef, bodyClsDef, actClsDef, dwgGuid, addGraphicalObject, user, true);
     }
 

@@ -114,12 +114,10 @@ namespace FenroNor.AcPlant.ACP
         {
             PlantObjectId objId = PlantObjectId.Null;
 
-            long nRowId = rowId;
+            string gId = this.GetPetGuidFromPnId(rowId);
+            string originalClassName = GetObjectClassName(rowId);
 
-            string gId = this.GetPetGuidFromPnId(nRowId);
-            string originalClassName = GetObjectClassName(nRowId);
-
-            objId = new PlantObjectId(nRowId, gId, plantObjectType, originalClassName);
+            objId = new PlantObjectId(rowId, gId, plantObjectType, originalClassName);
  
             return objId;
         }
@@ -384,7 +382,6 @@ namespace FenroNor.AcPlant.ACP
                         int tagTableRowId = row.RowId;
                         bool isEntryOfRow = rowId == rowIdFromTagRegistry;
 
-                        object value = row["Tag"];
                         if (isEntryOfRow)
                         {
                             elRowsToDelete[tagTableRowId] = row;
@@ -582,7 +579,7 @@ namespace FenroNor.AcPlant.ACP
             string dwgGuid = null;
             if (plantObjectId.IsInXmlDataCache)
             {
-                dwgGuid = NPOxUtils?.GetDrawingGuid(plantObjectId.TaskGuid) ?? null;
+                dwgGuid = NPOxUtils?.GetDrawingGuid(plantObjectId.TaskGuid);
             }
 
             if (string.IsNullOrWhiteSpace(dwgGuid))

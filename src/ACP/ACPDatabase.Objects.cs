@@ -195,7 +195,6 @@ namespace FenroNor.AcPlant.ACP
             }
             try
             {
-                var rowId = (int)objectId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(objectId, out var tableName, out var isGraphical);
 
                 // for not-placed
@@ -297,7 +296,6 @@ namespace FenroNor.AcPlant.ACP
             if (plantObjId.IsNotPlaced)
             {
 
-                var rowId = (int)plantObjId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(plantObjId, out var tableName, out var isGraphical);
                 DatabaseUtils.SetAcquisitionMode(_pnpDatabase, pnpRowid, propertyName, acqMode);
                 var dwgGuid = GetObjectDrawingGuid(plantObjId);
@@ -320,7 +318,6 @@ namespace FenroNor.AcPlant.ACP
         {
             if (plantObjId.IsNotPlaced)
             {
-                var rowId = (int)plantObjId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(plantObjId, out var tableName, out var isGraphical);
                 var dwgGuid = GetObjectDrawingGuid(plantObjId);
                 var isPiping = this.IsPiping;
@@ -358,7 +355,6 @@ namespace FenroNor.AcPlant.ACP
 
         public PlantObjectId GenerateId(long rowId)
         {
-            var ret = PlantObjectId.Null;
             if (rowId == -1)
                 return PlantObjectId.Null;
 
@@ -375,7 +371,6 @@ namespace FenroNor.AcPlant.ACP
         }
         public PlantObjectId GenerateId(string pnpGuid)
         {
-            var ret = PlantObjectId.Null;
             long rowId = 0;
 
             if (!string.IsNullOrWhiteSpace(pnpGuid))
@@ -529,7 +524,6 @@ namespace FenroNor.AcPlant.ACP
                         var relatedObjIds = new List<PlantObjectId>();
                         foreach (var rel in GetRelationshipsInternal(objId, RelationshipRole.Main, true))
                         {
-                            var mainObjId = rel.MainPlantObjectId;
                             var relObjId = rel.RelatedPlantObjectId;
                             if (!relatedObjIds.Contains(relObjId))
                                 relatedObjIds.Add(relObjId);

@@ -565,12 +565,11 @@ namespace FenroNor.AcPlant.ACP
                 string ownedClassName;
                 GetRelationshipRoles(relationshipType, out ownerRole, out ownedRole, out ownerClassName, out ownedClassName);
 
-                string type = relationshipType;
-                added = ACPDataLinksManager.GetRelatedRowIds(type, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false;
+                added = ACPDataLinksManager.GetRelatedRowIds(relationshipType, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false;
                 if (!added)
                 {
-                    this.ACPDataLinksManager.Relate(type, ownerRole, objId1, ownedRole, objId2);
-                    added= ACPDataLinksManager.GetRelatedRowIds(type, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false;
+                    this.ACPDataLinksManager.Relate(relationshipType, ownerRole, objId1, ownedRole, objId2);
+                    added= ACPDataLinksManager.GetRelatedRowIds(relationshipType, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false;
                 }
 
                 RefreshCachedData();
@@ -683,8 +682,7 @@ namespace FenroNor.AcPlant.ACP
 
                 
                 {
-                    string type = relationshipType;
-                    if (!(ACPDataLinksManager.GetRelatedRowIds(type, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false))
+                    if (!(ACPDataLinksManager.GetRelatedRowIds(relationshipType, ownerRole, objId1, ownedRole)?.Contains(objId2Int) ?? false))
                     {
                         PlantObjectId owner = PlantObjectId.Null;
                         PlantObjectId owned = PlantObjectId.Null;
@@ -705,7 +703,7 @@ namespace FenroNor.AcPlant.ACP
                             {
                                 dwgGuid = this.GetObjectDrawingGuid(owner);
                             }
-                            this.NPOxUtils.Relate(type, owner, owned, dwgGuid, 
+                            this.NPOxUtils.Relate(relationshipType, owner, owned, dwgGuid, 
                                     this.IsPiping ? ProjectPart.ProcessPiping : ProjectPart.ProcessEquipment);
                         }
                     }

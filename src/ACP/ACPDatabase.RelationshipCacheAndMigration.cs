@@ -80,12 +80,9 @@ namespace FenroNor.AcPlant.ACP
 											{
 												var otherIdLinkNew = RowIdToPlantObjectId(otherRowId);
 
-												string roleBy_ = byRoleName;
-												string roleOther_ = otherRoleName;
-
 												if (!(NPOxUtils?.HasRelationshipsRemoveTask(objId1, otherIdLinkNew) ?? false))
 												{
-													var relationship = new Relationship(objId1, otherIdLinkNew, relationshipTypeName, roleBy_, roleOther_);
+													var relationship = new Relationship(objId1, otherIdLinkNew, relationshipTypeName, byRoleName, otherRoleName);
 													relations.Add(relationship);
 												}
 											}
@@ -110,9 +107,6 @@ namespace FenroNor.AcPlant.ACP
 											{
 												PlantObjectId otherObjId2 = item.Key;
 
-												string roleBy_ = byRoleName;
-												string roleOther_ = otherRoleName;
-
 												PlantObjectId thisObjId = objId1;
 												if ((!thisObjId.IsInXmlDataCache && thisObjId.RowId == -1 && !String.IsNullOrWhiteSpace(thisObjId.RowGuid))
 												|| String.IsNullOrWhiteSpace(thisObjId.ClassName))
@@ -130,7 +124,7 @@ namespace FenroNor.AcPlant.ACP
 
 												if (thisObjId.IsValid && otherObjId.IsValid && IsKindOf(thisObjId.ClassName, classOne) && IsKindOf(otherObjId.ClassName, classTwo))
 												{
-													var relationship = new Relationship(thisObjId, otherObjId, relationshipTypeName, roleBy_, roleOther_);
+													var relationship = new Relationship(thisObjId, otherObjId, relationshipTypeName, byRoleName, otherRoleName);
 													relations.Add(relationship);
 												}
 											}
