@@ -612,7 +612,7 @@ namespace FenroNor.AcPlant.ACP
             }
         }
 
-        #region Moved from AptPlantDatabase_new.cs
+        #region Drawing Objects
 
 
         /// <summary>

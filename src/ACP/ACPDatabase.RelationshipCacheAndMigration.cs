@@ -179,13 +179,11 @@ namespace FenroNor.AcPlant.ACP
 			// Loop through relationship type names
 			foreach (var relTypeName in InternalRelationshipTypeNames)
 			{
-				// Use a more readable list initialization
 				var relTypeNames = new List<string>
 				{
 					relTypeName
 				};
-				// Inner foreach loop: loops over relTypeNames, and inside it uses relTypeName (the current string from the outer loop)
-				foreach (var relationshipTypeName in relTypeNames) // relTypeNames is a collection of all names; relTypeName is the current one being examined
+				foreach (var relationshipTypeName in relTypeNames)
 				{
 					if (relTypes.Database.DBEngine.TableExists(relationshipTypeName) && relTypes.Contains(relationshipTypeName))
 					{
