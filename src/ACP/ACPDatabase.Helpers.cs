@@ -36,11 +36,11 @@ namespace FenroNor.AcPlant.ACP
         {
             int count = 0;
             List<PlantObjectId> lstToDelete = new();
-            foreach (string clssName in nposClasses)
+            foreach (string className in nposClasses)
             {
-                if (_pnpDatabase.Tables.Contains(clssName))
+                if (_pnpDatabase.Tables.Contains(className))
                 {
-                    foreach (PnPRow row in _pnpDatabase.Tables[clssName].Select())
+                    foreach (PnPRow row in _pnpDatabase.Tables[className].Select())
                     {
                         long rowId = row.RowId;
                         PlantObjectId plantOId = new PlantObjectId(rowId, row.RowGuid.ToString(), this.GetObjectType(rowId), row.ClassName);
@@ -62,7 +62,7 @@ namespace FenroNor.AcPlant.ACP
 
         internal IEnumerable<string> GetObjectDrawingNumbers(PlantObjectId objId)
         {
-            var drwsIds = new List<string>();
+            var drawingNumbers = new List<string>();
 
             if (objId.IsNotPlaced)
             {
@@ -71,13 +71,13 @@ namespace FenroNor.AcPlant.ACP
                 {
                     foreach (var dwgId in ids)
                     {
-                        var name = this.RelationsManager.GetDrawingNumber(dwgId);
-                        drwsIds.Add(name);
+                        var drawingNumber = this.RelationsManager.GetDrawingNumber(dwgId);
+                        drawingNumbers.Add(drawingNumber);
                     }
                 }
             }
 
-            return drwsIds;
+            return drawingNumbers;
         }
  
         internal List<Int32> GetObjectDrawingIds(PlantObjectId objId)

@@ -99,23 +99,23 @@ namespace FenroNor.AcPlant.ACP
         /// <returns>A list of owned objects.</returns>
         public List<PlantObjectId> GetOwnedObjects(PlantObjectId objId, bool onlyNotPlacedObjects = false)
         {
-            var ownerObjList = new List<PlantObjectId>();
+            var ownedObjList = new List<PlantObjectId>();
             List<string> npdRelationshipsList = new();
             foreach (var rel in GetRelationships(objId, RelationshipRole.Main))
             {
 
-                var ownerObjId = rel.RelatedPlantObjectId;
-                if (!string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
+                var ownedObjId = rel.RelatedPlantObjectId;
+                if (!string.IsNullOrWhiteSpace(ownedObjId.RowGuid))
                 {
-                    npdRelationshipsList.Add(ownerObjId.RowGuid);
+                    npdRelationshipsList.Add(ownedObjId.RowGuid);
                 }
-                if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
+                if (!onlyNotPlacedObjects || ownedObjId.IsNotPlaced)
                 {
-                    if (string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
+                    if (string.IsNullOrWhiteSpace(ownedObjId.RowGuid))
                     {
-                        ownerObjId.RowGuid = this.GetPetGuidFromPnId(ownerObjId.RowId, ownerObjId.ObjectType);
+                        ownedObjId.RowGuid = this.GetPetGuidFromPnId(ownedObjId.RowId, ownedObjId.ObjectType);
                     }
-                    ownerObjList.Add(ownerObjId);
+                    ownedObjList.Add(ownedObjId);
                 }
             }
             var relationshipReference = NPOxUtils?.GetRelationships(objId.RowGuid, RelationshipGetRole.ChildObject);
@@ -123,21 +123,21 @@ namespace FenroNor.AcPlant.ACP
             {
                 foreach (var kvp in npOxRelationshipList)
                 {
-                    var ownerObjId = kvp.Key;
-                    if (ownerObjId.RowId == -1)
+                    var ownedObjId = kvp.Key;
+                    if (ownedObjId.RowId == -1)
                     {
-                        if (npdRelationshipsList.Contains(ownerObjId.RowGuid))
+                        if (npdRelationshipsList.Contains(ownedObjId.RowGuid))
                             continue;
-                        ownerObjId = GenerateId(ownerObjId.RowGuid);
+                        ownedObjId = GenerateId(ownedObjId.RowGuid);
                     }
 
-                    if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
+                    if (!onlyNotPlacedObjects || ownedObjId.IsNotPlaced)
                     {
-                        ownerObjList.Add(kvp.Key);
+                        ownedObjList.Add(kvp.Key);
                     }
                 }
             }
-            return ownerObjList;
+            return ownedObjList;
         }
         /// <summary>
         /// Retrieves the owned objects of the specified plant object.
@@ -147,17 +147,17 @@ namespace FenroNor.AcPlant.ACP
         /// <returns>A list of owned objects.</returns>
        public List<PlantObjectId> GetOwnedObjects(PlantObjectId objId, string ownedClassType)
         {
-            var ownerObjList = new List<PlantObjectId>();
+            var ownedObjList = new List<PlantObjectId>();
             foreach (var ownedObjId in GetOwnedObjects(objId))
             {
                 var objClassName = ownedObjId.IsInXmlDataCache ? ownedObjId.ClassName : _mainDb.GetObjectClassName(ownedObjId);
                 var ownedClassDef = _mainDb.GetClassDefinition(objClassName);
                 if (ownedClassDef is { } && ownedClassDef.IsKindOf(ownedClassType))
                 {
-                    ownerObjList.Add(ownedObjId);
+                    ownedObjList.Add(ownedObjId);
                 }
             }
-            return ownerObjList;
+            return ownedObjList;
         }
 #endif
 
