@@ -74,12 +74,9 @@ namespace FenroNor.AcPlant.ACP
 											{
 												var otherIdLinkNew = RowIdToPlantObjectId(otherRowId);
 
-												string roleBy_ = byRoleName;
-												string roleOther_ = otherRoleName;
-
 												if (!(NPOxUtils?.HasRelationshipsRemoveTask(objId1, otherIdLinkNew) ?? false))
 												{
-													var relationship = new Relationship(objId1, otherIdLinkNew, relationshipTypeName, roleBy_, roleOther_);
+													var relationship = new Relationship(objId1, otherIdLinkNew, relationshipTypeName, byRoleName, otherRoleName);
 													relations.Add(relationship);
 												}
 											}
@@ -104,9 +101,6 @@ namespace FenroNor.AcPlant.ACP
 											{
 												PlantObjectId otherObjId2 = item.Key;
 
-												string roleBy_ = byRoleName;
-												string roleOther_ = otherRoleName;
-
 												PlantObjectId thisObjId = objId1;
 												if ((!thisObjId.IsInXmlDataCache && thisObjId.RowId == -1 && !String.IsNullOrWhiteSpace(thisObjId.RowGuid))
 												|| String.IsNullOrWhiteSpace(thisObjId.ClassName))
@@ -124,7 +118,7 @@ namespace FenroNor.AcPlant.ACP
 
 												if (thisObjId.IsValid && otherObjId.IsValid && IsKindOf(thisObjId.ClassName, classOne) && IsKindOf(otherObjId.ClassName, classTwo))
 												{
-													var relationship = new Relationship(thisObjId, otherObjId, relationshipTypeName, roleBy_, roleOther_);
+													var relationship = new Relationship(thisObjId, otherObjId, relationshipTypeName, byRoleName, otherRoleName);
 													relations.Add(relationship);
 												}
 											}
@@ -179,13 +173,11 @@ namespace FenroNor.AcPlant.ACP
 			// Loop through relationship type names
 			foreach (var relTypeName in InternalRelationshipTypeNames)
 			{
-				// Use a more readable list initialization
 				var relTypeNames = new List<string>
 				{
 					relTypeName
 				};
-				// Inner foreach loop: loops over relTypeNames, and inside it uses relTypeName (the current string from the outer loop)
-				foreach (var relationshipTypeName in relTypeNames) // relTypeNames is a collection of all names; relTypeName is the current one being examined
+				foreach (var relationshipTypeName in relTypeNames)
 				{
 					if (relTypes.Database.DBEngine.TableExists(relationshipTypeName) && relTypes.Contains(relationshipTypeName))
 					{
@@ -199,8 +191,8 @@ namespace FenroNor.AcPlant.ACP
 
 							foreach (var r in relationships)
 							{
-								int rowId1 = (int)r[roleOne];
-								int rowId2 = (int)r[roleTwo];
+								int rowId1 = r[roleOne];
+								int rowId2 = r[roleTwo];
 
 								// Try to get source PlantObjectId from dictionary, fallback to RowIdToPlantObjectId if missing
 								PlantObjectId objId1;
@@ -351,8 +343,8 @@ namespace FenroNor.AcPlant.ACP
 			string guid = null;
 			if (pnpDatabase != null)
 			{
-				var unsignedRowIid = Math.Abs(rowId);
-				var pnpRow = pnpDatabase.GetRow(unsignedRowIid);
+				var unsignedRowId = Math.Abs(rowId);
+				var pnpRow = pnpDatabase.GetRow(unsignedRowId);
 				if (pnpRow != null)
 				{
 					guid = pnpRow.RowGuid.ToString();
@@ -711,8 +703,8 @@ namespace FenroNor.AcPlant.ACP
 									{
 										var relId = r.RelationshipId;
 
-										var rel1RowId = (int)r[rel1RoleName];
-										var rel2RowId = (int)r[rel2RoleName];
+										var rel1RowId = r[rel1RoleName];
+										var rel2RowId = r[rel2RoleName];
 
 										if (relNewType != null)
 										{

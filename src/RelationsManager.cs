@@ -373,7 +373,7 @@ namespace FenroNor.AcPlant
                 return _dwgIdToNumberDict.ContainsKey(dwgId) ? _dwgIdToNumberDict[dwgId] : null;
             }
             else
-                return DatabaseUtils.TryGetObjectPropertyAsString(_pnpDb, dwgId, "PnID") as string;
+                return DatabaseUtils.TryGetObjectPropertyAsString(_pnpDb, dwgId, "PnID");
         }
 
         public string GetDrawingName(int dwgId)
@@ -474,16 +474,14 @@ namespace FenroNor.AcPlant
                 int pipelineGroupId = pnpRelationship[DBFieldNames.PipeLineGroup];
                 int pipelineId = pnpRelationship[DBFieldNames.PipeLine];
 
-                IdCollection _dwgIds = null;
-                if (_objIdToDwgIdDict.TryGetValue(pipelineId, out IdCollection _tmpIdCollection))
-                    _dwgIds = _tmpIdCollection;
+                _objIdToDwgIdDict.TryGetValue(pipelineId, out IdCollection dwgIds);
 
-                if (_dwgIds != null && _dwgIds.Count > 0)
+                if (dwgIds != null && dwgIds.Count > 0)
                 {
                     if (!_objIdToDwgIdDict.ContainsKey(pipelineGroupId))
                         _objIdToDwgIdDict.Add(pipelineGroupId, []);
 
-                    foreach (int dwgId in _dwgIds)
+                    foreach (int dwgId in dwgIds)
                     {
                         if (!_objIdToDwgIdDict[pipelineGroupId].Contains(dwgId))
                         {
@@ -549,7 +547,7 @@ namespace FenroNor.AcPlant
             if (dwgPnPTable == null || !dwgPnPTable.AllColumns.Contains(DBFieldNames.PnPDrawingGuid))
                 return;
 
-            var _hasPnIdField = dwgPnPTable.AllColumns.Contains(DBFieldNames.PnID);
+            var hasPnIdField = dwgPnPTable.AllColumns.Contains(DBFieldNames.PnID);
 
             foreach (var pnpRow in dwgPnPTable.Select())
             {
@@ -589,7 +587,7 @@ namespace FenroNor.AcPlant
                 }
 
                 string dwgNumber = null;
-                if (_hasPnIdField)
+                if (hasPnIdField)
                 {
                     object pnIdObj = pnpRow[DBFieldNames.PnID];
                     if (pnIdObj != null)
@@ -615,8 +613,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = (int)rel["LineGroup"];
-                int partId = (int)rel["Part"];
+                int lineGroupId = rel["LineGroup"];
+                int partId = rel["Part"];
 
                 if (!_p3dLineGroupToPartDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToPartDict.Add(lineGroupId, []);
@@ -637,8 +635,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = (int)rel["LineGroup"];
-                int dwgId = (int)rel["Drawing"];
+                int lineGroupId = rel["LineGroup"];
+                int dwgId = rel["Drawing"];
 
                 if (!_p3dLineGroupToDwgIdDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToDwgIdDict.Add(lineGroupId, []);
@@ -667,8 +665,8 @@ namespace FenroNor.AcPlant
 
                 foreach (PnPRelationship rel in relationshipType.Select())
                 {
-                    int lineGroupId = (int)rel["LineGroup"];
-                    int drawingId = (int)rel["Drawing"];
+                    int lineGroupId = rel["LineGroup"];
+                    int drawingId = rel["Drawing"];
 
                     if (drawingId == dwgId && !dwgObjectsIds.Contains(lineGroupId))
                         dwgObjectsIds.Add(lineGroupId);
@@ -713,8 +711,8 @@ namespace FenroNor.AcPlant
                 var relationshipType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
                 foreach (PnPRelationship pnpRelationship in relationshipType.Select())
                 {
-                    int relLineGroupId = (int)pnpRelationship["LineGroup"];
-                    int relDwgId = (int)pnpRelationship["Drawing"];
+                    int relLineGroupId = pnpRelationship["LineGroup"];
+                    int relDwgId = pnpRelationship["Drawing"];
 
                     if (relLineGroupId == objectId && !dwgIds.Contains(relDwgId))
                         dwgIds.Add(relDwgId);
@@ -821,9 +819,9 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                if ((int)rel["LineGroup"] == lineGroupId)
+                if (rel["LineGroup"] == lineGroupId)
                 {
-                    int partId = (int)rel["Part"];
+                    int partId = rel["Part"];
                     if (!ids.Contains(partId))
                         ids.Add(partId);
                 }

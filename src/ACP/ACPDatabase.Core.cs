@@ -886,15 +886,15 @@ namespace FenroNor.AcPlant.ACP
     {
       get
       {
-        if (!_isIsCloudProjectChecked)
+        if (!_isCloudProjectChecked)
         {
           _isCloudProject = Utils.IsCollaborationProject(Project.PlantProject_.ProjectFolderPath);
-          _isIsCloudProjectChecked = true;
+          _isCloudProjectChecked = true;
         }
         return _isCloudProject;
       }
     }
-    private bool _isIsCloudProjectChecked = false;
+    private bool _isCloudProjectChecked = false;
     public bool _isCloudProject = false;
 
     /// <summary>
@@ -925,8 +925,6 @@ namespace FenroNor.AcPlant.ACP
 
     public PlantObjectId AddNPO(IClassDefinition clsDef, IClassDefinition bodyClsDef, IClassDefinition actClsDef, string dwgGuid, bool addGraphicalObject, User user)
     {
-      PlantObjectId npo = PlantObjectId.Null;
-
       return AddNPOInternal(clsDef, bodyClsDef, actClsDef, dwgGuid, addGraphicalObject, user, true);
     }
 

@@ -99,23 +99,23 @@ namespace FenroNor.AcPlant.ACP
         /// <returns>A list of owned objects.</returns>
         public List<PlantObjectId> GetOwnedObjects(PlantObjectId objId, bool onlyNotPlacedObjects = false)
         {
-            var ownerObjList = new List<PlantObjectId>();
+            var ownedObjList = new List<PlantObjectId>();
             List<string> npdRelationshipsList = new();
             foreach (var rel in GetRelationships(objId, RelationshipRole.Main))
             {
 
-                var ownerObjId = rel.RelatedPlantObjectId;
-                if (!string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
+                var ownedObjId = rel.RelatedPlantObjectId;
+                if (!string.IsNullOrWhiteSpace(ownedObjId.RowGuid))
                 {
-                    npdRelationshipsList.Add(ownerObjId.RowGuid);
+                    npdRelationshipsList.Add(ownedObjId.RowGuid);
                 }
-                if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
+                if (!onlyNotPlacedObjects || ownedObjId.IsNotPlaced)
                 {
-                    if (string.IsNullOrWhiteSpace(ownerObjId.RowGuid))
+                    if (string.IsNullOrWhiteSpace(ownedObjId.RowGuid))
                     {
-                        ownerObjId.RowGuid = this.GetPetGuidFromPnId(ownerObjId.RowId, ownerObjId.ObjectType);
+                        ownedObjId.RowGuid = this.GetPetGuidFromPnId(ownedObjId.RowId, ownedObjId.ObjectType);
                     }
-                    ownerObjList.Add(ownerObjId);
+                    ownedObjList.Add(ownedObjId);
                 }
             }
             var relationshipReference = NPOxUtils?.GetRelationships(objId.RowGuid, RelationshipGetRole.ChildObject);
@@ -123,21 +123,21 @@ namespace FenroNor.AcPlant.ACP
             {
                 foreach (var kvp in npOxRelationshipList)
                 {
-                    var ownerObjId = kvp.Key;
-                    if (ownerObjId.RowId == -1)
+                    var ownedObjId = kvp.Key;
+                    if (ownedObjId.RowId == -1)
                     {
-                        if (npdRelationshipsList.Contains(ownerObjId.RowGuid))
+                        if (npdRelationshipsList.Contains(ownedObjId.RowGuid))
                             continue;
-                        ownerObjId = GenerateId(ownerObjId.RowGuid);
+                        ownedObjId = GenerateId(ownedObjId.RowGuid);
                     }
 
-                    if (!onlyNotPlacedObjects || ownerObjId.IsNotPlaced)
+                    if (!onlyNotPlacedObjects || ownedObjId.IsNotPlaced)
                     {
-                        ownerObjList.Add(kvp.Key);
+                        ownedObjList.Add(kvp.Key);
                     }
                 }
             }
-            return ownerObjList;
+            return ownedObjList;
         }
         /// <summary>
         /// Retrieves the owned objects of the specified plant object.
@@ -147,17 +147,17 @@ namespace FenroNor.AcPlant.ACP
         /// <returns>A list of owned objects.</returns>
        public List<PlantObjectId> GetOwnedObjects(PlantObjectId objId, string ownedClassType)
         {
-            var ownerObjList = new List<PlantObjectId>();
+            var ownedObjList = new List<PlantObjectId>();
             foreach (var ownedObjId in GetOwnedObjects(objId))
             {
                 var objClassName = ownedObjId.IsInXmlDataCache ? ownedObjId.ClassName : _mainDb.GetObjectClassName(ownedObjId);
                 var ownedClassDef = _mainDb.GetClassDefinition(objClassName);
                 if (ownedClassDef is { } && ownedClassDef.IsKindOf(ownedClassType))
                 {
-                    ownerObjList.Add(ownedObjId);
+                    ownedObjList.Add(ownedObjId);
                 }
             }
-            return ownerObjList;
+            return ownedObjList;
         }
 #endif
 
@@ -195,7 +195,6 @@ namespace FenroNor.AcPlant.ACP
             }
             try
             {
-                var rowId = (int)objectId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(objectId, out var tableName, out var isGraphical);
 
                 // for not-placed
@@ -297,12 +296,11 @@ namespace FenroNor.AcPlant.ACP
             if (plantObjId.IsNotPlaced)
             {
 
-                var rowId = (int)plantObjId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(plantObjId, out var tableName, out var isGraphical);
                 DatabaseUtils.SetAcquisitionMode(_pnpDatabase, pnpRowid, propertyName, acqMode);
                 var dwgGuid = GetObjectDrawingGuid(plantObjId);
-                var l = new List<int>() { pnpRowid };
-                StoreChangedRowIds(dwgGuid, l);
+                var changedRowIds = new List<int>() { pnpRowid };
+                StoreChangedRowIds(dwgGuid, changedRowIds);
                 RaiseOperationEvent(ACPOperationType.AcquisitionModeChange, plantObjId, propertyName);
                 return;
             }
@@ -320,7 +318,6 @@ namespace FenroNor.AcPlant.ACP
         {
             if (plantObjId.IsNotPlaced)
             {
-                var rowId = (int)plantObjId.RowId;
                 int pnpRowid = GetPnIdRowIdFromPlantObjectId(plantObjId, out var tableName, out var isGraphical);
                 var dwgGuid = GetObjectDrawingGuid(plantObjId);
                 var isPiping = this.IsPiping;
@@ -332,8 +329,8 @@ namespace FenroNor.AcPlant.ACP
                 }
 
                 NPOxUtils.ChangeAcquisitionMode(plantObjId, dwgGuid, isPiping ? ProjectPart.Piping : ProjectPart.Plant, propertyName, newAcquisitionMode, currentAcqMode);
-                var l = new List<int>() { pnpRowid };
-                StoreChangedRowIds(dwgGuid, l);
+                var changedRowIds = new List<int>() { pnpRowid };
+                StoreChangedRowIds(dwgGuid, changedRowIds);
                 RaiseOperationEvent(ACPOperationType.AcquisitionModeChange, plantObjId, propertyName);
                 return;
             }
@@ -358,7 +355,6 @@ namespace FenroNor.AcPlant.ACP
 
         public PlantObjectId GenerateId(long rowId)
         {
-            var ret = PlantObjectId.Null;
             if (rowId == -1)
                 return PlantObjectId.Null;
 
@@ -375,7 +371,6 @@ namespace FenroNor.AcPlant.ACP
         }
         public PlantObjectId GenerateId(string pnpGuid)
         {
-            var ret = PlantObjectId.Null;
             long rowId = 0;
 
             if (!string.IsNullOrWhiteSpace(pnpGuid))
@@ -470,7 +465,7 @@ namespace FenroNor.AcPlant.ACP
         {
             if (updateDwgAssignment is { } && updateDwgAssignment.Count > 0)
             {
-                PnPTable nspObj = _pnpDatabase.Tables["PnPDataLinks"];
+                PnPTable dataLinksTable = _pnpDatabase.Tables["PnPDataLinks"];
                 PnPTable drwTable = _pnpDatabase.Tables["PnPDrawings"];
 
                 int poDwgRowId = -1;
@@ -488,12 +483,12 @@ namespace FenroNor.AcPlant.ACP
                         bool isFirstTime = true;
                         bool isDifferent = false;
                         string selectFilter = $"RowId={objId.RowId}";
-                        foreach (var objDataLink in nspObj.Select(selectFilter))
+                        foreach (var objDataLink in dataLinksTable.Select(selectFilter))
                         {
-                            var dd = System.Convert.ToInt32(objDataLink["DwgId"]);
-                            if (dd > 0)
+                            var dwgId = System.Convert.ToInt32(objDataLink["DwgId"]);
+                            if (dwgId > 0)
                             {
-                                var dwgRow = _mainDb.PnPDatabase.GetRow(dd);
+                                var dwgRow = _mainDb.PnPDatabase.GetRow(dwgId);
                                 if (dwgRow is { })
                                 {
                                     string pnpDwgGuid = (string)dwgRow["PnPDrawingGuid"];
@@ -514,28 +509,27 @@ namespace FenroNor.AcPlant.ACP
 
                             if (isDifferent)
                             {
-                                var a1 = UpdateataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
-                                ChangedRowIdListAdd(changedRowIdList, a1);
+                                var dataLinkRowId = UpdateDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName, objDataLink);
+                                ChangedRowIdListAdd(changedRowIdList, dataLinkRowId);
                                 isFirstTime = false;
                             }
                         }
 
                         if (isFirstTime)
                         {
-                            var a1 = AddDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName);
-                            ChangedRowIdListAdd(changedRowIdList, a1);
+                            var dataLinkRowId = AddDataLinkRecord(objRow.RowId, poDwgRowId, objRow.ClassName);
+                            ChangedRowIdListAdd(changedRowIdList, dataLinkRowId);
                         }
 
-                        var l = new List<PlantObjectId>();
+                        var relatedObjIds = new List<PlantObjectId>();
                         foreach (var rel in GetRelationshipsInternal(objId, RelationshipRole.Main, true))
                         {
-                            var mainObjId = rel.MainPlantObjectId;
                             var relObjId = rel.RelatedPlantObjectId;
-                            if (!l.Contains(relObjId))
-                                l.Add(relObjId);
+                            if (!relatedObjIds.Contains(relObjId))
+                                relatedObjIds.Add(relObjId);
                         }
-                        if (l.Count > 0)
-                            HandleGNPOPlaced_DataLink(l, gnpoDwgGuid, poDwgGuid, changedRowIdList);
+                        if (relatedObjIds.Count > 0)
+                            HandleGNPOPlaced_DataLink(relatedObjIds, gnpoDwgGuid, poDwgGuid, changedRowIdList);
                     }
                 }
             }
@@ -545,8 +539,8 @@ namespace FenroNor.AcPlant.ACP
             try
             {
                 // moving relationships to the placed object
-                var relationshis = GetRelationshipsInternal(gnpoObjId, isMain ? RelationshipRole.Main : RelationshipRole.Related, true);
-                foreach (var rel in relationshis)
+                var relationships = GetRelationshipsInternal(gnpoObjId, isMain ? RelationshipRole.Main : RelationshipRole.Related, true);
+                foreach (var rel in relationships)
                 {
                     string mainRole = rel.MainObjectRole;
                     var mainObjId = rel.MainPlantObjectId;
@@ -618,7 +612,7 @@ namespace FenroNor.AcPlant.ACP
             }
         }
 
-        #region Moved from AptPlantDatabase_new.cs
+        #region Drawing Objects
 
 
         /// <summary>
@@ -715,7 +709,7 @@ namespace FenroNor.AcPlant.ACP
                 var dwgObjIds = _relationsMng.GetDrawingObjectIds(dwgGuid);
                 if (dwgObjIds is { } && dwgObjIds.Count > 0)
                 {
-                    var rows = (LinkedList<int>)table.SelectIds(null, (PnPRowIdArray)null);
+                    var rows = table.SelectIds(null, (PnPRowIdArray)null);
                     foreach (var rowId in rows)
                     {
                         if (dwgObjIds.Contains(rowId))

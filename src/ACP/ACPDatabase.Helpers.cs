@@ -31,11 +31,11 @@ namespace FenroNor.AcPlant.ACP
         {
             int count = 0;
             List<PlantObjectId> lstToDelete = new();
-            foreach (string clssName in nposClasses)
+            foreach (string className in nposClasses)
             {
-                if (_pnpDatabase.Tables.Contains(clssName))
+                if (_pnpDatabase.Tables.Contains(className))
                 {
-                    foreach (PnPRow row in _pnpDatabase.Tables[clssName].Select())
+                    foreach (PnPRow row in _pnpDatabase.Tables[className].Select())
                     {
                         long rowId = row.RowId;
                         PlantObjectId plantOId = new PlantObjectId(rowId, row.RowGuid.ToString(), this.GetObjectType(rowId), row.ClassName);
@@ -57,7 +57,7 @@ namespace FenroNor.AcPlant.ACP
 
         internal IEnumerable<string> GetObjectDrawingNumbers(PlantObjectId objId)
         {
-            var drwsIds = new List<string>();
+            var drawingNumbers = new List<string>();
 
             if (objId.IsNotPlaced)
             {
@@ -66,13 +66,13 @@ namespace FenroNor.AcPlant.ACP
                 {
                     foreach (var dwgId in ids)
                     {
-                        var name = this.RelationsManager.GetDrawingNumber(dwgId);
-                        drwsIds.Add(name);
+                        var drawingNumber = this.RelationsManager.GetDrawingNumber(dwgId);
+                        drawingNumbers.Add(drawingNumber);
                     }
                 }
             }
 
-            return drwsIds;
+            return drawingNumbers;
         }
  
         internal List<Int32> GetObjectDrawingIds(PlantObjectId objId)
@@ -109,12 +109,10 @@ namespace FenroNor.AcPlant.ACP
         {
             PlantObjectId objId = PlantObjectId.Null;
 
-            long nRowId = rowId;
+            string gId = this.GetPetGuidFromPnId(rowId);
+            string originalClassName = GetObjectClassName(rowId);
 
-            string gId = this.GetPetGuidFromPnId(nRowId);
-            string originalClassName = GetObjectClassName(nRowId);
-
-            objId = new PlantObjectId(nRowId, gId, plantObjectType, originalClassName);
+            objId = new PlantObjectId(rowId, gId, plantObjectType, originalClassName);
  
             return objId;
         }
@@ -307,7 +305,7 @@ namespace FenroNor.AcPlant.ACP
         /// <param name="dwgId"></param>
         /// <param name="className"></param>
         /// <param name="row"></param>
-        private int UpdateataLinkRecord(int rowId, int dwgId, string className, PnPRow row)
+        private int UpdateDataLinkRecord(int rowId, int dwgId, string className, PnPRow row)
         {
             PnPTable tbl = _pnpDatabase.Tables["PnPDataLinks"];
 
@@ -337,7 +335,7 @@ namespace FenroNor.AcPlant.ACP
         /// <param name="className"></param>
         private int AddDataLinkRecord(int rowId, int dwgId, string className)
         {
-            return UpdateataLinkRecord(rowId, dwgId, className, null);
+            return UpdateDataLinkRecord(rowId, dwgId, className, null);
         }
 
         /// <summary>
@@ -377,10 +375,9 @@ namespace FenroNor.AcPlant.ACP
                     {
                         int rowIdFromTagRegistry = (int)row["RowId"];
                         int tagTableRowId = row.RowId;
-                        bool result1 = rowId == rowIdFromTagRegistry;
+                        bool isEntryOfRow = rowId == rowIdFromTagRegistry;
 
-                        object value = row["Tag"];
-                        if (result1)
+                        if (isEntryOfRow)
                         {
                             elRowsToDelete[tagTableRowId] = row;
                         }
@@ -577,7 +574,7 @@ namespace FenroNor.AcPlant.ACP
             string dwgGuid = null;
             if (plantObjectId.IsInXmlDataCache)
             {
-                dwgGuid = NPOxUtils?.GetDrawingGuid(plantObjectId.TaskGuid) ?? null;
+                dwgGuid = NPOxUtils?.GetDrawingGuid(plantObjectId.TaskGuid);
             }
 
             if (string.IsNullOrWhiteSpace(dwgGuid))
