@@ -613,8 +613,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = rel["LineGroup"];
-                int partId = rel["Part"];
+                int lineGroupId = (int)rel["LineGroup"];
+                int partId = (int)rel["Part"];
 
                 if (!_p3dLineGroupToPartDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToPartDict.Add(lineGroupId, []);
@@ -635,8 +635,8 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                int lineGroupId = rel["LineGroup"];
-                int dwgId = rel["Drawing"];
+                int lineGroupId = (int)rel["LineGroup"];
+                int dwgId = (int)rel["Drawing"];
 
                 if (!_p3dLineGroupToDwgIdDict.ContainsKey(lineGroupId))
                     _p3dLineGroupToDwgIdDict.Add(lineGroupId, []);
@@ -665,8 +665,8 @@ namespace FenroNor.AcPlant
 
                 foreach (PnPRelationship rel in relationshipType.Select())
                 {
-                    int lineGroupId = rel["LineGroup"];
-                    int drawingId = rel["Drawing"];
+                    int lineGroupId = (int)rel["LineGroup"];
+                    int drawingId = (int)rel["Drawing"];
 
                     if (drawingId == dwgId && !dwgObjectsIds.Contains(lineGroupId))
                         dwgObjectsIds.Add(lineGroupId);
@@ -711,8 +711,8 @@ namespace FenroNor.AcPlant
                 var relationshipType = _pnpDb.RelationshipTypes["P3dDrawingLineGroupRelationship"];
                 foreach (PnPRelationship pnpRelationship in relationshipType.Select())
                 {
-                    int relLineGroupId = pnpRelationship["LineGroup"];
-                    int relDwgId = pnpRelationship["Drawing"];
+                    int relLineGroupId = (int)pnpRelationship["LineGroup"];
+                    int relDwgId = (int)pnpRelationship["Drawing"];
 
                     if (relLineGroupId == objectId && !dwgIds.Contains(relDwgId))
                         dwgIds.Add(relDwgId);
@@ -819,9 +819,9 @@ namespace FenroNor.AcPlant
             PnPRelationshipType relType = _pnpDb.RelationshipTypes["P3dLineGroupPartRelationship"];
             foreach (PnPRelationship rel in relType.Select())
             {
-                if (rel["LineGroup"] == lineGroupId)
+                if ((int)rel["LineGroup"] == lineGroupId)
                 {
-                    int partId = rel["Part"];
+                    int partId = (int)rel["Part"];
                     if (!ids.Contains(partId))
                         ids.Add(partId);
                 }

@@ -151,7 +151,7 @@ namespace FenroNor.AcPlant.ACP
 								var dwgRows = pnpDrawingsTable.Select(whereClause);
 								if (dwgRows != null && dwgRows.Length > 0)
 								{
-									result[externalAcpPnPDrawingsRow.RowId] = dwgRows[0].RowId;
+									result[((PnPRow)externalAcpPnPDrawingsRow).RowId] = ((PnPRow)dwgRows[0]).RowId;
 								}
 							}
 						}

@@ -709,7 +709,7 @@ namespace FenroNor.AcPlant.ACP
                 var dwgObjIds = _relationsMng.GetDrawingObjectIds(dwgGuid);
                 if (dwgObjIds is { } && dwgObjIds.Count > 0)
                 {
-                    var rows = table.SelectIds(null, (PnPRowIdArray)null);
+                    var rows = (LinkedList<int>)table.SelectIds(null, (PnPRowIdArray)null);
                     foreach (var rowId in rows)
                     {
                         if (dwgObjIds.Contains(rowId))

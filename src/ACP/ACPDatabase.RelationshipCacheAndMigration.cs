@@ -191,8 +191,8 @@ namespace FenroNor.AcPlant.ACP
 
 							foreach (var r in relationships)
 							{
-								int rowId1 = r[roleOne];
-								int rowId2 = r[roleTwo];
+								int rowId1 = (int)r[roleOne];
+								int rowId2 = (int)r[roleTwo];
 
 								// Try to get source PlantObjectId from dictionary, fallback to RowIdToPlantObjectId if missing
 								PlantObjectId objId1;
@@ -703,8 +703,8 @@ namespace FenroNor.AcPlant.ACP
 									{
 										var relId = r.RelationshipId;
 
-										var rel1RowId = r[rel1RoleName];
-										var rel2RowId = r[rel2RoleName];
+										var rel1RowId = (int)r[rel1RoleName];
+										var rel2RowId = (int)r[rel2RoleName];
 
 										if (relNewType != null)
 										{
