@@ -27,7 +27,6 @@ using System.Runtime.InteropServices;
 
 namespace FenroNor.AcPlant.ACP
 {
-	using Environment = System.Environment;
 	/// <summary>
 	/// Interface to Autodesk.ProcessPower.DataObjects.PnPDatabase and PnPDBServer.
 	/// This is a wrapper around the DataObjects in ProcessPower and adds additional methods

@@ -12,7 +12,6 @@ using FenroNor.BelvoVia.AcadRibbon;
 
 namespace FenroNor.AcPlant.AcadRibbon
 {
-    using Environment = System.Environment;
     abstract public class AcadRibbon
     {
         private static log4net.ILog Log => PlantToolLogger.LogHelper.Log();
