@@ -518,8 +518,8 @@ namespace FenroNor.AcPlant.ExternalData
                     if (mappedColumn.WriteBack)
 					{
 						externalColumn = mappedColumn.ExternalColumn;
+						break;
 					}
-					break;
                 }
             }
 
@@ -652,8 +652,8 @@ namespace FenroNor.AcPlant.ExternalData
 
                             if (mappedColumn.ClassColumn == columnName)
                             {
-                                classVal = currentValue.ToString();
-                                classType = currentValue.GetType();
+                                classVal = currentValue?.ToString();
+                                classType = currentValue?.GetType();
                             }
                             else
                             {
@@ -760,7 +760,11 @@ namespace FenroNor.AcPlant.ExternalData
 
                                     extRow.EndEdit();
 
-                                    newChangedRows.Add(extRow, _changedRows[originalRow]);
+                                    if (!newChangedRows.TryGetValue(extRow, out StringCollection changedColumns))
+                                        newChangedRows.Add(extRow, changedColumns = new StringCollection());
+                                    foreach (string changeColumn in _changedRows[originalRow])
+                                        if (!changedColumns.Contains(changeColumn))
+                                            changedColumns.Add(changeColumn);
                                 }
                                 catch (Exception)
                                 {

@@ -25,10 +25,12 @@ namespace FenroNor.AcPlant.ExternalData
                 case System.TypeCode.UInt16:
                     return System.Data.OleDb.OleDbType.SmallInt;
                 case System.TypeCode.Byte:
-                    return System.Data.OleDb.OleDbType.TinyInt;
+                    return System.Data.OleDb.OleDbType.UnsignedTinyInt;
                 case System.TypeCode.Int32:
                 case System.TypeCode.UInt32:
                     return System.Data.OleDb.OleDbType.Integer;
+                case System.TypeCode.Int64:
+                    return System.Data.OleDb.OleDbType.BigInt;
                 case System.TypeCode.Single:
                     return System.Data.OleDb.OleDbType.Single;
                 case System.TypeCode.Double:
