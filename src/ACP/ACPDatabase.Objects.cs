@@ -237,7 +237,9 @@ namespace FenroNor.AcPlant.ACP
             catch (Exception ex)
             {
                 Log.Debug(ex.Message, ex);
-                return _objectsTagRegistry;
+                var partialTagRegistry = _objectsTagRegistry;
+                _objectsTagRegistry = null; // not cached, so the next call builds it again
+                return partialTagRegistry;
             }
         }
         #endregion
