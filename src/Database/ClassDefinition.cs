@@ -381,7 +381,7 @@ namespace FenroNor.AcPlant.Database
 
         public override int GetHashCode()
         {
-            return base.GetHashCode();
+            return this.Name != null ? this.Name.GetHashCode() : 0;
         }
 
         /// <summary>

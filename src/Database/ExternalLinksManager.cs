@@ -1058,7 +1058,7 @@ namespace FenroNor.AcPlant.Database
                 {
                     // Controlled exception
                     string excMsg = string.Format(PlantToolsResources.ClassDefinitionNotFound, className);
-                    throw new ArgumentException(PlantToolsResources.ClassDefinitionNotFound, excMsg);
+                    throw new ArgumentException(excMsg, nameof(className));
                 }
                 var table = this._plantDb.PnPDatabase.Tables[className];
 

@@ -418,7 +418,10 @@ namespace FenroNor.AcPlant.Database
 
 			pnpDrawing.EndEdit();
 
-			_db.AcceptChanges();
+			var relatedRows = new PnPRowIdArray();
+			relatedRows.AddLast(pnpDrawing.RowId);
+
+			_db.AcceptChanges(relatedRows);
 
 			return pnpDrawing;
 		}

@@ -1641,7 +1641,7 @@ namespace FenroNor.AcPlant.Database
             }
             string className = GetObjectClassName(objectId);
 
-            return _nozzleClasses.ContainsKey(className);
+            return ((!string.IsNullOrEmpty(className)) && (_nozzleClasses.ContainsKey(className)));
         }
 
         public PlantObjectId GetNozzleOwner(PlantObjectId nozzleId)
@@ -3116,6 +3116,7 @@ namespace FenroNor.AcPlant.Database
 
                     //Do the migration
                     migrateIntoDb.MigrateACPDatabase(migrateFromDb);
+                    migrateFromDb.Dispose();
                     migrateFromDb = null;
 
                     // Remove the no longer needed lock file

@@ -48,7 +48,7 @@ public class ProjectProperties : CategorizedPropertiesImpl
 	{
 		if (_categories == null) {
 			_categories = new Collection<Category>();
-			var viewProjectCategories = new PnPDataView(_database.PnPDatabase.Tables["PnPProjectCategories"]);
+			using var viewProjectCategories = new PnPDataView(_database.PnPDatabase.Tables["PnPProjectCategories"]);
 			var enumerator = viewProjectCategories.GetEnumerator();
 			while (enumerator.MoveNext()) {
 				string columnName = enumerator.Current[CategoryNameColumn] as string;

@@ -169,6 +169,8 @@ namespace FenroNor.BelvoVia.Project
           ParseCategoryPropertyName(operatorNode, out categoryName1, out propertyName1);
           op = new RuleOperator.ProjectPropertyOperator(categoryName1, propertyName1);
           break;
+        default:
+          throw new ArgumentException();
       }
 
       return op;
