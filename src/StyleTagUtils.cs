@@ -415,7 +415,7 @@ namespace FenroNor.AcPlant
                     DBDictionary namedObjectDict = (DBDictionary)tr.GetObject(tgtDb.NamedObjectsDictionaryId, OpenMode.ForRead);
                     DBDictionary autoDesk_PNPDict = (DBDictionary)tr.GetObject(namedObjectDict.GetAt("Autodesk_PNP"), OpenMode.ForRead);
                     DBDictionary tagFormatDict = (DBDictionary)tr.GetObject(autoDesk_PNPDict.GetAt("PNP_TAGFORMAT"), OpenMode.ForRead);
-                    TagFormat tgtTagFormat = tr.GetObject(tagFormatDict.GetAt(tagName), OpenMode.ForRead, false) as TagFormat;
+                    TagFormat tgtTagFormat = tagFormatDict.Contains(tagName) ? tr.GetObject(tagFormatDict.GetAt(tagName), OpenMode.ForRead, false) as TagFormat : null;
 
                     if (tgtTagFormat != null)
                     {
@@ -718,7 +718,7 @@ namespace FenroNor.AcPlant
                 DBDictionary autoDesk_PNPDict = (DBDictionary)tr.GetObject(namedObjectDict.GetAt("Autodesk_PNP"), OpenMode.ForRead);
                 string dictionaryName = GetDictionaryName(styleType);
                 DBDictionary stylesDict = (DBDictionary)tr.GetObject(autoDesk_PNPDict.GetAt(dictionaryName), OpenMode.ForRead);
-                Style style = tr.GetObject(stylesDict.GetAt(symbol), OpenMode.ForRead, false) as Style;
+                Style style = stylesDict.Contains(symbol) ? tr.GetObject(stylesDict.GetAt(symbol), OpenMode.ForRead, false) as Style : null;
                 if (style != null)
                 {
                     return style.SymbolName;
@@ -751,7 +751,7 @@ namespace FenroNor.AcPlant
                 DBDictionary autoDesk_PNPDict = (DBDictionary)tr.GetObject(namedObjectDict.GetAt("Autodesk_PNP"), OpenMode.ForRead);
                 string dictionaryName = GetDictionaryName(styleType);
                 DBDictionary stylesDict = (DBDictionary)tr.GetObject(autoDesk_PNPDict.GetAt(dictionaryName), OpenMode.ForRead);
-                Style style = tr.GetObject(stylesDict.GetAt(symbol), OpenMode.ForRead, false) as Style;
+                Style style = stylesDict.Contains(symbol) ? tr.GetObject(stylesDict.GetAt(symbol), OpenMode.ForRead, false) as Style : null;
                 if (style != null)
                 {
                     return style.Name;

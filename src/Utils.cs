@@ -46,19 +46,16 @@ namespace FenroNor.AcPlant
             }
             var separator = new[] { Path.PathSeparator.ToString() };
             var fromRegistryAcadPath = AutoCADRegistryUtil
-                .GetPlantAcadPath(AutoCADVersionHelper.GetVersionFromMajor(Application.Version),
-                    PlantType.Piping).Split(separator, StringSplitOptions.RemoveEmptyEntries).ToList();
+                .GetPlantAcadPath(version, type).Split(separator, StringSplitOptions.RemoveEmptyEntries).ToList();
             sPaths.AddRange(fromRegistryAcadPath);
 
             var fromRegistrySupportPath = AutoCADRegistryUtil
-                .GetPlantSupportPath(AutoCADVersionHelper.GetVersionFromMajor(Application.Version),
-                    PlantType.Piping).Split(separator, StringSplitOptions.RemoveEmptyEntries).ToList();
+                .GetPlantSupportPath(version, type).Split(separator, StringSplitOptions.RemoveEmptyEntries).ToList();
             sPaths.AddRange(fromRegistrySupportPath);
 
             //add instllation path too
             var acadInstallationPath = AutoCADRegistryUtil
-                .GetAcadLocation(AutoCADVersionHelper.GetVersionFromMajor(Application.Version),
-                    PlantType.Piping);
+                .GetAcadLocation(version, type);
             sPaths.Add(acadInstallationPath);
 
 
@@ -181,6 +178,10 @@ namespace FenroNor.AcPlant
                             {
                                 obj = t.GetObject(br.DynamicBlockTableRecord, OpenMode.ForRead);
                                 pipingData = ReadXData(obj.XData);
+                                if (pipingData.Count > 0)
+                                {
+                                    break;
+                                }
                             }
                         }
                     }

@@ -672,7 +672,9 @@ namespace FenroNor.AcPlant.Database
         private static bool CheckLineTypeLoaded(string sLineTypName, string fileName, Database acCurDb, out bool isFreshLoaded)
         {
             isFreshLoaded = false;
-            bool result = HasLineTypeLoaded(sLineTypName);
+            bool result;
+            using (OpenCloseTransaction tr = acCurDb.TransactionManager.StartOpenCloseTransaction())
+                result = HasLineTypeLoaded(acCurDb, tr, sLineTypName);
             if (!result)
             {
                 try
@@ -681,7 +683,8 @@ namespace FenroNor.AcPlant.Database
                     {
                         acCurDb.LoadLineTypeFile(sLineTypName, fileName);
                     }
-                    result = HasLineTypeLoaded(sLineTypName);
+                    using (OpenCloseTransaction tr = acCurDb.TransactionManager.StartOpenCloseTransaction())
+                        result = HasLineTypeLoaded(acCurDb, tr, sLineTypName);
                     isFreshLoaded = result;
                 }
                 catch (Exception)

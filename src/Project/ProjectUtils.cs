@@ -1686,7 +1686,7 @@ namespace FenroNor.AcPlant.Project
                                 columns = null;
                                 foreach (var relCons in _acpRelationShipsSave[oldRowId])
                                 {
-                                    string relationShipName = relCons.Key;
+                                    string relationShipName = relCons.Value["RelationshipName"].ToString();
                                     columns = relCons.Value;
                                     string role1 = columns["Role1"].ToString();
                                     var rIdHelp = Convert.ToInt32(columns["RowId1"]);
@@ -1701,7 +1701,7 @@ namespace FenroNor.AcPlant.Project
                                     var relations = pnpDatabase.SelectRowRelationships(rowId2);
                                     foreach (PnPRelationship relation in relations)
                                     {
-                                        if (relation.RelationshipType.Name.Equals(relationShipName))
+                                        if (relation.RelationshipType.Name.Equals(relationShipName) && relation[role1] == rowId1)
                                         {
                                             PnPRelationshipPropertyValues propertyVals = relation.PropertyValues;
                                             if (relation.RelationshipType.Properties != null)
@@ -1849,7 +1849,7 @@ namespace FenroNor.AcPlant.Project
             var relations = pnpDatabase.SelectRowRelationships(cRel.RowId2);
             foreach (PnPRelationship relation in relations)
             {
-                if (relation.RelationshipType.Name.Equals(cRel.Type))
+                if (relation.RelationshipType.Name.Equals(cRel.Type) && relation[cRel.Role1] == cRel.RowId1)
                 {
                     PnPRelationshipPropertyValues propertyVals = relation.PropertyValues;
                     if (relation.RelationshipType.Properties != null)
@@ -1871,7 +1871,7 @@ namespace FenroNor.AcPlant.Project
             {
                 tableColVal = new Dictionary<string, Dictionary<string, object>>();
             }
-            tableColVal[cRel.Type] = relValues;
+            tableColVal[cRel.Type + "|" + cRel.RowId1 + "|" + cRel.RowId2] = relValues;
             _acpRelationShipsSave[e.RowId] = tableColVal;
         }
 
