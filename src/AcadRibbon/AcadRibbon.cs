@@ -880,6 +880,7 @@ namespace FenroNor.AcPlant.AcadRibbon
                     }
                 }
                 _needsEnableStateChange = null;
+                _needsEnableStateChangeDict.Remove(ResourceName);
             }
             catch (Exception ex)
             {

@@ -68,6 +68,8 @@ namespace FenroNor.BelvoVia.AcadRibbon
     {
       var sizedImage = ResizeImage(image, new Size(size, size));
       var bitmap = ConvertToBitmapImage(sizedImage);
+      if (!ReferenceEquals(sizedImage, image))
+        sizedImage.Dispose();
       return ConvertBitmapTo96DPI(bitmap);
     }
 
